@@ -1,0 +1,809 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Binary;
+using Endian;
+
+namespace Fatx
+{
+	public sealed class FatxPartition
+	{
+		private FatxDevice device;
+
+		private FatxItem rootDirectory;
+
+		private CacheTypes cache;
+
+		private VolumeHeader bootSector;
+
+		private AllocationTable allocationTable;
+
+		private string friendlyName;
+
+		private long offset;
+
+		private long size;
+
+		private uint clusterCount;
+
+		private int clusterSize;
+
+		private long fileAreaOffset;
+
+		private byte[] blankCluster;
+
+		internal FatxPartition(FatxDevice device, string friendlyName, long offset, long size)
+		{
+			Device = device;
+			FriendlyName = friendlyName;
+			Offset = offset;
+			Size = size;
+		}
+
+		public FatxDevice Device
+		{
+			get
+			{
+				return device;
+			}
+			private set
+			{
+				device = value;
+			}
+		}
+
+		internal CacheTypes Cache
+		{
+			get
+			{
+				return cache;
+			}
+			private set
+			{
+				cache = value;
+			}
+		}
+
+		public FatxItem RootDirectory
+		{
+			get
+			{
+				// The root entry is built on first use and is not read from disk. Its timestamps
+				// are the time of that first access.
+				return rootDirectory ?? (rootDirectory = new FatxItem
+				{
+					FirstDataCluster = BootSector.FirstCluster,
+					DateTime_1 = DateTime.Now,
+					DateTime_0 = DateTime.Now,
+					DateTime_2 = DateTime.Now,
+					String_1 = FriendlyName,
+					OverridePath = (FriendlyName + ":"),
+					ParentPartition = this,
+					Attribute = FatxItem.ItemAttribute.Directory,
+					Size = 0u
+				});
+			}
+		}
+
+		public VolumeHeader BootSector
+		{
+			get
+			{
+				return bootSector;
+			}
+			private set
+			{
+				bootSector = value;
+			}
+		}
+
+		public AllocationTable AllocationTable
+		{
+			get
+			{
+				return allocationTable;
+			}
+			private set
+			{
+				allocationTable = value;
+			}
+		}
+
+		public string FriendlyName
+		{
+			get
+			{
+				return friendlyName;
+			}
+			private set
+			{
+				friendlyName = value;
+			}
+		}
+
+		public long Offset
+		{
+			get
+			{
+				return offset;
+			}
+			private set
+			{
+				offset = value;
+			}
+		}
+
+		public long Size
+		{
+			get
+			{
+				return size;
+			}
+			set
+			{
+				size = value;
+			}
+		}
+
+		public long FreeBytes
+		{
+			get
+			{
+				return FreeClusterCount * ClusterSize;
+			}
+		}
+
+		public long UsedBytes
+		{
+			get
+			{
+				return TotalBytes - FreeBytes;
+			}
+		}
+
+		public double FreePercent
+		{
+			get
+			{
+				return ByteHelpers.smethod_0(FreeBytes, TotalBytes);
+			}
+		}
+
+		public double UsedPercent
+		{
+			get
+			{
+				return ByteHelpers.smethod_0(UsedBytes, TotalBytes);
+			}
+		}
+
+		public long TotalBytes
+		{
+			get
+			{
+				return ClusterCount * ClusterSize;
+			}
+		}
+
+		public long FileAreaOffset
+		{
+			get
+			{
+				return fileAreaOffset;
+			}
+			internal set
+			{
+				fileAreaOffset = value;
+			}
+		}
+
+		public short ItemsPerCluster
+		{
+			get
+			{
+				// Each directory entry takes 64 bytes, so a 16 KB cluster holds 256 entries.
+				return (short)(ClusterSize / 64);
+			}
+		}
+
+		public uint ClusterCount
+		{
+			get
+			{
+				return clusterCount;
+			}
+			internal set
+			{
+				clusterCount = value;
+			}
+		}
+
+		public uint FreeClusterCount
+		{
+			get
+			{
+				// Free ranges are inclusive at both ends, so a range from 10 to 12 counts as 3
+				// clusters.
+				return (uint)AllocationTable.FreeRanges.Aggregate(0L, (long total, FatxUtilities.AddressRange range) => total + (range.RangeEnd - range.RangeBeginning + 1));
+			}
+		}
+
+		public uint UsedClusterCount
+		{
+			get
+			{
+				return ClusterCount - FreeClusterCount;
+			}
+		}
+
+		public int ClusterSize
+		{
+			get
+			{
+				return clusterSize;
+			}
+			internal set
+			{
+				clusterSize = value;
+			}
+		}
+
+		internal void Mount(EndianReader reader, out bool valid)
+		{
+			BootSector = new VolumeHeader(this);
+			long attributeSize;
+			AllocationTable.AllocationTypes allocationType;
+			BootSector.ReadHeader(reader, out attributeSize, out allocationType, out valid);
+			if (valid)
+			{
+				AllocationTable = new AllocationTable(this, attributeSize, allocationType);
+				Cache = new CacheTypes();
+				blankCluster = new byte[ClusterSize];
+				// Blank clusters are filled with 0xFF, not zero. ListItems treats a slot in this
+				// state as the end of the directory.
+				blankCluster = blankCluster.smethod_2(byte.MaxValue);
+			}
+		}
+
+		internal List<FatxItem> ListItems(FatxItem directory)
+		{
+			List<FatxItem> list = new List<FatxItem>(4096);
+			// When Boolean_0 is set on the directory, only its first cluster is read. The result
+			// is never cached and no free-slot bookkeeping is done.
+			if (directory != null && directory.Boolean_0)
+			{
+				if (!FatxUtilities.IsValidClusterNumber(directory.FirstDataCluster, ClusterCount, BootSector.FirstCluster, AllocationTable.Type))
+				{
+					return list;
+				}
+				using (BlockDevice block = new BlockDevice(ReadCluster(directory.FirstDataCluster), EndianTypes.BigEndian))
+				{
+					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+					{
+						FatxItem item = new FatxItem
+						{
+							EntryCluster = directory.FirstDataCluster,
+							ParentDirectory = directory,
+							ParentPartition = this,
+							Index = slot
+						};
+						item.method_6(block.Reader);
+						switch (item.ValidityState)
+						{
+							case FileValidityState.Valid:
+								list.Add(item);
+								continue;
+							case FileValidityState.FirstSlotInvalid:
+								break;
+							default:
+								continue;
+						}
+						break;
+					}
+					return list;
+				}
+			}
+			bool flag = false;
+			// The root is stored in the cache under a null key. Its children keep ParentDirectory
+			// null, which is why flag is carried into the loop below.
+			if (directory != null && (flag = directory.method_0(RootDirectory)))
+			{
+				directory = null;
+			}
+			bool instantiated;
+			int index = Cache.method_0(directory, out instantiated);
+			CacheTypes.DirectoryCache cache = Cache.list_0[index];
+			CacheTypes.DirectoryCache directoryCache = cache;
+			if (directory == null)
+			{
+				directory = RootDirectory;
+			}
+			// A cached list is returned as-is and not copied. Callers and the create, move and
+			// delete paths all change this same list in place.
+			if (directoryCache.CachedItems != null)
+			{
+				return directoryCache.CachedItems;
+			}
+			List<uint> list2 = new List<uint>(directory.List_0);
+			foreach (uint cluster in new List<uint>(list2))
+			{
+				// The first cluster number that is out of range ends the walk. The items gathered
+				// so far are cached as if they were the whole directory.
+				if (!FatxUtilities.IsValidClusterNumber(cluster, ClusterCount, BootSector.FirstCluster, AllocationTable.Type))
+				{
+					break;
+				}
+				CacheTypes.ItemIndexCache itemIndexCache = new CacheTypes.ItemIndexCache
+				{
+					Cluster = cluster,
+					FreeItemIndicies = new List<short>(ItemsPerCluster)
+				};
+				using (EndianReader reader = new EndianReader(new MemoryStream(ReadCluster(cluster)), EndianTypes.BigEndian))
+				{
+					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+					{
+						FatxItem item = new FatxItem
+						{
+							EntryCluster = cluster,
+							ParentDirectory = (flag ? null : directory),
+							ParentPartition = this,
+							Index = slot
+						};
+						item.method_6(reader);
+						switch (item.ValidityState)
+						{
+							case FileValidityState.Valid:
+								// A Valid entry whose Boolean_0 is set is still returned to the
+								// caller, but its slot is also offered as free so that CreateItem
+								// can reuse it.
+								if (item.Boolean_0)
+								{
+									itemIndexCache.FreeItemIndicies.Add(slot);
+								}
+								list.Add(item);
+								continue;
+							case FileValidityState.Unused:
+								itemIndexCache.FreeItemIndicies.Add(slot);
+								continue;
+							case FileValidityState.FirstSlotInvalid:
+								{
+									// The first slot that reads FirstSlotInvalid ends the scan.
+									// Every slot from this one to the end of the cluster counts as
+									// free, and the rest of the cluster is not read.
+									for (short remaining = slot; remaining < ItemsPerCluster; remaining = (short)(remaining + 1))
+									{
+										itemIndexCache.FreeItemIndicies.Add(remaining);
+									}
+									if (cache.ItemIndexCaches == null)
+									{
+										cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster);
+									}
+									cache.ItemIndexCaches.Add(itemIndexCache);
+									// The cluster is removed from list2, the copy, and not from
+									// the list being looped over, so the loop can keep going.
+									// After this, list2 holds only the clusters that have not been
+									// scanned yet.
+									list2.Remove(cluster);
+									// Clusters after the terminating one are still part of the
+									// directory chain, so all of their slots are recorded as free
+									// without being read.
+									list2.ForEach(delegate(uint remainingCluster)
+									{
+										itemIndexCache = new CacheTypes.ItemIndexCache
+										{
+											Cluster = remainingCluster,
+											FreeItemIndicies = new List<short>(ItemsPerCluster)
+										};
+										for (short freeSlot = 0; freeSlot < ItemsPerCluster; freeSlot = (short)(freeSlot + 1))
+										{
+											itemIndexCache.FreeItemIndicies.Add(freeSlot);
+										}
+										cache.ItemIndexCaches.Add(itemIndexCache);
+									});
+									cache.CachedItems = list;
+									Cache.method_1(index, cache);
+									return list;
+								}
+							default:
+								continue;
+						}
+					}
+					if (cache.ItemIndexCaches == null)
+					{
+						cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+						{
+							itemIndexCache
+						};
+					}
+					else
+					{
+						cache.ItemIndexCaches.Add(itemIndexCache);
+					}
+					list2.Remove(cluster);
+					continue;
+				}
+			}
+			cache.CachedItems = list;
+			Cache.method_1(index, cache);
+			return list;
+		}
+
+		internal FatxItem CreateItem(FatxItem directory, string name, FatxItem.ItemAttribute attribute, bool sbzStorage = false)
+		{
+			FatxItem file = new FatxItem
+			{
+				String_1 = name
+			};
+			bool isRoot = false;
+			if (directory == null)
+			{
+				isRoot = true;
+			}
+			else if (directory.method_0(RootDirectory))
+			{
+				isRoot = true;
+				directory = null;
+			}
+			bool wasInstantiated;
+			int cacheIndex = Cache.method_0(directory, out wasInstantiated);
+			CacheTypes.DirectoryCache directoryCache = Cache.list_0[cacheIndex];
+			if (directoryCache.ItemIndexCaches == null)
+			{
+				ListItems(directory);
+				cacheIndex = Cache.method_0(directory, out wasInstantiated);
+				directoryCache = Cache.list_0[cacheIndex];
+			}
+			if (directory == null)
+			{
+				directory = RootDirectory;
+			}
+			// A directory with FirstDataCluster 0 is repaired before anything is added to it. It
+			// gets one fresh cluster whose slots are all free, its entry is rewritten to point at
+			// that cluster, the chain is terminated, and the cluster is filled with 0xFF bytes.
+			if (directory.FirstDataCluster == 0)
+			{
+				if (FreeClusterCount == 0)
+				{
+					throw new Exception($"FATXPartition.CreateFileSystemItem: Cannot create {name} in {directory.String_1} because {directory.String_1} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
+				}
+				directory.FirstDataCluster = AllocationTable.GetNextFreeCluster();
+				directoryCache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+				{
+					new CacheTypes.ItemIndexCache
+					{
+						Cluster = directory.FirstDataCluster,
+						FreeItemIndicies = new List<short>()
+					}
+				};
+				for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+				{
+					directoryCache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
+				}
+				Cache.method_1(cacheIndex, directoryCache);
+				directory.List_0[0] = directory.FirstDataCluster;
+				WriteItemEntry(directory);
+				AllocationTable.TerminateChain(directory.FirstDataCluster);
+				directory.DamageReport = 0;
+				WriteBlankCluster(directory.FirstDataCluster);
+			}
+			// Names are compared without regard to case. An entry with Boolean_0 set does not
+			// count as a clash, because its slot can be reused.
+			if (directoryCache.CachedItems.Any((FatxItem existing) => string.Compare(existing.String_1, name, StringComparison.OrdinalIgnoreCase) == 0 && !existing.Boolean_0))
+			{
+				throw new Exception($"FATXPartition.CreateFileSystemItem: {name} already exists in {directory.String_1}.");
+			}
+			uint itemCluster = 0u;
+			short itemIndex = -1;
+			CacheTypes.ItemIndexCache freeIndexCache = default(CacheTypes.ItemIndexCache);
+			while (true)
+			{
+				foreach (CacheTypes.ItemIndexCache candidate in directoryCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
+				{
+					itemCluster = candidate.Cluster;
+					itemIndex = candidate.FreeItemIndicies[0];
+					freeIndexCache = candidate;
+					break;
+				}
+				if (itemCluster != 0 && itemIndex != -1)
+				{
+					break;
+				}
+				// The total number of entries is capped at 4096. The cap is counted in clusters:
+				// with a 16 KB cluster there are 256 entries per cluster, so the directory may
+				// have at most 16 clusters.
+				if (directoryCache.ItemIndexCaches.Count >= 4096 / (ClusterSize / 64))
+				{
+					throw new Exception($"FATXPartition.CreateFileSystemItem: {directory.String_1} has reached the maximum amount of allowed items ({4096}).");
+				}
+				// Adds one cluster to the directory chain, then searches the free slots again.
+				// This assumes the extension adds the new cluster's slots to this cache.
+				AllocationTable.ExtendDirectoryAllocation(directory, 1);
+			}
+			file.EntryCluster = itemCluster;
+			file.ParentPartition = this;
+			file.Size = 0u;
+			file.ParentDirectory = (isRoot ? null : directory);
+			file.Attribute = attribute;
+			DateTime now = DateTime.Now;
+			file.DateTime_0 = now;
+			file.DateTime_2 = now;
+			file.DateTime_1 = now;
+			file.Index = itemIndex;
+			if (attribute == FatxItem.ItemAttribute.Directory)
+			{
+				if (sbzStorage)
+				{
+					// With sbzStorage, every cluster the directory could ever need is reserved up
+					// front from a single range. That is 4096 / 64 = 64 clusters when clusters are
+					// 4 KB.
+					FatxUtilities.AddressRange range = AllocationTable.GetSmartFreeClusterRange(4096 / (ClusterSize / 64));
+					file.FirstDataCluster = AllocationTable.GetNextFreeClusterFromSmartRange(ref range);
+					List<uint> clusters = new List<uint>();
+					clusters.Add(file.FirstDataCluster);
+					file.List_0 = clusters;
+					AllocationTable.CreateSmartDirectoryAllocation(file, 4096 / (ClusterSize / 64), range);
+				}
+				else
+				{
+					file.FirstDataCluster = AllocationTable.GetNextFreeCluster();
+					AllocationTable.TerminateChain(file.FirstDataCluster);
+					WriteBlankCluster(file.FirstDataCluster);
+				}
+			}
+			else
+			{
+				file.FirstDataCluster = 0u;
+			}
+			WriteItemEntry(file);
+			// The free-slot list is kept in ascending order, so the slot at position 0 is the one
+			// that was just used.
+			freeIndexCache.FreeItemIndicies.RemoveAt(0);
+			// When the slot held an entry with Boolean_0 set, that entry is replaced in the cached
+			// list. Otherwise the new item is inserted at its slot index.
+			if (directoryCache.CachedItems.Count - 1 >= file.Index && directoryCache.CachedItems[itemIndex].Boolean_0)
+			{
+				directoryCache.CachedItems[itemIndex] = file;
+			}
+			else
+			{
+				directoryCache.CachedItems.Insert(file.Index, file);
+			}
+			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(directory, out wasInstantiated)];
+			// The device-level list is updated only when it already existed. A list created just
+			// now will be filled when it is first read.
+			if (!wasInstantiated)
+			{
+				deviceDirectoryCache.CachedItems.Insert(file.Index, file);
+			}
+			return file;
+		}
+
+		internal void MoveItem(FatxItem file, FatxItem destination)
+		{
+			// This snapshot keeps the old name, location and slot so that the old entry can be
+			// cleared on disk once the new one has been written.
+			FatxItem previousEntry = new FatxItem
+			{
+				String_1 = file.String_1,
+				FirstDataCluster = file.FirstDataCluster,
+				Size = file.Size,
+				DateTime_0 = file.DateTime_0,
+				DateTime_1 = file.DateTime_1,
+				DateTime_2 = file.DateTime_2,
+				EntryCluster = file.EntryCluster,
+				ParentDirectory = file.ParentDirectory,
+				Index = file.Index,
+				Attribute = file.Attribute
+			};
+			bool isRoot = false;
+			if (destination == null)
+			{
+				isRoot = true;
+			}
+			else if (destination.method_0(RootDirectory))
+			{
+				isRoot = true;
+				destination = null;
+			}
+			bool wasInstantiated;
+			int index = Cache.method_0(destination, out wasInstantiated);
+			CacheTypes.DirectoryCache cache = Cache.list_0[index];
+			if (cache.ItemIndexCaches == null)
+			{
+				ListItems(destination);
+				index = Cache.method_0(destination, out wasInstantiated);
+				cache = Cache.list_0[index];
+			}
+			if (destination == null)
+			{
+				destination = RootDirectory;
+			}
+			if (destination.FirstDataCluster == 0)
+			{
+				if (FreeClusterCount == 0)
+				{
+					throw new Exception($"FATXPartition.MoveFileSystemItem: Cannot move {file.String_1} to {destination.String_1} because {destination.String_1} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
+				}
+				destination.FirstDataCluster = AllocationTable.GetNextFreeCluster();
+				cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+				{
+					new CacheTypes.ItemIndexCache
+					{
+						Cluster = destination.FirstDataCluster,
+						FreeItemIndicies = new List<short>()
+					}
+				};
+				for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+				{
+					cache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
+				}
+				Cache.method_1(index, cache);
+				destination.List_0[0] = destination.FirstDataCluster;
+				WriteItemEntry(destination);
+				AllocationTable.TerminateChain(destination.FirstDataCluster);
+				destination.DamageReport = 0;
+				WriteBlankCluster(destination.FirstDataCluster);
+			}
+			if (cache.CachedItems.Any((FatxItem existing) => string.Compare(existing.String_1, file.String_1, StringComparison.OrdinalIgnoreCase) == 0 && !existing.Boolean_0))
+			{
+				throw new Exception($"FATXPartition.MoveFileSystemItem: {file.String_1} already exists in {destination.String_1}.");
+			}
+			uint itemCluster = 0u;
+			short itemIndex = -1;
+			CacheTypes.ItemIndexCache freeIndexCache = default(CacheTypes.ItemIndexCache);
+			while (true)
+			{
+				foreach (CacheTypes.ItemIndexCache candidate in cache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
+				{
+					itemCluster = candidate.Cluster;
+					itemIndex = candidate.FreeItemIndicies[0];
+					freeIndexCache = candidate;
+					break;
+				}
+				if (itemCluster != 0 && itemIndex != -1)
+				{
+					break;
+				}
+				if (cache.ItemIndexCaches.Count >= 4096 / (ClusterSize / 64))
+				{
+					throw new Exception($"FATXPartition.MoveFileSystemItem: {destination.String_1} has reached the maximum amount of allowed items ({4096}).");
+				}
+				AllocationTable.ExtendDirectoryAllocation(destination, 1);
+			}
+			uint previousEntryCluster = file.EntryCluster;
+			file.EntryCluster = itemCluster;
+			FatxItem previousParent = file.ParentDirectory;
+			file.ParentDirectory = (isRoot ? null : destination);
+			short previousIndex = file.Index;
+			file.Index = itemIndex;
+			// The new entry is written before the old one is cleared. If the steps stop part way,
+			// the item is left listed twice rather than lost.
+			WriteItemEntry(file);
+			file.OverridePath = string.Empty;
+			freeIndexCache.FreeItemIndicies.RemoveAt(0);
+			if (cache.CachedItems.Count - 1 >= file.Index && cache.CachedItems[itemIndex].Boolean_0)
+			{
+				cache.CachedItems[itemIndex] = file;
+			}
+			else
+			{
+				cache.CachedItems.Insert(file.Index, file);
+			}
+			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(destination, out wasInstantiated)];
+			deviceDirectoryCache.CachedItems.Insert(file.Index, file);
+			int previousParentIndex = Cache.method_0(previousParent, out wasInstantiated);
+			CacheTypes.DirectoryCache previousParentCache = Cache.list_0[previousParentIndex];
+			foreach (CacheTypes.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
+			{
+				for (int i = 0; i < previousIndexCache.FreeItemIndicies.Count; i++)
+				{
+					// The freed slot is put back in ascending order. If every free index is
+					// smaller, nothing is inserted, so a slot above all listed free slots is not
+					// returned to the cache.
+					if (previousIndexCache.FreeItemIndicies[i] > previousIndex)
+					{
+						previousIndexCache.FreeItemIndicies.Insert(i, previousIndex);
+						break;
+					}
+				}
+			}
+			previousParentCache.CachedItems.Remove(file);
+			Device.Cache.list_0[Device.Cache.method_0(previousParent ?? RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
+			previousEntry.method_1();
+			WriteItemEntry(previousEntry);
+		}
+
+		internal void DeleteItem(FatxItem file)
+		{
+			bool wasInstantiated;
+			// The clusters are released before the entry is rewritten. List_0 is cleared so the
+			// item no longer refers to the chain it used to own.
+			file.ParentPartition.AllocationTable.ClearItemAllocation(file);
+			file.method_1();
+			file.List_0 = null;
+			WriteItemEntry(file);
+			int parentIndex = Cache.method_0(file.ParentDirectory, out wasInstantiated);
+			CacheTypes.DirectoryCache parentCache = Cache.list_0[parentIndex];
+			foreach (CacheTypes.ItemIndexCache itemIndexCache in parentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == file.EntryCluster))
+			{
+				for (int i = 0; i < itemIndexCache.FreeItemIndicies.Count; i++)
+				{
+					if (itemIndexCache.FreeItemIndicies[i] > file.Index)
+					{
+						itemIndexCache.FreeItemIndicies.Insert(i, file.Index);
+						break;
+					}
+				}
+			}
+			if (file.Attribute == FatxItem.ItemAttribute.Directory)
+			{
+				// A deleted directory's cache entries are dropped at both the partition level and
+				// the device level, so that a later lookup does not return stale children.
+				Cache.list_0.RemoveAt(Cache.method_0(file, out wasInstantiated));
+				Device.Cache.list_0.RemoveAt(Device.Cache.method_0(file, out wasInstantiated));
+			}
+			Device.Cache.list_0[Device.Cache.method_0(file.ParentDirectory ?? file.ParentPartition.RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
+		}
+
+		internal void WriteItemEntry(FatxItem file)
+		{
+			byte[] data = new byte[512];
+			// Entries are 64 bytes each, and clusters are numbered from 1, so cluster N starts at
+			// FileAreaOffset + (N - 1) * ClusterSize. The 512-byte buffer is read around that
+			// address, and the returned offset places the writer on the entry inside it. The whole
+			// buffer is then written back, so the neighbouring entries are rewritten unchanged.
+			int offset = Device.ReadWrite.method_1(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ref data);
+			using (EndianWriter writer = new EndianWriter(new MemoryStream(data), EndianTypes.BigEndian))
+			{
+				writer.BaseStream.Position = offset;
+				file.method_7(writer);
+				Device.ReadWrite.method_3(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ((MemoryStream)writer.BaseStream).ToArray());
+			}
+		}
+
+		public byte[] ReadCluster(uint cluster)
+		{
+			if (!FatxUtilities.IsValidClusterNumber(cluster, ClusterCount, BootSector.FirstCluster, AllocationTable.Type))
+			{
+				throw new Exception("FATXPartition.ReadCluster: Invalid cluster specified.");
+			}
+			// Cluster numbers are checked against the partition bounds first, so a read never
+			// reaches outside the file area.
+			byte[] buffer = new byte[ClusterSize];
+			Device.ReadWrite.method_1(FileAreaOffset + (cluster - 1L) * ClusterSize, ref buffer);
+			return buffer;
+		}
+
+		public void WriteCluster(uint cluster, byte[] data)
+		{
+			if (!FatxUtilities.IsValidClusterNumber(cluster, ClusterCount, BootSector.FirstCluster, AllocationTable.Type))
+			{
+				throw new Exception("FATXPartition.WriteCluster: Invalid cluster specified.");
+			}
+			// Only whole clusters can be written. A partial buffer is rejected rather than padded.
+			if (data.Length != ClusterSize)
+			{
+				throw new Exception($"FATXPartition.WriteCluster: Data size is invalid. It must be {ByteHelpers.smethod_6(ClusterSize)} in length.");
+			}
+			Device.ReadWrite.method_3(FileAreaOffset + (cluster - 1L) * ClusterSize, data);
+		}
+
+		internal void WriteBlankCluster(uint cluster)
+		{
+			WriteCluster(cluster, blankCluster);
+		}
+
+		public void ClearHeader()
+		{
+			// Writes 4096 zero bytes at the start of the partition, which overwrites the volume
+			// header.
+			Device.ReadWrite.method_3(Offset, new byte[4096]);
+		}
+
+		public override string ToString()
+		{
+			return FriendlyName;
+		}
+	}
+}
