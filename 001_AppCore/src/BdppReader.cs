@@ -12,9 +12,9 @@ namespace App.Core
             byte[] buffer;
             using (SHA512 sha = SHA512.Create())
             {
-                using (KeyedCipher cipher = new KeyedCipher(sha.ComputeHash(password)))
+                using (RC4Cipher cipher = new RC4Cipher(sha.ComputeHash(password)))
                 {
-                    buffer = cipher.method_3(data);
+                    buffer = cipher.ApplyBytes(data);
                 }
             }
             using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(buffer), ns1.EndianTypes.LittleEndian))
@@ -28,10 +28,10 @@ namespace App.Core
                 {
                     throw new Exception("BDPP.BDPPRead: Incompatible BDPP.");
                 }
-                structure.CreationDate = TimeConversion.smethod_17(reader.ReadInt32());
+                structure.CreationDate = ByteHelpers.ToDateTime(reader.ReadInt32());
                 int count = reader.ReadInt32();
                 reader.BaseStream.Position += 2L;
-                structure.InfoHeader = reader.vmethod_18(count, Encoding.Unicode, false);
+                structure.InfoHeader = reader.ReadFixedString(count, Encoding.Unicode, false);
                 reader.BaseStream.Position += 2L;
                 structure.Data = reader.ReadBytes((int) (data.Length - reader.BaseStream.Position));
                 return structure;

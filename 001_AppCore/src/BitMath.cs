@@ -1,4 +1,3 @@
-using DevExpress.Utils;
 using System.Security.Cryptography;
 namespace App.Core
 {

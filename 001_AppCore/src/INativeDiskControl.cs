@@ -20,6 +20,6 @@ namespace App.Core
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void SetFlag(IntPtr item, [MarshalAs(UnmanagedType.Bool)] bool value);
         void SetRange(IntPtr item, ulong start, ulong length);
-        void SetKind(IntPtr item, InteropTypes.DiskAccessKind kind);
+        void SetKind(IntPtr item, NativeWindowBridge.BridgeFlags kind);
     }
 }

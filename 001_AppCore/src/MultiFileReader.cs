@@ -1,5 +1,5 @@
 using System;
-using SelvaTia.Auxiliary.IO;
+using ns1;
 
 namespace App.Core
 {

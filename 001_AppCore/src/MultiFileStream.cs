@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SelvaTia.Auxiliary.IO;
+using ns1;
 
 namespace App.Core
 {

@@ -13,7 +13,7 @@ namespace App.Core
         public RC4Cipher()
         {
             // The default key is 20 random bytes.
-            Key = TimeConversion.GenerateRandomByteArray(20);
+            Key = ByteHelpers.GenerateRandomByteArray(20);
         }
 
         public RC4Cipher(byte[] key)

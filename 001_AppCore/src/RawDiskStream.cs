@@ -12,7 +12,7 @@ namespace App.Core
         private SafeFileHandle handle;
         private DeviceInterop.DiskGeometry geometry;
 
-        public RawDiskStream(string path, ns1.EndianTypes endianType, DeviceInterop.FileAccessMode access = DeviceInterop.FileAccessMode.flag_3, DeviceInterop.FileShareMode share = DeviceInterop.FileShareMode.flag_1, DeviceInterop.FileCreationMode creation = DeviceInterop.FileCreationMode.const_2, DeviceInterop.FileFlags flags = (DeviceInterop.FileFlags.flag_6 | DeviceInterop.FileFlags.flag_14) | DeviceInterop.FileFlags.flag_16) : this(DeviceInterop.CreateFile(path, access, share, IntPtr.Zero, creation, flags, IntPtr.Zero), endianType)
+        public RawDiskStream(string path, ns1.EndianTypes endianType, DeviceInterop.FileAccessMode access = DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode share = DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode creation = DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags flags = (DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering) | DeviceInterop.FileFlags.Normal) : this(DeviceInterop.CreateFile(path, access, share, IntPtr.Zero, creation, flags, IntPtr.Zero), endianType)
         {
             this.FileLocation = path;
         }
@@ -22,13 +22,13 @@ namespace App.Core
             if (!fileHandle.IsInvalid && !fileHandle.IsClosed)
             {
                 this.Handle = fileHandle;
-                this.EndianTypes_0 = endianType;
+                this.EndianType = endianType;
                 this.Geometry = DeviceInterop.smethod_3(this.Handle);
-                if (this.Geometry.UInt32_2 != 0x200)
+                if (this.Geometry.BytesPerSector != 0x200)
                 {
-                    throw new Exception("DeviceIO: Unsupported sector size: " + this.Geometry.UInt32_2);
+                    throw new Exception("DeviceIO: Unsupported sector size: " + this.Geometry.BytesPerSector);
                 }
-                this.length = DeviceInterop.smethod_4(this.Handle);
+                this.length = DeviceInterop.GetDiskSize(this.Handle);
                 this.Stream = new FileStream(this.Handle, FileAccess.ReadWrite);
                 if (this.Stream.CanRead)
                 {

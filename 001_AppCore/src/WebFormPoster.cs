@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DevExpress.Utils;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;

@@ -8,7 +8,7 @@ namespace App.Core
         private readonly MultiFileStream multiFileStream;
 
         public EndianStreamWriter(MultiFileStream targetStream)
-            : base(targetStream.Stream, targetStream.EndianTypes_0)
+            : base(targetStream.Stream, targetStream.EndianType)
         {
             this.multiFileStream = targetStream;
         }
