@@ -32,3 +32,43 @@ public class CipherTests
         }
     }
 }
+
+public class RC4AndRsaTests
+{
+    [Fact]
+    public void RC4MatchesTheKnownStreamAndApplyBytesRestoresApply()
+    {
+        using (RC4Cipher cipher = new RC4Cipher(Encoding.ASCII.GetBytes("Key")))
+        {
+            byte[] encrypted = cipher.Apply(Encoding.ASCII.GetBytes("Plaintext"));
+            Assert.Equal("BBF316E8D940AF0AD3", BitConverter.ToString(encrypted).Replace("-", ""));
+            Assert.Equal("Plaintext", Encoding.ASCII.GetString(cipher.ApplyBytes(encrypted)));
+            byte[] framed = Encoding.ASCII.GetBytes("xxPlaintextyy");
+            Assert.Equal(encrypted, cipher.ApplyRange(framed, 2, 9));
+            Assert.Equal(cipher.Apply(Encoding.ASCII.GetBytes("Plaintextyy")), cipher.ApplyBytesFrom(framed, 2));
+            Assert.Null(cipher.ApplyFrom(framed, framed.Length));
+        }
+        using (RC4Cipher random = new RC4Cipher())
+        {
+            Assert.Equal(20, random.Key.Length);
+        }
+    }
+
+    [Fact]
+    public void RsaSignaturesVerifyWithParametersAndBlobsAndFailOnAChangedByte()
+    {
+        byte[] data = Encoding.ASCII.GetBytes("signed data");
+        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
+        {
+            rsa.PersistKeyInCsp = false;
+            RSAParameters key = rsa.ExportParameters(true);
+            byte[] blob = rsa.ExportCspBlob(true);
+            byte[] signature = RsaSignature.SignWithKey(key, data);
+            Assert.True(RsaSignature.VerifyWithKey(key, signature, data));
+            Assert.True(RsaSignature.VerifyWithBlob(blob, RsaSignature.SignWithBlob(blob, data), data));
+            data[0] ^= 1;
+            Assert.False(RsaSignature.VerifyWithKey(key, signature, data));
+            Assert.False(RsaSignature.VerifyWithBlob(blob, signature, data));
+        }
+    }
+}

@@ -117,6 +117,7 @@ namespace App.Core
                     // ArgumentOutOfRangeException.
                     if (Stream.Length == Stream.Position)
                     {
+                        _FileIosOffset += Stream.Length;
                         _FileIosIndex++;
                         ActiveFileIO.Rewind(0); // Reset the position of the new stream to prevent overflow bugs
                     }
@@ -154,6 +155,7 @@ namespace App.Core
                     // then continue in the next one.
                     if (Stream.Length == Stream.Position)
                     {
+                        _FileIosOffset += Stream.Length;
                         _FileIosIndex++;
                         ActiveFileIO.Rewind(0); // Reset the position of the new stream to prevent overflow bugs
                     }
