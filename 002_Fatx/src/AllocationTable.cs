@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 
 namespace Fatx
 {
@@ -116,7 +116,7 @@ namespace Fatx
             }
             // An entry exactly at bufferStart plus SectorSize is not rejected here; callers catch
             // that case through their own position == SectorSize checks.
-            if (entryOffset > (bufferStart + this.Partition.Device.SectorSize))
+            if (entryOffset > (bufferStart + this.Partition.Device.SmallBufferSize))
             {
                 return false;
             }
@@ -176,16 +176,16 @@ namespace Fatx
             }
             while (count > 0)
             {
-                byte[] buffer = new byte[this.Partition.Device.SectorSize];
+                byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
                 // Sector-aligned start of the buffer holding cluster's entry; the modified buffer
                 // is written back here. For example, with FATX32 and cluster 200, the entry is at
                 // byte 800, so the sector starts 288 bytes earlier at Offset+512.
                 long sectorOffset = this.Offset + (long)cluster * (byte)this.Type - ((long)cluster * (byte)this.Type) % 512L;
-                int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+                int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
                 // The device position after the aligned read marks the buffer's end, so bufferEnd
                 // minus SectorSize is the buffer's disk offset.
-                long bufferEnd = this.Partition.Device.Io.GetPosition();
-                using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
+                using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
                     long position = (long)bufferPosition;
                     io.SetPosition(bufferPosition);
@@ -206,17 +206,17 @@ namespace Fatx
                     count--;
                     // While the next entry to write lies in the same sector, keep patching this
                     // buffer so the sector is written once instead of once per cluster.
-                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SectorSize, cluster))
+                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SmallBufferSize, cluster))
                     {
-                        if ((position == this.Partition.Device.SectorSize) || (count <= 0))
+                        if ((position == this.Partition.Device.SmallBufferSize) || (count <= 0))
                         {
                             break;
                         }
                         // Moves to the new cluster's entry inside the buffer; free clusters are
                         // not sequential in general, so the position can jump anywhere in the
                         // sector.
-                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SectorSize));
-                        if (position == this.Partition.Device.SectorSize)
+                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
+                        if (position == this.Partition.Device.SmallBufferSize)
                         {
                             break;
                         }
@@ -235,7 +235,7 @@ namespace Fatx
                     }
                     // Flush the whole sector before the outer loop reads the sector that holds the
                     // next entry.
-                    this.Partition.Device.ReadWrite.WriteAligned(sectorOffset, io.ToArray());
+                    this.Partition.Device.ReadWrite.WriteSectorsAt(sectorOffset, io.ToArray());
                 }
             }
         }
@@ -256,11 +256,11 @@ namespace Fatx
             }
             while (count > 0)
             {
-                byte[] buffer = new byte[this.Partition.Device.SectorSize];
+                byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
                 long sectorOffset = this.Offset + (long)cluster * (byte)this.Type - ((long)cluster * (byte)this.Type) % 512L;
-                int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
-                long bufferEnd = this.Partition.Device.Io.GetPosition();
-                using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+                long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
+                using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
                     long position = (long)bufferPosition;
                     io.SetPosition(bufferPosition);
@@ -276,14 +276,14 @@ namespace Fatx
                     }
                     allocated.Add(cluster);
                     count--;
-                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SectorSize, cluster))
+                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SmallBufferSize, cluster))
                     {
-                        if ((position == this.Partition.Device.SectorSize) || (count <= 0))
+                        if ((position == this.Partition.Device.SmallBufferSize) || (count <= 0))
                         {
                             break;
                         }
-                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SectorSize));
-                        if (position == this.Partition.Device.SectorSize)
+                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
+                        if (position == this.Partition.Device.SmallBufferSize)
                         {
                             break;
                         }
@@ -300,7 +300,7 @@ namespace Fatx
                         allocated.Add(cluster);
                         count--;
                     }
-                    this.Partition.Device.ReadWrite.WriteAligned(sectorOffset, io.ToArray());
+                    this.Partition.Device.ReadWrite.WriteSectorsAt(sectorOffset, io.ToArray());
                 }
             }
         }
@@ -318,8 +318,8 @@ namespace Fatx
             }
             // A fixed 512-byte buffer, unlike the SectorSize buffers used elsewhere.
             byte[] buffer = new byte[512];
-            int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
-            using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+            int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+            using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
             {
                 io.SetPosition(bufferPosition);
                 if (this.Type == AllocationTypes.FATX16)
@@ -330,7 +330,7 @@ namespace Fatx
                 {
                     io.Writer.Write(uint.MaxValue);
                 }
-                this.Partition.Device.ReadWrite.WriteAligned(this.Offset + (long)cluster * (byte)this.Type, io.ToArray());
+                this.Partition.Device.ReadWrite.WriteSectorsAt(this.Offset + (long)cluster * (byte)this.Type, io.ToArray());
             }
         }
 
@@ -355,11 +355,11 @@ namespace Fatx
             int index = 0;
             while (index < clusters.Count)
             {
-                byte[] buffer = new byte[this.Partition.Device.SectorSize];
+                byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
                 long sectorOffset = this.Offset + (long)cluster * (byte)this.Type - ((long)cluster * (byte)this.Type) % 512L;
-                int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
-                long bufferEnd = this.Partition.Device.Io.GetPosition();
-                using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+                long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
+                using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
                     long position = (long)bufferPosition;
                     io.SetPosition(bufferPosition);
@@ -381,17 +381,17 @@ namespace Fatx
                         {
                             // Writes pending zeros before returning so entries already cleared in
                             // this buffer are not lost.
-                            this.Partition.Device.ReadWrite.WriteAligned(sectorOffset, io.ToArray());
+                            this.Partition.Device.ReadWrite.WriteSectorsAt(sectorOffset, io.ToArray());
                             return;
                         }
-                        while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SectorSize, cluster))
+                        while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SmallBufferSize, cluster))
                         {
-                            if ((position == this.Partition.Device.SectorSize) || (index >= clusters.Count))
+                            if ((position == this.Partition.Device.SmallBufferSize) || (index >= clusters.Count))
                             {
                                 break;
                             }
-                            io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SectorSize));
-                            if (position == this.Partition.Device.SectorSize)
+                            io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
+                            if (position == this.Partition.Device.SmallBufferSize)
                             {
                                 break;
                             }
@@ -413,12 +413,12 @@ namespace Fatx
                             cluster = clusters[index];
                             if (!FatxUtilities.IsValidClusterNumber(cluster, this.Partition.ClusterCount, this.Partition.BootSector.FirstCluster, this.Type))
                             {
-                                this.Partition.Device.ReadWrite.WriteAligned(sectorOffset, io.ToArray());
+                                this.Partition.Device.ReadWrite.WriteSectorsAt(sectorOffset, io.ToArray());
                                 return;
                             }
                         }
                     }
-                    this.Partition.Device.ReadWrite.WriteAligned(sectorOffset, io.ToArray());
+                    this.Partition.Device.ReadWrite.WriteSectorsAt(sectorOffset, io.ToArray());
                 }
             }
         }
@@ -716,12 +716,12 @@ namespace Fatx
                 {
                     while (remaining > 0)
                     {
-                        byte[] buffer = new byte[this.Partition.Device.SectorSize];
+                        byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
                         // For contiguous items, entries after the first sector are read from where
                         // the previous read left the device, so consecutive sectors are read in
                         // order.
-                        int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned((cluster == item.FirstDataCluster) ? (this.Offset + (long)cluster * (byte)this.Type) : this.Partition.Device.Io.GetPosition(), ref buffer);
-                        using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                        int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt((cluster == item.FirstDataCluster) ? (this.Offset + (long)cluster * (byte)this.Type) : this.Partition.Device.DeviceStream.GetPosition(), ref buffer);
+                        using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                         {
                             long position = (long)bufferPosition;
                             io.SetPosition(bufferPosition);
@@ -737,7 +737,7 @@ namespace Fatx
                             }
                             chain.Add(cluster);
                             remaining--;
-                            while ((position != this.Partition.Device.SectorSize) && (remaining > 0))
+                            while ((position != this.Partition.Device.SmallBufferSize) && (remaining > 0))
                             {
                                 if (this.Type == AllocationTypes.FATX16)
                                 {
@@ -759,10 +759,10 @@ namespace Fatx
                 {
                     while (remaining > 0)
                     {
-                        byte[] buffer = new byte[this.Partition.Device.SectorSize];
-                        int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
-                        long bufferEnd = this.Partition.Device.Io.GetPosition();
-                        using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                        byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
+                        int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+                        long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
+                        using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                         {
                             long position = (long)bufferPosition;
                             io.SetPosition(bufferPosition);
@@ -778,10 +778,10 @@ namespace Fatx
                             }
                             chain.Add(cluster);
                             remaining--;
-                            while ((position != this.Partition.Device.SectorSize) && (remaining > 0))
+                            while ((position != this.Partition.Device.SmallBufferSize) && (remaining > 0))
                             {
-                                io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SectorSize));
-                                if (position == this.Partition.Device.SectorSize)
+                                io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
+                                if (position == this.Partition.Device.SmallBufferSize)
                                 {
                                     break;
                                 }
@@ -830,10 +830,10 @@ namespace Fatx
             }
             while (true)
             {
-                byte[] buffer = new byte[this.Partition.Device.SectorSize];
-                int bufferPosition = this.Partition.Device.ReadWrite.ReadAligned(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
-                long bufferEnd = this.Partition.Device.Io.GetPosition();
-                using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                byte[] buffer = new byte[this.Partition.Device.SmallBufferSize];
+                int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt(this.Offset + (long)cluster * (byte)this.Type, ref buffer);
+                long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
+                using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
                     long position = (long)bufferPosition;
                     io.SetPosition(bufferPosition);
@@ -875,14 +875,14 @@ namespace Fatx
                         return chain;
                     }
                     chain.Add(cluster);
-                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SectorSize, cluster))
+                    while (this.IsEntryInBuffer(bufferEnd - this.Partition.Device.SmallBufferSize, cluster))
                     {
-                        if ((position == this.Partition.Device.SectorSize) || (cluster >= ((this.Type == AllocationTypes.FATX16) ? 65528u : 4294967288u)))
+                        if ((position == this.Partition.Device.SmallBufferSize) || (cluster >= ((this.Type == AllocationTypes.FATX16) ? 65528u : 4294967288u)))
                         {
                             break;
                         }
-                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SectorSize));
-                        if (position == this.Partition.Device.SectorSize)
+                        io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
+                        if (position == this.Partition.Device.SmallBufferSize)
                         {
                             break;
                         }
@@ -1023,7 +1023,7 @@ namespace Fatx
             }
             List<FatxUtilities.AddressRange> list = new List<FatxUtilities.AddressRange>();
             list.AddRange(this.AllocationToClusterRanges(folder.ClusterChain));
-            foreach (FatxItem current in this.Partition.Device.GetItems(folder, false))
+            foreach (FatxItem current in this.Partition.Device.GetItemsFromParent(folder, false))
             {
                 if (current.Attribute == FatxItem.ItemAttribute.Directory)
                 {
@@ -1097,14 +1097,14 @@ namespace Fatx
             long readOffset = this.Offset;
             while (bytesLeft > 0L)
             {
-                byte[] buffer = new byte[Math.Min(bytesLeft, (long)this.Partition.Device.MaxTransferSize)];
+                byte[] buffer = new byte[Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize)];
                 int length = buffer.Length;
                 try
                 {
-                    this.Partition.Device.ReadWrite.ReadAligned(readOffset, ref buffer);
+                    this.Partition.Device.ReadWrite.ReadSectorsAt(readOffset, ref buffer);
                     // Skipping the failed chunk keeps later chunks aligned, but that chunk's
                     // clusters are neither counted nor added to the free list.
-                    readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.MaxTransferSize);
+                    readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
                     bytesLeft -= (long)length;
                 }
                 catch (Exception innerException)
@@ -1114,11 +1114,11 @@ namespace Fatx
                         throw innerException;
                     }
                     badSectors.Add((uint)(readOffset / 512L));
-                    readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.MaxTransferSize);
+                    readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
                     bytesLeft -= (long)length;
                     continue;
                 }
-                using (BlockDevice io = new BlockDevice(buffer, EndianTypes.BigEndian))
+                using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
                     int position = 0;
                     // True only for the first chunk, which begins with the reserved entry 0.

@@ -1,4 +1,4 @@
-using Binary;
+using App.Core;
 
 using System;
 using System.IO;
@@ -11,7 +11,7 @@ namespace Fatx
     /// </summary>
     public sealed class ContentDevice : IDisposable
     {
-        private BlockDevice device;
+        private DiskStreamBase device;
 
         private System.Collections.Generic.List<FileSystemItem> rootItems;
 
@@ -23,7 +23,7 @@ namespace Fatx
 
         private XContentPackage package;
 
-        private System.Collections.Generic.List<BlockDevice> externalDataFiles;
+        private System.Collections.Generic.List<DiskStreamBase> externalDataFiles;
 
         /// <summary>
         /// Data blocks covered per hash level: 170, then 170 squared (28900), then 170 cubed
@@ -55,7 +55,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid STFS device specified. It doesn't support reading/writing.");
             }
-            device = new BlockDevice(stream, Endian.EndianTypes.BigEndian);
+            device = new DiskStreamBase(stream, ns1.EndianTypes.BigEndian);
             if (PeekFileSystem(device.Stream) != XContentMetadata.XContentFileSystems.STFS)
             {
                 throw new Exception("ContentDevice: Specified STFS device does not utilize the required file system. Make sure you are using the proper constructor.");
@@ -69,7 +69,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid SVOD data folder specified. It doesn't exist.");
             }
-            device = new BlockDevice(path, Endian.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            device = new DiskStreamBase(path, ns1.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
             if (!device.Stream.CanRead || !device.Stream.CanWrite)
             {
                 throw new Exception("ContentDevice: Failed to create a usable IO.");
@@ -82,15 +82,15 @@ namespace Fatx
             // size is checked by position.
             FileInfo[] array = dataFolder.GetFiles();
             System.Linq.IOrderedEnumerable<FileInfo> enumerable = System.Linq.Enumerable.OrderBy<FileInfo, string>(array, new Func<FileInfo,string>(GetFileName));
-            ExternalDataFiles = new System.Collections.Generic.List<BlockDevice>();
+            ExternalDataFiles = new System.Collections.Generic.List<DiskStreamBase>();
             foreach (FileInfo current in enumerable)
             {
-                ExternalDataFiles.Add(new BlockDevice(current.FullName, Endian.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
+                ExternalDataFiles.Add(new DiskStreamBase(current.FullName, ns1.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
             }
             IsOpen = true;
         }
 
-        public ContentDevice(Stream stream, System.Collections.Generic.List<BlockDevice> dataFiles)
+        public ContentDevice(Stream stream, System.Collections.Generic.List<DiskStreamBase> dataFiles)
         {
             if (!stream.CanRead || !stream.CanWrite)
             {
@@ -100,7 +100,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid SVOD data file IO list specified. There are no IOs in the list.");
             }
-            device = new BlockDevice(stream, Endian.EndianTypes.BigEndian);
+            device = new DiskStreamBase(stream, ns1.EndianTypes.BigEndian);
             if (PeekFileSystem(device.Stream) != XContentMetadata.XContentFileSystems.SVOD)
             {
                 throw new Exception("ContentDevice: Specified SVOD device does not utilize the required file system. Make sure you are using the proper constructor.");
@@ -157,7 +157,7 @@ namespace Fatx
             }
         }
 
-        internal System.Collections.Generic.List<BlockDevice> ExternalDataFiles
+        internal System.Collections.Generic.List<DiskStreamBase> ExternalDataFiles
         {
             get
             {
@@ -267,7 +267,7 @@ namespace Fatx
             }
             if (ExternalDataFiles != null)
             {
-                ExternalDataFiles.ForEach(new Action<BlockDevice>(CloseDataFile));
+                ExternalDataFiles.ForEach(new Action<DiskStreamBase>(CloseDataFile));
             }
             IsOpen = false;
         }
@@ -295,7 +295,7 @@ namespace Fatx
             device = null;
             if (ExternalDataFiles != null)
             {
-                ExternalDataFiles.ForEach(new Action<BlockDevice>(DisposeDataFile));
+                ExternalDataFiles.ForEach(new Action<DiskStreamBase>(DisposeDataFile));
             }
             ExternalDataFiles = null;
             rootItems = null;
@@ -334,7 +334,7 @@ namespace Fatx
             }
             rootItems = new System.Collections.Generic.List<FileSystemItem>();
             device.Seek((long)((ulong)GetBlockOffset(Package.Metadata.STFSVolumeDescriptor.DirectoryFirstBlockNumber)));
-            using (BlockDevice streamIO = new BlockDevice(device.Reader.ReadBytes(4096), Endian.EndianTypes.BigEndian))
+            using (DiskStreamBase streamIO = new DiskStreamBase(device.Reader.ReadBytes(4096), ns1.EndianTypes.BigEndian))
             {
                 for (int i = 0; i < 64; i++)
                 {
@@ -430,7 +430,7 @@ namespace Fatx
                 {
                     throw new Exception("ContentDevice.SVODValidateDataFiles: Too many data files.");
                 }
-                BlockDevice dataFile = ExternalDataFiles[i];
+                DiskStreamBase dataFile = ExternalDataFiles[i];
                 string text = i.ToString();
                 if (text.Length < 4)
                 {
@@ -461,12 +461,12 @@ namespace Fatx
             return file.Name;
         }
 
-        private static void CloseDataFile(BlockDevice dataFile)
+        private static void CloseDataFile(DiskStreamBase dataFile)
         {
             dataFile.Close();
         }
 
-        private static void DisposeDataFile(BlockDevice dataFile)
+        private static void DisposeDataFile(DiskStreamBase dataFile)
         {
             dataFile.Dispose();
         }

@@ -1,5 +1,5 @@
 using System;
-using Binary;
+using App.Core;
 
 namespace Fatx
 {
@@ -8,7 +8,7 @@ namespace Fatx
 	/// </summary>
 	public sealed class DiskSectorAccess
 	{
-		private readonly BlockDevice device;
+		private readonly DiskStreamBase device;
 		private readonly long size;
 		
 		public long SectorCount
@@ -19,7 +19,7 @@ namespace Fatx
 			}
 		}
 		
-		internal DiskSectorAccess(BlockDevice blockDevice, long deviceSize)
+		internal DiskSectorAccess(DiskStreamBase blockDevice, long deviceSize)
 		{
 			if (deviceSize % 512 != 0)
 			{

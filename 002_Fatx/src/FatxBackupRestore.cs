@@ -1,6 +1,6 @@
 using System;
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 
 namespace Fatx
 {
@@ -29,7 +29,7 @@ namespace Fatx
 			{
 				// FileMode.Create truncates an existing image, and SetLength preallocates the full
 				// size so a full disk fails before any sectors are read.
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					file.Stream.SetLength(device.Information.Size);
 					long remaining = device.Information.Size;
@@ -52,7 +52,7 @@ namespace Fatx
 						{
 							// Example: size 1000 MB with 100 MB chunks reports 0, 10, ... 90
 							// percent.
-							Progress((byte)ByteHelpers.GetPercentage(device.Information.Size - remaining, device.Information.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(device.Information.Size - remaining, device.Information.Size));
 						}
 						
 						remaining -= chunkSize;
@@ -79,7 +79,7 @@ namespace Fatx
 			
 			if (partition.Device.IsOpen && !partition.Device.IsDisposed)
 			{
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					file.Stream.SetLength(4096L);
 					
@@ -110,10 +110,10 @@ namespace Fatx
 			
 			if (partition.Device.IsOpen && !partition.Device.IsDisposed)
 			{
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
-					file.Stream.SetLength(partition.AllocationTable.Size);
-					long remaining = partition.AllocationTable.Size;
+					file.Stream.SetLength(partition.AllocationTable.TableLength);
+					long remaining = partition.AllocationTable.TableLength;
 					long position = partition.AllocationTable.Offset;
 					
 					while (remaining > 0L)
@@ -126,7 +126,7 @@ namespace Fatx
 						
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.AllocationTable.Size - remaining, partition.AllocationTable.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.AllocationTable.TableLength - remaining, partition.AllocationTable.TableLength));
 						}
 						
 						remaining -= chunkSize;
@@ -153,7 +153,7 @@ namespace Fatx
 			
 			if (partition.Device.IsOpen && !partition.Device.IsDisposed)
 			{
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					file.Stream.SetLength(partition.TotalBytes);
 					long remaining = partition.TotalBytes;
@@ -169,7 +169,7 @@ namespace Fatx
 						
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.TotalBytes - remaining, partition.TotalBytes));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.TotalBytes - remaining, partition.TotalBytes));
 						}
 						
 						remaining -= chunkSize;
@@ -196,7 +196,7 @@ namespace Fatx
 			
 			if (partition.Device.IsOpen && !partition.Device.IsDisposed)
 			{
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					file.Stream.SetLength(partition.Size);
 					long remaining = partition.Size;
@@ -212,7 +212,7 @@ namespace Fatx
 						
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.Size - remaining, partition.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.Size - remaining, partition.Size));
 						}
 						
 						remaining -= chunkSize;
@@ -241,7 +241,7 @@ namespace Fatx
 			if (device.IsOpen && !device.IsDisposed)
 			{
 				// FileMode.Open requires the image to exist.
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					long remaining = device.Information.Size;
 					long position = 0L;
@@ -255,7 +255,7 @@ namespace Fatx
 
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(device.Information.Size - remaining, device.Information.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(device.Information.Size - remaining, device.Information.Size));
 						}
 
 						remaining -= chunkSize;
@@ -313,14 +313,14 @@ namespace Fatx
 			{
 				System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
 				
-				if (fileInfo.Length != partition.AllocationTable.Size)
+				if (fileInfo.Length != partition.AllocationTable.TableLength)
 				{
-					throw new Exception(string.Format("FATXBackupResore.RestoreAllocationTable: Invalid allocation table data specified. It must be {0} in length.", ByteHelpers.FormatSize(partition.AllocationTable.Size)));
+					throw new Exception(string.Format("FATXBackupResore.RestoreAllocationTable: Invalid allocation table data specified. It must be {0} in length.", ByteHelpers.FormatSize(partition.AllocationTable.TableLength)));
 				}
 				
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
-					long remaining = partition.AllocationTable.Size;
+					long remaining = partition.AllocationTable.TableLength;
 					long position = partition.AllocationTable.Offset;
 					
 					while (remaining > 0L)
@@ -330,7 +330,7 @@ namespace Fatx
 
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.AllocationTable.Size - remaining, partition.AllocationTable.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.AllocationTable.TableLength - remaining, partition.AllocationTable.TableLength));
 						}
 						
 						remaining -= chunkSize;
@@ -363,7 +363,7 @@ namespace Fatx
 					throw new Exception(string.Format("FATXBackupResore.RestoreFileArea: Invalid file area data specified. It must be {0} in length.", ByteHelpers.FormatSize(partition.TotalBytes)));
 				}
 				
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					long remaining = partition.TotalBytes;
 					long position = partition.FileAreaOffset;
@@ -375,7 +375,7 @@ namespace Fatx
 
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.TotalBytes - remaining, partition.TotalBytes));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.TotalBytes - remaining, partition.TotalBytes));
 						}
 						
 						remaining -= chunkSize;
@@ -409,7 +409,7 @@ namespace Fatx
 					throw new Exception(string.Format("FATXBackupResore.RestoreEntirePartition: Invalid partition data specified. It must be {0} in length.", ByteHelpers.FormatSize(partition.Size)));
 				}
 				
-				using (BlockDevice file = new BlockDevice(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+				using (DiskStreamBase file = new DiskStreamBase(filePath, EndianTypes.LittleEndian, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
 				{
 					long remaining = partition.Size;
 					long position = partition.Offset;
@@ -421,7 +421,7 @@ namespace Fatx
 
 						if (Progress != null)
 						{
-							Progress((byte)ByteHelpers.GetPercentage(partition.Size - remaining, partition.Size));
+							Progress((byte)ByteHelpers.CalculatePercentage(partition.Size - remaining, partition.Size));
 						}
 						
 						remaining -= chunkSize;

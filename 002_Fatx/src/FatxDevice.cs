@@ -1,5 +1,5 @@
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -163,8 +163,8 @@ namespace Fatx
             }
         }
 
-        private BlockDevice _FileStream;
-        public BlockDevice DeviceStream
+        private DiskStreamBase _FileStream;
+        public DiskStreamBase DeviceStream
         {
             get
             {
@@ -198,7 +198,7 @@ namespace Fatx
             //Setup the file stream
             if (this.Information.Type == FatxUtilities.StorageMedium.UsbDevice)
             {
-                _FileStream = new MultiFileStream(((FatxUtilities.ContentVolumeInfo)this.Information.DeviceSpecificInformation).DataFiles, EndianTypes.Little);
+                _FileStream = new MultiFileStream(((FatxUtilities.ContentVolumeInfo)this.Information.DeviceSpecificInformation).DataFiles, EndianTypes.BigEndian);
                 ReadWrite = new DiskSectorAccess(_FileStream, this.Information.Size);
 
                 //Setup the ConfigurationData
@@ -208,8 +208,8 @@ namespace Fatx
             else
             {
                 _FileStream = (LocationKind == FatxUtilities.DriveKind.PhysicalDrive) ? //If we open as physical device
-                    new PhysicalDevice(this.Information.Location, EndianTypes.Little, NativeFileApi.AccessFlags.GenericAll, NativeFileApi.NativeFileAccess.Read, NativeFileApi.CreationDisposition.OpenExisting, NativeFileApi.NativeFileOptions.WriteThrough | NativeFileApi.NativeFileOptions.NoBuffering | NativeFileApi.NativeFileOptions.Normal) :
-                    new BlockDevice(this.Information.Location, EndianTypes.Little, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                    new RawDiskStream(this.Information.Location, EndianTypes.BigEndian, DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.Normal) :
+                    new DiskStreamBase(this.Information.Location, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
 
                 //Setup the ReadWrite Controller
                 this.ReadWrite = new DiskSectorAccess(_FileStream, this.Information.Size);
@@ -312,7 +312,7 @@ namespace Fatx
                         long extraSize2;
                         long extendedOffset;
                         long auxiliaryOffset;
-                        using (EndianReader reader = new EndianReader(new MemoryStream(ReadWrite.ReadSectors(0u, 1)), EndianTypes.Little))
+                        using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(ReadWrite.ReadSectors(0u, 1)), EndianTypes.BigEndian))
                         {
                             if (reader.ReadInt32() != 131072 || reader.ReadInt32() < 99942401)
                             {
@@ -415,13 +415,13 @@ namespace Fatx
             this.Partitions.ForEach(delegate(FatxPartition partition)
             {
                 bool mounted;
-                using (EndianReader headerReader = new EndianReader(new MemoryStream(this.ReadWrite.ReadSectors((uint)(partition.Offset / 512L), 8)), EndianTypes.Little))
+                using (BinaryReaderEx headerReader = new BinaryReaderEx(new MemoryStream(this.ReadWrite.ReadSectors((uint)(partition.Offset / 512L), 8)), EndianTypes.BigEndian))
                 {
                     partition.Mount(headerReader, out mounted);
                 }
                 if (mounted)
                 {
-                    partition.AllocationTable.method_18();
+                    partition.AllocationTable.ScanAllocationTable();
                     if (string.Compare(partition.FriendlyName, "Content Partition", StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         contentFound = true;
@@ -430,7 +430,7 @@ namespace Fatx
                             FatxItem nameFile = this.GetItemFromLocation("Content Partition:\\name.txt");
                             if (nameFile != null)
                             {
-                                using (BlockDevice nameReader = new BlockDevice(new FatxFileStream(this, nameFile, FileMode.Open, FileAccess.Read, FileShare.Read), EndianTypes.Little))
+                                using (DiskStreamBase nameReader = new DiskStreamBase(new FatxFileStream(this, nameFile, FileMode.Open, FileAccess.Read, FileShare.Read), EndianTypes.BigEndian))
                                 {
                                     if (nameReader.Reader.ReadUInt16() == 65279)
                                     {
@@ -438,7 +438,7 @@ namespace Fatx
                                         {
                                             DeviceSpecificInformation = this.Information.DeviceSpecificInformation,
                                             Location = this.Information.Location,
-                                            Name = nameReader.Reader.vmethod_18(26, Encoding.BigEndianUnicode, true),
+                                            Name = nameReader.Reader.ReadFixedString(26, Encoding.BigEndianUnicode, true),
                                             Size = this.Information.Size,
                                             Type = this.Information.Type
                                         };
@@ -480,7 +480,7 @@ namespace Fatx
 
             if (_FileStream != null)
             {
-                _FileStream.vmethod_6();
+                _FileStream.Close();
             }
 
             this.IsOpen = false;
@@ -498,10 +498,10 @@ namespace Fatx
             }
             using (FatxFileStream nameStream = new FatxFileStream(this, "Content Partition:\\name.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
             {
-                using (BlockDevice nameWriter = new BlockDevice(nameStream, EndianTypes.Little))
+                using (DiskStreamBase nameWriter = new DiskStreamBase(nameStream, EndianTypes.BigEndian))
                 {
                     nameWriter.Writer.Write((ushort)65279);
-                    nameWriter.Writer.method_0(name, Encoding.BigEndianUnicode, 0);
+                    nameWriter.Writer.WritePaddedString(name, Encoding.BigEndianUnicode, 0);
                 }
             }
             this.Information = new FatxUtilities.DeviceInfo
@@ -518,7 +518,7 @@ namespace Fatx
         {
             if (this.LocationKind == FatxUtilities.DriveKind.PhysicalDrive)
             {
-                return NativeFileApi.smethod_4(((PhysicalDevice)this.DeviceStream).Handle);
+                return DeviceInterop.GetDiskSize(((RawDiskStream)this.DeviceStream).Handle);
             }
             if (this.Information.Type == FatxUtilities.StorageMedium.UsbDevice)
             {
@@ -579,16 +579,16 @@ namespace Fatx
                 return;
             }
             byte[] sectorData = new byte[3584];
-            using (EndianWriter writer = new EndianWriter(new MemoryStream(sectorData), EndianTypes.Little))
+            using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(sectorData), EndianTypes.BigEndian))
             {
                 securitySector.method_1(writer);
                 writer.Flush();
             }
             this.ReadWrite.WriteSectors(16u, sectorData);
-            using (EndianReader reader = new EndianReader(new MemoryStream(sectorData), EndianTypes.Little))
+            using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(sectorData), EndianTypes.BigEndian))
             {
                 bool valid;
-                securitySector.method_0(reader, out valid);
+                securitySector.Read(reader, out valid);
             }
             this.SecuritySector = securitySector;
             this.Information = new FatxUtilities.DeviceInfo
@@ -600,7 +600,7 @@ namespace Fatx
                 },
                 Location = this.Information.Location,
                 Name = this.Information.Name,
-                Size = SecuritySector.Int64_0,
+                Size = SecuritySector.DriveSize,
                 Type = this.Information.Type
             };
         }
@@ -634,15 +634,15 @@ namespace Fatx
                 return;
             }
             byte[] configData = new byte[1024];
-            using (EndianWriter writer = new EndianWriter(new MemoryStream(configData), EndianTypes.Little))
+            using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(configData), EndianTypes.BigEndian))
             {
                 configuration.method_1(writer);
                 writer.Flush();
             }
             this.ReadWrite.WriteSectors(0u, configData);
-            using (EndianReader reader = new EndianReader(new MemoryStream(configData), EndianTypes.Little))
+            using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(configData), EndianTypes.BigEndian))
             {
-                configuration.method_0(reader);
+                configuration.Read(reader);
             }
             this.ConfigurationData = configuration;
             this.Information = new FatxUtilities.DeviceInfo
@@ -678,7 +678,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.SetFileSize: No file specified.");
             }
-            if (file.Attribute == FatxItem.ItemAttribute.const_1)
+            if (file.Attribute == FatxItem.ItemAttribute.Directory)
             {
                 throw new Exception("FATXDevice.SetFileSize: Invalid file specified. It is a directory.");
             }
@@ -688,11 +688,11 @@ namespace Fatx
             }
             if (size > file.Size)
             {
-                file.ParentPartition.AllocationTable.method_7(file, size);
+                file.ParentPartition.AllocationTable.ExtendFileAllocation(file, size);
             }
             else
             {
-                file.ParentPartition.AllocationTable.method_9(file, size);
+                file.ParentPartition.AllocationTable.TruncateFileAllocation(file, size);
             }
             file.method_2();
         }
@@ -716,7 +716,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.ReadFileBytes: No file specified.");
             }
-            if (file.Attribute == FatxItem.ItemAttribute.const_1)
+            if (file.Attribute == FatxItem.ItemAttribute.Directory)
             {
                 throw new Exception("FATXDevice.ReadFileBytes: Invalid file specified. It is a directory.");
             }
@@ -752,12 +752,12 @@ namespace Fatx
             int bytesToRead = (position + count > file.Size) ? ((int)(file.Size - position)) : count;
             int remaining = bytesToRead;
             int clusterIndex = (int)Math.Floor((double)position / file.ParentPartition.ClusterSize);
-            if (clusterIndex >= file.List_0.Count)
+            if (clusterIndex >= file.ClusterChain.Count)
             {
                 buffer = new byte[bytesToRead];
                 return bytesToRead;
             }
-            uint cluster = file.List_0[clusterIndex];
+            uint cluster = file.ClusterChain[clusterIndex];
             int sectorOffset = (int)(position % 512L);
             int clusterOffset = (int)(position % file.ParentPartition.ClusterSize) - sectorOffset;
             int rangeIndex = -1;
@@ -775,7 +775,7 @@ namespace Fatx
                     chunkSize = (int)Math.Min(remaining, rangeBytes - clusterOffset - sectorOffset);
                     alignedSize = (chunkSize + sectorOffset + 512 - 1) / 512 * 512;
 
-                    DeviceStream.vmethod_3(file.ParentPartition.FileAreaOffset + (cluster - 1L) * file.ParentPartition.ClusterSize + clusterOffset);
+                    DeviceStream.Seek(file.ParentPartition.FileAreaOffset + (cluster - 1L) * file.ParentPartition.ClusterSize + clusterOffset);
                     byte[] sectorData = DeviceStream.Reader.ReadBytes(alignedSize);
                     Buffer.BlockCopy(sectorData, sectorOffset, buffer, offset, chunkSize);
                     offset += chunkSize;
@@ -793,7 +793,7 @@ namespace Fatx
                         break;
                     }
 
-                    List<uint> clusters = file.List_0;
+                    List<uint> clusters = file.ClusterChain;
                     uint nextIndex;
                     nextIndex = file.list_1[rangeIndex + 1].RangeBeginning;
                     clusterIndex = (int)nextIndex;
@@ -822,7 +822,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.WriteFileBytes: No file specified.");
             }
-            if (file.Attribute == FatxItem.ItemAttribute.const_1)
+            if (file.Attribute == FatxItem.ItemAttribute.Directory)
             {
                 throw new Exception("FATXDevice.WriteFileBytes: Invalid file specified. It is a directory.");
             }
@@ -862,11 +862,11 @@ namespace Fatx
             int bytesToWrite = count;
             int remaining = bytesToWrite;
             int clusterIndex = (int)Math.Floor((double)position / file.ParentPartition.ClusterSize);
-            if (clusterIndex >= file.List_0.Count)
+            if (clusterIndex >= file.ClusterChain.Count)
             {
                 this.SetFileSize(file, (uint)(position + count));
             }
-            uint cluster = file.List_0[clusterIndex];
+            uint cluster = file.ClusterChain[clusterIndex];
             int sectorOffset = (int)(position % 512L);
             int clusterOffset = (int)(position % file.ParentPartition.ClusterSize) - sectorOffset;
             int rangeIndex = -1;
@@ -884,13 +884,13 @@ namespace Fatx
                     chunkSize = (int)Math.Min(remaining, rangeBytes - clusterOffset - sectorOffset);
                     alignedSize = (chunkSize + sectorOffset + 512 - 1) / 512 * 512;
 
-                    DeviceStream.vmethod_3(file.ParentPartition.FileAreaOffset + (cluster - 1L) * file.ParentPartition.ClusterSize + clusterOffset);
+                    DeviceStream.Seek(file.ParentPartition.FileAreaOffset + (cluster - 1L) * file.ParentPartition.ClusterSize + clusterOffset);
                     byte[] sectorData = (chunkSize == alignedSize) ? new byte[alignedSize] : DeviceStream.Reader.ReadBytes(alignedSize);
                     Buffer.BlockCopy(buffer, offset, sectorData, sectorOffset, chunkSize);
                     if (chunkSize != alignedSize)
                     {
-                        BlockDevice device = DeviceStream;
-                        device.vmethod_1(device.vmethod_0() - alignedSize);
+                        DiskStreamBase device = DeviceStream;
+                        device.SetPosition(device.GetPosition() - alignedSize);
                     }
                     DeviceStream.Writer.Write(sectorData);
                     DeviceStream.Stream.Flush();
@@ -909,7 +909,7 @@ namespace Fatx
                         break;
                     }
 
-                    List<uint> clusters = file.List_0;
+                    List<uint> clusters = file.ClusterChain;
                     uint nextIndex;
                     nextIndex = file.list_1[rangeIndex + 1].RangeBeginning;
                     clusterIndex = (int)nextIndex;
@@ -938,10 +938,10 @@ namespace Fatx
                 return null;
             }
             bool found;
-            DeviceCache.DeviceDirectoryCache rootCache = this.Cache.list_0[this.Cache.method_0(partition.GClass44_0, out found)];
+            DeviceCache.DeviceDirectoryCache rootCache = this.Cache.list_0[this.Cache.method_0(partition.RootDirectory, out found)];
             FatxItem item = null;
             foreach (FatxItem current in from cachedItem in rootCache.CachedItems
-                                         where string.Compare(cachedItem.String_1, names[1], StringComparison.OrdinalIgnoreCase) == 0 && !cachedItem.Boolean_0
+                                         where string.Compare(cachedItem.Name, names[1], StringComparison.OrdinalIgnoreCase) == 0 && !cachedItem.IsDeleted
                                          select cachedItem)
             {
                 item = current;
@@ -956,11 +956,11 @@ namespace Fatx
                 {
                     return null;
                 }
-                if (item.Attribute != FatxItem.ItemAttribute.const_1)
+                if (item.Attribute != FatxItem.ItemAttribute.Directory)
                 {
                     return null;
                 }
-                item = this.GetItemsFromParent(item, false).FirstOrDefault((FatxItem child) => string.Compare(child.String_1, names[k], StringComparison.OrdinalIgnoreCase) == 0);
+                item = this.GetItemsFromParent(item, false).FirstOrDefault((FatxItem child) => string.Compare(child.Name, names[k], StringComparison.OrdinalIgnoreCase) == 0);
             }
             return item;
         }
@@ -970,7 +970,7 @@ namespace Fatx
             FatxItem item = this.GetItemFromLocation(location);
             if (item != null)
             {
-                if (item.Attribute != FatxItem.ItemAttribute.const_1)
+                if (item.Attribute != FatxItem.ItemAttribute.Directory)
                 {
                     return item;
                 }
@@ -983,7 +983,7 @@ namespace Fatx
             FatxItem item = this.GetItemFromLocation(location);
             if (item != null)
             {
-                if (item.Attribute == FatxItem.ItemAttribute.const_1)
+                if (item.Attribute == FatxItem.ItemAttribute.Directory)
                 {
                     return item;
                 }
@@ -997,7 +997,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.GetItemFromParent: No parent directory specified.");
             }
-            return this.GetItemsFromParent(parent, false).FirstOrDefault((FatxItem child) => string.Compare(name, child.String_1, StringComparison.OrdinalIgnoreCase) == 0 && !child.Boolean_0);
+            return this.GetItemsFromParent(parent, false).FirstOrDefault((FatxItem child) => string.Compare(name, child.Name, StringComparison.OrdinalIgnoreCase) == 0 && !child.IsDeleted);
         }
 
         public FatxItem GetFileFromParent(FatxItem parent, string name)
@@ -1005,7 +1005,7 @@ namespace Fatx
             FatxItem item = this.GetItemFromParent(parent, name);
             if (item != null)
             {
-                if (item.Attribute != FatxItem.ItemAttribute.const_1)
+                if (item.Attribute != FatxItem.ItemAttribute.Directory)
                 {
                     return item;
                 }
@@ -1018,7 +1018,7 @@ namespace Fatx
             FatxItem item = this.GetItemFromParent(parent, name);
             if (item != null)
             {
-                if (item.Attribute == FatxItem.ItemAttribute.const_1)
+                if (item.Attribute == FatxItem.ItemAttribute.Directory)
                 {
                     return item;
                 }
@@ -1044,28 +1044,28 @@ namespace Fatx
         public List<FatxItem> GetFiles(string location, bool includeDeleted = false)
         {
             return (from item in this.GetItemsFromLocation(location, includeDeleted)
-                    where item.Attribute != FatxItem.ItemAttribute.const_1
+                    where item.Attribute != FatxItem.ItemAttribute.Directory
                     select item).ToList<FatxItem>();
         }
 
         public List<FatxItem> GetFiles(FatxItem parent, bool includeDeleted = false)
         {
             return (from item in this.GetItemsFromParent(parent, includeDeleted)
-                    where item.Attribute != FatxItem.ItemAttribute.const_1
+                    where item.Attribute != FatxItem.ItemAttribute.Directory
                     select item).ToList<FatxItem>();
         }
 
         public List<FatxItem> GetDirectories(string location, bool includeDeleted = false)
         {
             return (from item in this.GetItemsFromLocation(location, includeDeleted)
-                    where item.Attribute == FatxItem.ItemAttribute.const_1
+                    where item.Attribute == FatxItem.ItemAttribute.Directory
                     select item).ToList<FatxItem>();
         }
 
         public List<FatxItem> GetDirectories(FatxItem parent, bool includeDeleted = false)
         {
             return (from item in this.GetItemsFromParent(parent, includeDeleted)
-                    where item.Attribute == FatxItem.ItemAttribute.const_1
+                    where item.Attribute == FatxItem.ItemAttribute.Directory
                     select item).ToList<FatxItem>();
         }
 
@@ -1084,11 +1084,11 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.GetItemsFromParent: No parent directory specified.");
             }
-            if (parent.Attribute != FatxItem.ItemAttribute.const_1)
+            if (parent.Attribute != FatxItem.ItemAttribute.Directory)
             {
-                throw new Exception(string.Format("FATXDevice.GetItemsFromParent: Invalid parent directory specified. {0} is not a directory.", parent.String_1));
+                throw new Exception(string.Format("FATXDevice.GetItemsFromParent: Invalid parent directory specified. {0} is not a directory.", parent.Name));
             }
-            if (!parent.Boolean_0 && !includeDeleted)
+            if (!parent.IsDeleted && !includeDeleted)
             {
                 bool found;
                 return new List<FatxItem>(this.Cache.list_0[this.Cache.method_0(parent, out found)].CachedItems);
@@ -1101,7 +1101,7 @@ namespace Fatx
                     collected.Add(item);
                     return;
                 }
-                if (!item.Boolean_0)
+                if (!item.IsDeleted)
                 {
                     collected.Add(item);
                 }
@@ -1125,7 +1125,7 @@ namespace Fatx
             FatxPartition partition = this.GetPartitionByLocation(location);
             if (!directoryName.Contains(@"\"))
             {
-                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.const_0, false);
+                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.File, false);
             }
             return this.CreateFile(this.GetItemFromLocation(directoryName), fileName);
         }
@@ -1140,23 +1140,23 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.CreateFile: No parent directory specified.");
             }
-            if (parent.Attribute != FatxItem.ItemAttribute.const_1)
+            if (parent.Attribute != FatxItem.ItemAttribute.Directory)
             {
-                throw new Exception(string.Format("FATXDevice.CreateFile: Invalid parent directory specified. {0} is not a directory.", parent.String_1));
+                throw new Exception(string.Format("FATXDevice.CreateFile: Invalid parent directory specified. {0} is not a directory.", parent.Name));
             }
-            if (parent.Boolean_0)
+            if (parent.IsDeleted)
             {
-                throw new Exception(string.Format("FATXDevice.CreateFile: Invalid parent directory specified. {0} is deleted.", parent.String_1));
+                throw new Exception(string.Format("FATXDevice.CreateFile: Invalid parent directory specified. {0} is deleted.", parent.Name));
             }
-            if (parent.String_0.Contains(@"\"))
+            if (parent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", parent.String_0, name);
+                string text = string.Format(@"{0}\{1}", parent.FullPath, name);
                 if (!this.IsLocationValid(text, true))
                 {
                     throw new Exception(string.Format("FATXDevice.CreateFile: Invalid location specified:{0}{1}", Environment.NewLine, text));
                 }
             }
-            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.const_0, false);
+            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.File, false);
         }
 
         public FatxItem CreateFolder(string location, bool flag = false)
@@ -1174,7 +1174,7 @@ namespace Fatx
             FatxPartition partition = this.GetPartitionByLocation(location);
             if (!directoryName.Contains(@"\"))
             {
-                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.const_1, flag);
+                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.Directory, flag);
             }
             return this.CreateFolder(this.GetItemFromLocation(directoryName), fileName, flag);
         }
@@ -1189,23 +1189,23 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.CreateFolder: No parent directory specified.");
             }
-            if (parent.Attribute != FatxItem.ItemAttribute.const_1)
+            if (parent.Attribute != FatxItem.ItemAttribute.Directory)
             {
-                throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid parent directory specified. {0} is not a directory.", parent.String_1));
+                throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid parent directory specified. {0} is not a directory.", parent.Name));
             }
-            if (parent.Boolean_0)
+            if (parent.IsDeleted)
             {
-                throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid parent directory specified. {0} is deleted.", parent.String_1));
+                throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid parent directory specified. {0} is deleted.", parent.Name));
             }
-            if (parent.String_0.Contains(@"\"))
+            if (parent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", parent.String_0, name);
+                string text = string.Format(@"{0}\{1}", parent.FullPath, name);
                 if (!this.IsLocationValid(text, true))
                 {
                     throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid location specified:{0}{1}", Environment.NewLine, text));
                 }
             }
-            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.const_1, flag);
+            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.Directory, flag);
         }
 
         public void DeleteItem(string location)
@@ -1227,13 +1227,13 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.DeleteItem: No item specified.");
             }
-            if (item.Boolean_0)
+            if (item.IsDeleted)
             {
-                throw new Exception(string.Format("FATXDevice.DeleteItem: Invalid item specified. {0} is deleted.", item.String_1));
+                throw new Exception(string.Format("FATXDevice.DeleteItem: Invalid item specified. {0} is deleted.", item.Name));
             }
-            if (item.Attribute == FatxItem.ItemAttribute.const_1 && this.GetItemsFromParent(item, false).Count != 0)
+            if (item.Attribute == FatxItem.ItemAttribute.Directory && this.GetItemsFromParent(item, false).Count != 0)
             {
-                throw new Exception(string.Format("FATXDevice.DeleteItem: Invalid item specified. {0} still has children.", item.String_1));
+                throw new Exception(string.Format("FATXDevice.DeleteItem: Invalid item specified. {0} still has children.", item.Name));
             }
             item.ParentPartition.DeleteItem(item);
         }
@@ -1257,9 +1257,9 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.DeleteFolderRecursive: No directory specified.");
             }
-            if (directory.Attribute != FatxItem.ItemAttribute.const_1)
+            if (directory.Attribute != FatxItem.ItemAttribute.Directory)
             {
-                throw new Exception(string.Format("FATXDevice.DeleteFolderRecursive: Invalid directory specified. {0} is not a directory.", directory.String_1));
+                throw new Exception(string.Format("FATXDevice.DeleteFolderRecursive: Invalid directory specified. {0} is not a directory.", directory.Name));
             }
             this.GetItemsFromParent(directory, false).ForEach(this.DeleteChild);
             this.DeleteItem(directory);
@@ -1284,12 +1284,12 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.RenameItem: No item specified.");
             }
-            string text = string.Format(@"{0}\{1}", Path.GetDirectoryName(item.String_0), newName);
+            string text = string.Format(@"{0}\{1}", Path.GetDirectoryName(item.FullPath), newName);
             if (!this.IsLocationValid(text, true))
             {
                 throw new Exception(string.Format("FATXDevice.RenameItem: Invalid location specified:{0}{1}", Environment.NewLine, text));
             }
-            item.String_1 = newName;
+            item.Name = newName;
             this.UpdateItem(item);
         }
 
@@ -1310,21 +1310,21 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.MoveItem: The FATX device is not open.");
             }
-            if (item == null || item.Boolean_0)
+            if (item == null || item.IsDeleted)
             {
                 throw new Exception("FATXDevice.MoveItem: The specified source item cannot be moved because it does not exist or is deleted.");
             }
             if (newParent == null)
             {
-                newParent = item.ParentPartition.GClass44_0;
+                newParent = item.ParentPartition.RootDirectory;
             }
-            if (newParent.Boolean_0 || newParent.Attribute != FatxItem.ItemAttribute.const_1)
+            if (newParent.IsDeleted || newParent.Attribute != FatxItem.ItemAttribute.Directory)
             {
                 throw new Exception("FATXDevice.MoveItem: The specified parent directory cannot accept the source item because it is deleted or not a directory.");
             }
-            if (newParent.String_0.Contains(@"\"))
+            if (newParent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", newParent.String_0, item.String_1);
+                string text = string.Format(@"{0}\{1}", newParent.FullPath, item.Name);
                 if (!this.IsLocationValid(text, true))
                 {
                     throw new Exception(string.Format("FATXDevice.MoveItem: Invalid location specified:{0}{1}", Environment.NewLine, text));
@@ -1383,7 +1383,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.CalculateFolderSize: No directory specified.");
             }
-            if (directory.Attribute != FatxItem.ItemAttribute.const_1)
+            if (directory.Attribute != FatxItem.ItemAttribute.Directory)
             {
                 throw new Exception("FATXDevice.CalculateFolderSize: Invalid directory specified. It is not a directory.");
             }
@@ -1392,7 +1392,7 @@ namespace Fatx
             {
                 itemCount += 1L;
                 totalSize += current.Size;
-                if (current.Attribute == FatxItem.ItemAttribute.const_1)
+                if (current.Attribute == FatxItem.ItemAttribute.Directory)
                 {
                     totalSize += this.CalculateFolderSize(current, ref itemCount);
                 }
@@ -1422,7 +1422,7 @@ namespace Fatx
 
         private void DeleteChild(FatxItem item)
         {
-            if (item.Attribute == FatxItem.ItemAttribute.const_1)
+            if (item.Attribute == FatxItem.ItemAttribute.Directory)
             {
                 this.DeleteFolderRecursive(item);
                 return;
@@ -1432,7 +1432,7 @@ namespace Fatx
 
         public override string ToString()
         {
-            return string.Format("{1} - {0}", ByteHelpers.smethod_6(this.Information.Size), FatxUtilities.GetStorageMediumDescription(this.Information.Type));
+            return string.Format("{1} - {0}", ByteHelpers.FormatSize(this.Information.Size), FatxUtilities.GetStorageMediumDescription(this.Information.Type));
         }
     }
 }

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 
 namespace Fatx
 {
@@ -74,10 +74,10 @@ namespace Fatx
 				return rootDirectory ?? (rootDirectory = new FatxItem
 				{
 					FirstDataCluster = BootSector.FirstCluster,
-					DateTime_1 = DateTime.Now,
-					DateTime_0 = DateTime.Now,
-					DateTime_2 = DateTime.Now,
-					String_1 = FriendlyName,
+					LastWriteTime = DateTime.Now,
+					CreationTime = DateTime.Now,
+					LastAccessTime = DateTime.Now,
+					Name = FriendlyName,
 					OverridePath = (FriendlyName + ":"),
 					ParentPartition = this,
 					Attribute = FatxItem.ItemAttribute.Directory,
@@ -166,7 +166,7 @@ namespace Fatx
 		{
 			get
 			{
-				return ByteHelpers.smethod_0(FreeBytes, TotalBytes);
+				return ByteHelpers.CalculatePercentage(FreeBytes, TotalBytes);
 			}
 		}
 
@@ -174,7 +174,7 @@ namespace Fatx
 		{
 			get
 			{
-				return ByteHelpers.smethod_0(UsedBytes, TotalBytes);
+				return ByteHelpers.CalculatePercentage(UsedBytes, TotalBytes);
 			}
 		}
 
@@ -249,7 +249,7 @@ namespace Fatx
 			}
 		}
 
-		internal void Mount(EndianReader reader, out bool valid)
+		internal void Mount(BinaryReaderEx reader, out bool valid)
 		{
 			BootSector = new VolumeHeader(this);
 			long attributeSize;
@@ -269,15 +269,15 @@ namespace Fatx
 		internal List<FatxItem> ListItems(FatxItem directory)
 		{
 			List<FatxItem> list = new List<FatxItem>(4096);
-			// When Boolean_0 is set on the directory, only its first cluster is read. The result
+			// When IsDeleted is set on the directory, only its first cluster is read. The result
 			// is never cached and no free-slot bookkeeping is done.
-			if (directory != null && directory.Boolean_0)
+			if (directory != null && directory.IsDeleted)
 			{
 				if (!FatxUtilities.IsValidClusterNumber(directory.FirstDataCluster, ClusterCount, BootSector.FirstCluster, AllocationTable.Type))
 				{
 					return list;
 				}
-				using (BlockDevice block = new BlockDevice(ReadCluster(directory.FirstDataCluster), EndianTypes.BigEndian))
+				using (DiskStreamBase block = new DiskStreamBase(ReadCluster(directory.FirstDataCluster), EndianTypes.BigEndian))
 				{
 					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
 					{
@@ -307,13 +307,13 @@ namespace Fatx
 			bool flag = false;
 			// The root is stored in the cache under a null key. Its children keep ParentDirectory
 			// null, which is why flag is carried into the loop below.
-			if (directory != null && (flag = directory.method_0(RootDirectory)))
+			if (directory != null && (flag = directory.IsSameItem(RootDirectory)))
 			{
 				directory = null;
 			}
 			bool instantiated;
-			int index = Cache.method_0(directory, out instantiated);
-			CacheTypes.DirectoryCache cache = Cache.list_0[index];
+			int index = Cache.FindDirectoryCache(directory, out instantiated);
+			CacheTypes.DirectoryCache cache = Cache.Directories[index];
 			CacheTypes.DirectoryCache directoryCache = cache;
 			if (directory == null)
 			{
@@ -325,7 +325,7 @@ namespace Fatx
 			{
 				return directoryCache.CachedItems;
 			}
-			List<uint> list2 = new List<uint>(directory.List_0);
+			List<uint> list2 = new List<uint>(directory.ClusterChain);
 			foreach (uint cluster in new List<uint>(list2))
 			{
 				// The first cluster number that is out of range ends the walk. The items gathered
@@ -339,7 +339,7 @@ namespace Fatx
 					Cluster = cluster,
 					FreeItemIndicies = new List<short>(ItemsPerCluster)
 				};
-				using (EndianReader reader = new EndianReader(new MemoryStream(ReadCluster(cluster)), EndianTypes.BigEndian))
+				using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(ReadCluster(cluster)), EndianTypes.BigEndian))
 				{
 					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
 					{
@@ -354,10 +354,10 @@ namespace Fatx
 						switch (item.ValidityState)
 						{
 							case FileValidityState.Valid:
-								// A Valid entry whose Boolean_0 is set is still returned to the
+								// A Valid entry whose IsDeleted is set is still returned to the
 								// caller, but its slot is also offered as free so that CreateItem
 								// can reuse it.
-								if (item.Boolean_0)
+								if (item.IsDeleted)
 								{
 									itemIndexCache.FreeItemIndicies.Add(slot);
 								}
@@ -402,7 +402,7 @@ namespace Fatx
 										cache.ItemIndexCaches.Add(itemIndexCache);
 									});
 									cache.CachedItems = list;
-									Cache.method_1(index, cache);
+									Cache.ReplaceDirectoryCache(index, cache);
 									return list;
 								}
 							default:
@@ -425,7 +425,7 @@ namespace Fatx
 				}
 			}
 			cache.CachedItems = list;
-			Cache.method_1(index, cache);
+			Cache.ReplaceDirectoryCache(index, cache);
 			return list;
 		}
 
@@ -433,26 +433,26 @@ namespace Fatx
 		{
 			FatxItem file = new FatxItem
 			{
-				String_1 = name
+				Name = name
 			};
 			bool isRoot = false;
 			if (directory == null)
 			{
 				isRoot = true;
 			}
-			else if (directory.method_0(RootDirectory))
+			else if (directory.IsSameItem(RootDirectory))
 			{
 				isRoot = true;
 				directory = null;
 			}
 			bool wasInstantiated;
-			int cacheIndex = Cache.method_0(directory, out wasInstantiated);
-			CacheTypes.DirectoryCache directoryCache = Cache.list_0[cacheIndex];
+			int cacheIndex = Cache.FindDirectoryCache(directory, out wasInstantiated);
+			CacheTypes.DirectoryCache directoryCache = Cache.Directories[cacheIndex];
 			if (directoryCache.ItemIndexCaches == null)
 			{
 				ListItems(directory);
-				cacheIndex = Cache.method_0(directory, out wasInstantiated);
-				directoryCache = Cache.list_0[cacheIndex];
+				cacheIndex = Cache.FindDirectoryCache(directory, out wasInstantiated);
+				directoryCache = Cache.Directories[cacheIndex];
 			}
 			if (directory == null)
 			{
@@ -465,7 +465,7 @@ namespace Fatx
 			{
 				if (FreeClusterCount == 0)
 				{
-					throw new Exception($"FATXPartition.CreateFileSystemItem: Cannot create {name} in {directory.String_1} because {directory.String_1} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
+					throw new Exception($"FATXPartition.CreateFileSystemItem: Cannot create {name} in {directory.Name} because {directory.Name} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
 				}
 				directory.FirstDataCluster = AllocationTable.GetNextFreeCluster();
 				directoryCache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
@@ -480,18 +480,18 @@ namespace Fatx
 				{
 					directoryCache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
 				}
-				Cache.method_1(cacheIndex, directoryCache);
-				directory.List_0[0] = directory.FirstDataCluster;
+				Cache.ReplaceDirectoryCache(cacheIndex, directoryCache);
+				directory.ClusterChain[0] = directory.FirstDataCluster;
 				WriteItemEntry(directory);
 				AllocationTable.TerminateChain(directory.FirstDataCluster);
 				directory.DamageReport = 0;
 				WriteBlankCluster(directory.FirstDataCluster);
 			}
-			// Names are compared without regard to case. An entry with Boolean_0 set does not
+			// Names are compared without regard to case. An entry with IsDeleted set does not
 			// count as a clash, because its slot can be reused.
-			if (directoryCache.CachedItems.Any((FatxItem existing) => string.Compare(existing.String_1, name, StringComparison.OrdinalIgnoreCase) == 0 && !existing.Boolean_0))
+			if (directoryCache.CachedItems.Any((FatxItem existing) => string.Compare(existing.Name, name, StringComparison.OrdinalIgnoreCase) == 0 && !existing.IsDeleted))
 			{
-				throw new Exception($"FATXPartition.CreateFileSystemItem: {name} already exists in {directory.String_1}.");
+				throw new Exception($"FATXPartition.CreateFileSystemItem: {name} already exists in {directory.Name}.");
 			}
 			uint itemCluster = 0u;
 			short itemIndex = -1;
@@ -514,7 +514,7 @@ namespace Fatx
 				// have at most 16 clusters.
 				if (directoryCache.ItemIndexCaches.Count >= 4096 / (ClusterSize / 64))
 				{
-					throw new Exception($"FATXPartition.CreateFileSystemItem: {directory.String_1} has reached the maximum amount of allowed items ({4096}).");
+					throw new Exception($"FATXPartition.CreateFileSystemItem: {directory.Name} has reached the maximum amount of allowed items ({4096}).");
 				}
 				// Adds one cluster to the directory chain, then searches the free slots again.
 				// This assumes the extension adds the new cluster's slots to this cache.
@@ -526,9 +526,9 @@ namespace Fatx
 			file.ParentDirectory = (isRoot ? null : directory);
 			file.Attribute = attribute;
 			DateTime now = DateTime.Now;
-			file.DateTime_0 = now;
-			file.DateTime_2 = now;
-			file.DateTime_1 = now;
+			file.CreationTime = now;
+			file.LastAccessTime = now;
+			file.LastWriteTime = now;
 			file.Index = itemIndex;
 			if (attribute == FatxItem.ItemAttribute.Directory)
 			{
@@ -541,7 +541,7 @@ namespace Fatx
 					file.FirstDataCluster = AllocationTable.GetNextFreeClusterFromSmartRange(ref range);
 					List<uint> clusters = new List<uint>();
 					clusters.Add(file.FirstDataCluster);
-					file.List_0 = clusters;
+					file.ClusterChain = clusters;
 					AllocationTable.CreateSmartDirectoryAllocation(file, 4096 / (ClusterSize / 64), range);
 				}
 				else
@@ -559,9 +559,9 @@ namespace Fatx
 			// The free-slot list is kept in ascending order, so the slot at position 0 is the one
 			// that was just used.
 			freeIndexCache.FreeItemIndicies.RemoveAt(0);
-			// When the slot held an entry with Boolean_0 set, that entry is replaced in the cached
+			// When the slot held an entry with IsDeleted set, that entry is replaced in the cached
 			// list. Otherwise the new item is inserted at its slot index.
-			if (directoryCache.CachedItems.Count - 1 >= file.Index && directoryCache.CachedItems[itemIndex].Boolean_0)
+			if (directoryCache.CachedItems.Count - 1 >= file.Index && directoryCache.CachedItems[itemIndex].IsDeleted)
 			{
 				directoryCache.CachedItems[itemIndex] = file;
 			}
@@ -585,12 +585,12 @@ namespace Fatx
 			// cleared on disk once the new one has been written.
 			FatxItem previousEntry = new FatxItem
 			{
-				String_1 = file.String_1,
+				Name = file.Name,
 				FirstDataCluster = file.FirstDataCluster,
 				Size = file.Size,
-				DateTime_0 = file.DateTime_0,
-				DateTime_1 = file.DateTime_1,
-				DateTime_2 = file.DateTime_2,
+				CreationTime = file.CreationTime,
+				LastWriteTime = file.LastWriteTime,
+				LastAccessTime = file.LastAccessTime,
 				EntryCluster = file.EntryCluster,
 				ParentDirectory = file.ParentDirectory,
 				Index = file.Index,
@@ -601,19 +601,19 @@ namespace Fatx
 			{
 				isRoot = true;
 			}
-			else if (destination.method_0(RootDirectory))
+			else if (destination.IsSameItem(RootDirectory))
 			{
 				isRoot = true;
 				destination = null;
 			}
 			bool wasInstantiated;
-			int index = Cache.method_0(destination, out wasInstantiated);
-			CacheTypes.DirectoryCache cache = Cache.list_0[index];
+			int index = Cache.FindDirectoryCache(destination, out wasInstantiated);
+			CacheTypes.DirectoryCache cache = Cache.Directories[index];
 			if (cache.ItemIndexCaches == null)
 			{
 				ListItems(destination);
-				index = Cache.method_0(destination, out wasInstantiated);
-				cache = Cache.list_0[index];
+				index = Cache.FindDirectoryCache(destination, out wasInstantiated);
+				cache = Cache.Directories[index];
 			}
 			if (destination == null)
 			{
@@ -623,7 +623,7 @@ namespace Fatx
 			{
 				if (FreeClusterCount == 0)
 				{
-					throw new Exception($"FATXPartition.MoveFileSystemItem: Cannot move {file.String_1} to {destination.String_1} because {destination.String_1} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
+					throw new Exception($"FATXPartition.MoveFileSystemItem: Cannot move {file.Name} to {destination.Name} because {destination.Name} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
 				}
 				destination.FirstDataCluster = AllocationTable.GetNextFreeCluster();
 				cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
@@ -638,16 +638,16 @@ namespace Fatx
 				{
 					cache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
 				}
-				Cache.method_1(index, cache);
-				destination.List_0[0] = destination.FirstDataCluster;
+				Cache.ReplaceDirectoryCache(index, cache);
+				destination.ClusterChain[0] = destination.FirstDataCluster;
 				WriteItemEntry(destination);
 				AllocationTable.TerminateChain(destination.FirstDataCluster);
 				destination.DamageReport = 0;
 				WriteBlankCluster(destination.FirstDataCluster);
 			}
-			if (cache.CachedItems.Any((FatxItem existing) => string.Compare(existing.String_1, file.String_1, StringComparison.OrdinalIgnoreCase) == 0 && !existing.Boolean_0))
+			if (cache.CachedItems.Any((FatxItem existing) => string.Compare(existing.Name, file.Name, StringComparison.OrdinalIgnoreCase) == 0 && !existing.IsDeleted))
 			{
-				throw new Exception($"FATXPartition.MoveFileSystemItem: {file.String_1} already exists in {destination.String_1}.");
+				throw new Exception($"FATXPartition.MoveFileSystemItem: {file.Name} already exists in {destination.Name}.");
 			}
 			uint itemCluster = 0u;
 			short itemIndex = -1;
@@ -667,7 +667,7 @@ namespace Fatx
 				}
 				if (cache.ItemIndexCaches.Count >= 4096 / (ClusterSize / 64))
 				{
-					throw new Exception($"FATXPartition.MoveFileSystemItem: {destination.String_1} has reached the maximum amount of allowed items ({4096}).");
+					throw new Exception($"FATXPartition.MoveFileSystemItem: {destination.Name} has reached the maximum amount of allowed items ({4096}).");
 				}
 				AllocationTable.ExtendDirectoryAllocation(destination, 1);
 			}
@@ -682,7 +682,7 @@ namespace Fatx
 			WriteItemEntry(file);
 			file.OverridePath = string.Empty;
 			freeIndexCache.FreeItemIndicies.RemoveAt(0);
-			if (cache.CachedItems.Count - 1 >= file.Index && cache.CachedItems[itemIndex].Boolean_0)
+			if (cache.CachedItems.Count - 1 >= file.Index && cache.CachedItems[itemIndex].IsDeleted)
 			{
 				cache.CachedItems[itemIndex] = file;
 			}
@@ -692,8 +692,8 @@ namespace Fatx
 			}
 			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(destination, out wasInstantiated)];
 			deviceDirectoryCache.CachedItems.Insert(file.Index, file);
-			int previousParentIndex = Cache.method_0(previousParent, out wasInstantiated);
-			CacheTypes.DirectoryCache previousParentCache = Cache.list_0[previousParentIndex];
+			int previousParentIndex = Cache.FindDirectoryCache(previousParent, out wasInstantiated);
+			CacheTypes.DirectoryCache previousParentCache = Cache.Directories[previousParentIndex];
 			foreach (CacheTypes.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
 			{
 				for (int i = 0; i < previousIndexCache.FreeItemIndicies.Count; i++)
@@ -717,14 +717,14 @@ namespace Fatx
 		internal void DeleteItem(FatxItem file)
 		{
 			bool wasInstantiated;
-			// The clusters are released before the entry is rewritten. List_0 is cleared so the
+			// The clusters are released before the entry is rewritten. ClusterChain is cleared so the
 			// item no longer refers to the chain it used to own.
 			file.ParentPartition.AllocationTable.ClearItemAllocation(file);
 			file.method_1();
-			file.List_0 = null;
+			file.ClusterChain = null;
 			WriteItemEntry(file);
-			int parentIndex = Cache.method_0(file.ParentDirectory, out wasInstantiated);
-			CacheTypes.DirectoryCache parentCache = Cache.list_0[parentIndex];
+			int parentIndex = Cache.FindDirectoryCache(file.ParentDirectory, out wasInstantiated);
+			CacheTypes.DirectoryCache parentCache = Cache.Directories[parentIndex];
 			foreach (CacheTypes.ItemIndexCache itemIndexCache in parentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == file.EntryCluster))
 			{
 				for (int i = 0; i < itemIndexCache.FreeItemIndicies.Count; i++)
@@ -740,7 +740,7 @@ namespace Fatx
 			{
 				// A deleted directory's cache entries are dropped at both the partition level and
 				// the device level, so that a later lookup does not return stale children.
-				Cache.list_0.RemoveAt(Cache.method_0(file, out wasInstantiated));
+				Cache.Directories.RemoveAt(Cache.FindDirectoryCache(file, out wasInstantiated));
 				Device.Cache.list_0.RemoveAt(Device.Cache.method_0(file, out wasInstantiated));
 			}
 			Device.Cache.list_0[Device.Cache.method_0(file.ParentDirectory ?? file.ParentPartition.RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
@@ -753,12 +753,12 @@ namespace Fatx
 			// FileAreaOffset + (N - 1) * ClusterSize. The 512-byte buffer is read around that
 			// address, and the returned offset places the writer on the entry inside it. The whole
 			// buffer is then written back, so the neighbouring entries are rewritten unchanged.
-			int offset = Device.ReadWrite.method_1(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ref data);
-			using (EndianWriter writer = new EndianWriter(new MemoryStream(data), EndianTypes.BigEndian))
+			int offset = Device.ReadWrite.ReadSectorsAt(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ref data);
+			using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(data), EndianTypes.BigEndian))
 			{
 				writer.BaseStream.Position = offset;
 				file.method_7(writer);
-				Device.ReadWrite.method_3(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ((MemoryStream)writer.BaseStream).ToArray());
+				Device.ReadWrite.WriteSectorsAt(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ((MemoryStream)writer.BaseStream).ToArray());
 			}
 		}
 
@@ -771,7 +771,7 @@ namespace Fatx
 			// Cluster numbers are checked against the partition bounds first, so a read never
 			// reaches outside the file area.
 			byte[] buffer = new byte[ClusterSize];
-			Device.ReadWrite.method_1(FileAreaOffset + (cluster - 1L) * ClusterSize, ref buffer);
+			Device.ReadWrite.ReadSectorsAt(FileAreaOffset + (cluster - 1L) * ClusterSize, ref buffer);
 			return buffer;
 		}
 
@@ -784,9 +784,9 @@ namespace Fatx
 			// Only whole clusters can be written. A partial buffer is rejected rather than padded.
 			if (data.Length != ClusterSize)
 			{
-				throw new Exception($"FATXPartition.WriteCluster: Data size is invalid. It must be {ByteHelpers.smethod_6(ClusterSize)} in length.");
+				throw new Exception($"FATXPartition.WriteCluster: Data size is invalid. It must be {ByteHelpers.FormatSize(ClusterSize)} in length.");
 			}
-			Device.ReadWrite.method_3(FileAreaOffset + (cluster - 1L) * ClusterSize, data);
+			Device.ReadWrite.WriteSectorsAt(FileAreaOffset + (cluster - 1L) * ClusterSize, data);
 		}
 
 		internal void WriteBlankCluster(uint cluster)
@@ -798,7 +798,7 @@ namespace Fatx
 		{
 			// Writes 4096 zero bytes at the start of the partition, which overwrites the volume
 			// header.
-			Device.ReadWrite.method_3(Offset, new byte[4096]);
+			Device.ReadWrite.WriteSectorsAt(Offset, new byte[4096]);
 		}
 
 		public override string ToString()

@@ -1,5 +1,5 @@
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,7 +101,7 @@ namespace Fatx
             // The reserved header starts at 4 KB but is capped at the page alignment, so on a page
             // size smaller than 4 KB the header shrinks to match.
             long reservedBytes = 0x1000L;
-            uint alignment = EndianHelper.GetPageAlignment(0x200);
+            uint alignment = BitMath.AlignToPage(0x200);
             if (reservedBytes > alignment)
             {
                 reservedBytes = alignment;
@@ -109,7 +109,7 @@ namespace Fatx
             uint clusterSize = sectorsPerCluster << 9;
             // clusterShift is log2 of the cluster size, so shifting by it divides by the cluster
             // size. For example, 32 sectors gives 16384 bytes and a shift of 14.
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - EndianHelper.CountLeadingZeros(clusterSize)));
+            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - BitMath.CountTrailingZeros32(clusterSize)));
             // A cluster smaller than one page cannot be used.
             if (clusterSize < alignment)
             {
@@ -153,13 +153,13 @@ namespace Fatx
         internal static long CalculatePartitionAllocationTableSize(uint sectorsPerCluster, long partitionOffset, long partitionSize, bool forceFatx32)
         {
             long reservedBytes = 0x1000L;
-            uint alignment = EndianHelper.GetPageAlignment(0x200);
+            uint alignment = BitMath.AlignToPage(0x200);
             if (reservedBytes > alignment)
             {
                 reservedBytes = alignment;
             }
             uint clusterSize = sectorsPerCluster << 9;
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - EndianHelper.CountLeadingZeros(clusterSize)));
+            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - BitMath.CountTrailingZeros32(clusterSize)));
             if (clusterSize < alignment)
             {
                 throw new Exception("FATXUtilities.CalculatePartitionAllocationTableSize: Cluster size is too small.");
@@ -261,7 +261,7 @@ namespace Fatx
                     {
                         byte[] buffer = new byte[0x400];
                         stream.Read(buffer, 0, 0x400);
-                        using (EndianReader reader = new EndianReader(new MemoryStream(buffer), EndianTypes.BigEndian))
+                        using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(buffer), EndianTypes.BigEndian))
                         {
                             configuration.Read(reader);
                         }
@@ -460,7 +460,7 @@ namespace Fatx
             {
                 // Raw drives are opened read-only and unbuffered. Reads then go straight to the
                 // device.
-                using (PhysicalDevice physicalDevice = new PhysicalDevice(path, EndianTypes.BigEndian, NativeFileApi.AccessFlags.GenericAll, NativeFileApi.NativeFileAccess.Read, NativeFileApi.CreationDisposition.OpenExisting, NativeFileApi.NativeFileOptions.WriteThrough | NativeFileApi.NativeFileOptions.NoBuffering | NativeFileApi.NativeFileOptions.Normal))
+                using (RawDiskStream physicalDevice = new RawDiskStream(path, EndianTypes.BigEndian, DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.Normal))
                 {
                     return IdentifyStorageMedium(physicalDevice, out size, out details);
                 }
@@ -478,7 +478,7 @@ namespace Fatx
             }
             // An image file is opened with read-write access even though detection only reads from
             // it.
-            BlockDevice device = new BlockDevice(path, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            DiskStreamBase device = new DiskStreamBase(path, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
             try
             {
                 return IdentifyStorageMedium(device, out size, out details);
@@ -492,12 +492,12 @@ namespace Fatx
             }
         }
 
-        private static StorageMedium IdentifyStorageMedium(BlockDevice device, out long size, out object details)
+        private static StorageMedium IdentifyStorageMedium(DiskStreamBase device, out long size, out object details)
         {
-            PhysicalDevice physicalDevice = device as PhysicalDevice;
+            RawDiskStream physicalDevice = device as RawDiskStream;
             // Raw drives report their size through the disk handle, because their stream length
             // may not be usable for this. The security sector can later override this size.
-            size = (physicalDevice != null) ? NativeFileApi.GetDiskSize(physicalDevice.Handle) : device.GetLength();
+            size = (physicalDevice != null) ? DeviceInterop.GetDiskSize(physicalDevice.Handle) : device.GetLength();
             details = null;
             // Anything shorter than 0x2400 bytes cannot hold the header and the 0x2000 security
             // sector read below.
@@ -516,7 +516,7 @@ namespace Fatx
                 if ((buildNumber >= 0x5f5) && (revision >= 1))
                 {
                     device.SetPosition(0x2000L);
-                    using (EndianReader reader = new EndianReader(new MemoryStream(device.Reader.ReadBytes(0xe00)), EndianTypes.BigEndian))
+                    using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(device.Reader.ReadBytes(0xe00)), EndianTypes.BigEndian))
                     {
                         bool valid;
                         SecuritySectorData securitySector = new SecuritySectorData();
@@ -602,7 +602,7 @@ namespace Fatx
             if (device.Reader.ReadInt32() == 0x58544146)
             {
                 device.SetPosition(0x2000L);
-                using (EndianReader reader = new EndianReader(new MemoryStream(device.Reader.ReadBytes(0xe00)), EndianTypes.BigEndian))
+                using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(device.Reader.ReadBytes(0xe00)), EndianTypes.BigEndian))
                 {
                     bool valid;
                     SecuritySectorData securitySector = new SecuritySectorData();

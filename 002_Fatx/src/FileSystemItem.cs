@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
-using Binary;
-using Endian;
+using App.Core;
+using ns1;
 
 namespace Fatx
 {
@@ -175,7 +175,7 @@ namespace Fatx
             get { return nameLength == 0; }
         }
 
-        internal void Read(EndianReader reader)
+        internal void Read(BinaryReaderEx reader)
         {
             // First 0x28 bytes are the name.
             nameBytes = reader.ReadBytes(0x28);
@@ -186,9 +186,9 @@ namespace Fatx
             Attribute = ((b >> 7) & 1) == 1 ? ItemKind.Folder : ItemKind.File;
             IsContiguous = ((b >> 6) & 1) == 1;
 
-            ValidDataBlocks = reader.ReadUInt32(EndianTypes.BIG);
-            AllocationBlocks = reader.ReadUInt32(EndianTypes.BIG);
-            FirstBlockNumber = reader.ReadUInt32(EndianTypes.BIG);
+            ValidDataBlocks = reader.ReadUInt32(EndianTypes.BigEndian);
+            AllocationBlocks = reader.ReadUInt32(EndianTypes.BigEndian);
+            FirstBlockNumber = reader.ReadUInt32(EndianTypes.BigEndian);
             // The fields before this are read big-endian explicitly; this and the following reads
             // use the reader's default order.
             DirectoryIndex = reader.ReadInt16();

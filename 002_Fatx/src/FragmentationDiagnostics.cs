@@ -1,4 +1,4 @@
-using Binary;
+using App.Core;
 
 using System;
 using System.IO;

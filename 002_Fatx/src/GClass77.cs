@@ -361,7 +361,7 @@ namespace Fatx
 		/// Fields are read in the same order that Write6 writes them; changing one order without
 		/// the other corrupts the round trip.
 		/// </summary>
-		internal void Read(Binary.EndianReader reader)
+		internal void Read(App.Core.BinaryReaderEx reader)
 		{
 			seriesId = reader.ReadBytes(16);
 			seasonId = reader.ReadBytes(16);
@@ -369,7 +369,7 @@ namespace Fatx
 			episode = ((System.IO.BinaryReader)reader).ReadUInt16();
 		}
 		
-		internal void Write6(Binary.EndianWriter writer)
+		internal void Write6(App.Core.BinaryWriterEx writer)
 		{
 			writer.Write(seriesId);
 			writer.Write(seasonId);

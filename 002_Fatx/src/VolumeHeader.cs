@@ -1,5 +1,5 @@
 using System;
-using Binary;
+using App.Core;
 
 namespace Fatx
 {
@@ -100,13 +100,13 @@ namespace Fatx
         /// Always sets isValid. On every early exit tableOffset is 0, and the first three exits
         /// also set allocationType to NotAllocated.
         /// </summary>
-        internal void ReadHeader(EndianReader reader, out long tableOffset, out AllocationTable.AllocationTypes allocationType, out bool isValid)
+        internal void ReadHeader(BinaryReaderEx reader, out long tableOffset, out AllocationTable.AllocationTypes allocationType, out bool isValid)
         {
             // Content partitions on USB devices use a fixed 32-sector cluster and always take
             // FATX32 tables, whatever the partition size.
             bool isContentPartition = (Partition.Device.Information.Type == FatxUtilities.StorageMedium.UsbDevice && string.Compare(Partition.FriendlyName, "Content Partition", StringComparison.OrdinalIgnoreCase) == 0);
             long reservedSize = 4096L;
-            uint alignment = EndianHelper.RoundUpToPowerOfTwo(512u);
+            uint alignment = BitMath.AlignToPage(512u);
             // reservedSize becomes the lesser of 4096 and the alignment, so the size check below
             // uses the capped value.
             if (reservedSize > (long)((ulong)alignment))
@@ -156,7 +156,7 @@ namespace Fatx
             Partition.ClusterSize = (int)(SectorsPerCluster << 9);
             // ClusterShift is log2 of the cluster size, taken from the leading-zero count: 16384
             // gives 31 - 17 = 14.
-            this.ClusterShift = (byte)((Partition.ClusterSize == 0) ? 0u : (31u - EndianHelper.CountLeadingZeros((uint)Partition.ClusterSize)));
+            this.ClusterShift = (byte)((Partition.ClusterSize == 0) ? 0u : (31u - BitMath.CountTrailingZeros32((uint)Partition.ClusterSize)));
             if (Partition.ClusterSize < (int)((ulong)alignment))
             {
                 isValid = false;

@@ -1,6 +1,6 @@
 namespace Fatx
 {
-    using Binary;
+    using App.Core;
     using Validation;
     using System;
     using System.Runtime.CompilerServices;
@@ -42,7 +42,7 @@ namespace Fatx
         /// creator, online creator, file system, data-file combination, thumbnail size or installer
         /// type it does not accept, so a failed read leaves the object partly filled.
         /// </summary>
-        internal void Read(EndianReader reader)
+        internal void Read(BinaryReaderEx reader)
         {
             this.contentType = reader.ReadUInt32();
             this.MetadataVersion = reader.ReadInt32();
@@ -215,7 +215,7 @@ namespace Fatx
         /// descriptor and the avatar or media data must already be set, as Read sets them. A file
         /// system value other than STFS or SVOD writes no descriptor.
         /// </summary>
-        internal void Write7(EndianWriter writer)
+        internal void Write7(BinaryWriterEx writer)
         {
             writer.Write(this.contentType);
             writer.Write(this.MetadataVersion);
