@@ -1120,8 +1120,9 @@ namespace Fatx
             {
                 throw new Exception(string.Format("FATXDevice.CreateFile: Invalid location specified:{0}{1}", Environment.NewLine, location));
             }
-            string fileName = Path.GetFileName(location);
-            string directoryName = Path.GetDirectoryName(location);
+            // FATX locations split at the last backslash on every platform.
+            string fileName = location.Substring(location.LastIndexOf('\\') + 1);
+            string directoryName = location.Substring(0, Math.Max(location.LastIndexOf('\\'), 0));
             FatxPartition partition = this.GetPartitionByLocation(location);
             if (!directoryName.Contains(@"\"))
             {
@@ -1169,8 +1170,9 @@ namespace Fatx
             {
                 throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid location specified:{0}{1}", Environment.NewLine, location));
             }
-            string fileName = Path.GetFileName(location);
-            string directoryName = Path.GetDirectoryName(location);
+            // FATX locations split at the last backslash on every platform.
+            string fileName = location.Substring(location.LastIndexOf('\\') + 1);
+            string directoryName = location.Substring(0, Math.Max(location.LastIndexOf('\\'), 0));
             FatxPartition partition = this.GetPartitionByLocation(location);
             if (!directoryName.Contains(@"\"))
             {
@@ -1284,7 +1286,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.RenameItem: No item specified.");
             }
-            string text = string.Format(@"{0}\{1}", Path.GetDirectoryName(item.FullPath), newName);
+            string text = string.Format(@"{0}\{1}", item.FullPath.Substring(0, item.FullPath.LastIndexOf('\\')), newName);
             if (!this.IsLocationValid(text, true))
             {
                 throw new Exception(string.Format("FATXDevice.RenameItem: Invalid location specified:{0}{1}", Environment.NewLine, text));
@@ -1300,7 +1302,7 @@ namespace Fatx
                 throw new Exception(string.Format("FATXDevice.MoveItem: Invalid location specified:{0}{1}", Environment.NewLine, sourceLocation));
             }
             FatxItem item = this.GetItemFromLocation(sourceLocation);
-            FatxItem newParent = this.GetDirectoryFromLocation(Path.GetDirectoryName(destinationLocation));
+            FatxItem newParent = this.GetDirectoryFromLocation(destinationLocation.Substring(0, destinationLocation.LastIndexOf('\\')));
             this.MoveItem(item, newParent);
         }
 
