@@ -72,8 +72,12 @@ namespace App.Core
             {
                 return new SafeFileHandle(new IntPtr(-1), true);
             }
-            OpenFiles.Add(file.SafeFileHandle, file);
-            return file.SafeFileHandle;
+            // The returned handle owns the open file, as a Windows handle does: closing it closes
+            // the file, and the stream it came from is never closed.
+            GC.SuppressFinalize(file);
+            SafeFileHandle handle = new SafeFileHandle(file.SafeFileHandle.DangerousGetHandle(), true);
+            OpenFiles.Add(handle, file);
+            return handle;
         }
 
         public static DiskGeometry smethod_3(SafeFileHandle handle)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32.SafeHandles;
 using ns1;
 
 namespace App.Core
@@ -138,10 +139,16 @@ namespace App.Core
             return ((MemoryStream)Stream).ToArray();
         }
 
+        /// <summary>
+        /// A file stream's handle is closed with it, also when the stream was made from a handle.
+        /// </summary>
         public virtual void Close()
         {
             if (!IsOpen) return;
+            FileStream file = Stream as FileStream;
+            SafeFileHandle handle = (file != null) ? file.SafeFileHandle : null;
             if (Stream != null) Stream.Close();
+            if (handle != null && !handle.IsClosed) handle.Close();
             IsOpen = false;
         }
 
