@@ -83,6 +83,8 @@ namespace Fatx
 			// create, truncate or open a directory item.
 			if (File != null && File.Attribute == FatxItem.ItemAttribute.Directory)
 				throw new Exception("FATXStream: Invalid file specified. It is a directory.");
+			// Truncate and Append go through SetLength and Length, which need an open stream.
+			IsOpen = true;
 			switch (mode)
 			{
 				case FileMode.CreateNew:
@@ -137,7 +139,6 @@ namespace Fatx
 			// From here on, other streams opened on this item are limited by this stream's share
 			// level. Close puts ReadWrite back so that later opens are allowed again.
 			File.ShareMode = fileShare;
-			IsOpen = true;
 			return;
 		}
 
@@ -160,6 +161,7 @@ namespace Fatx
 			fileShare = share;
 			device = parentDevice;
 			File = item;
+			IsOpen = true;
 			switch (mode)
 			{
 				case FileMode.CreateNew:
@@ -194,7 +196,6 @@ namespace Fatx
 			}
 			item.Open();
 			item.ShareMode = fileShare;
-			IsOpen = true;
 			return;
 		}
 
@@ -354,7 +355,7 @@ namespace Fatx
 					this.Position += Position;
 					break;
 				case SeekOrigin.End:
-					this.Position -= Position;
+					this.Position = Length - Position;
 					break;
 			}
 			return Position;

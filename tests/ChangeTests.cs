@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Fatx;
+using Xunit;
+
+public class ChangeTests
+{
+    private const string Root = @"Content Partition:";
+
+    private static byte[] Pattern(int length, int seed)
+    {
+        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
+    }
+
+    private static FatxDevice Open(string path)
+    {
+        FatxDevice device = new FatxDevice(FatxUtilities.GetDeviceInfoFromFile(path));
+        device.ReadDevice();
+        return device;
+    }
+
+    [Fact]
+    public void CreatesFilesAndFoldersThatANewDeviceReadsBack()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.MemoryUnit(folder, image => image.AddDirectory(image.Root, "Content"));
+            uint free;
+            using (FatxDevice device = Open(path))
+            {
+                FatxPartition partition = device.Partitions[0];
+                free = partition.FreeClusterCount;
+                FatxItem top = device.CreateFile(Root + @"\top.txt");
+                Assert.Equal(@"Content Partition:\top.txt", top.FullPath);
+                FatxItem nested = device.CreateFolder(Root + @"\Content\Nested");
+                FatxItem inner = device.CreateFile(Root + @"\Content\Nested\inner.bin");
+                Assert.Same(nested, inner.ParentDirectory);
+                FatxItem byParent = device.CreateFolder(partition.RootDirectory, "ByParent");
+                device.CreateFile(byParent, "child");
+                Assert.Equal(free - 2, partition.FreeClusterCount);
+                Assert.True(device.FileExists(Root + @"\Content\Nested\inner.bin"));
+
+                Assert.Contains("TOP.TXT already exists in Content Partition", Assert.Throws<Exception>(() => device.CreateFile(Root + @"\TOP.TXT")).Message);
+                Assert.Contains("is not a valid FATX name", Assert.Throws<Exception>(() => device.CreateFile(Root + @"\bad*name")).Message);
+                Assert.Contains("is not a directory", Assert.Throws<Exception>(() => device.CreateFile(top, "x")).Message);
+                Assert.Contains("Invalid location", Assert.Throws<Exception>(() => device.CreateFolder(@"Nowhere:\x")).Message);
+                device.DeleteItem(byParent.FullPath + @"\child");
+                device.DeleteItem(byParent);
+                Assert.Contains("is deleted", Assert.Throws<Exception>(() => device.CreateFolder(byParent, "x")).Message);
+            }
+            using (FatxDevice device = Open(path))
+            {
+                Assert.Equal(new[] { "Content", "top.txt" }, device.GetItemsFromParent(device.Partitions[0].RootDirectory).Select(i => i.Name));
+                Assert.Equal(FatxItem.ItemAttribute.Directory, device.GetItemFromLocation(Root + @"\Content\Nested").Attribute);
+                Assert.Equal(0u, device.GetFileFromLocation(Root + @"\Content\Nested\inner.bin").Size);
+                Assert.Equal(free - 1, device.Partitions[0].FreeClusterCount);
+            }
+        }
+    }
+
+    [Fact]
+    public void FoldersGrowByAClusterAndStopAtTheItemCap()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.PartitionFile(folder, image => { }, 0x200000, 8);
+            using (FatxDevice device = Open(path))
+            {
+                FatxPartition partition = device.Partitions[0];
+                FatxItem full = device.CreateFolder(@"Data Partition:\Full");
+                for (int i = 0; i < 64; i++) device.CreateFile(full, "f" + i);
+                Assert.Single(full.ClusterChain);
+                device.CreateFile(full, "f64");
+                Assert.Equal(2, full.ClusterChain.Count);
+
+                FatxItem smart = device.CreateFolder(@"Data Partition:\Smart", true);
+                Assert.Equal(64, smart.ClusterChain.Count);
+                Assert.Equal(Enumerable.Range((int)smart.FirstDataCluster, 64).Select(c => (uint)c), smart.ClusterChain);
+                for (int i = 0; i < 4096; i++) device.CreateFile(smart, "s" + i);
+                Assert.Contains("maximum amount of allowed items (4096)", Assert.Throws<Exception>(() => device.CreateFile(smart, "one more")).Message);
+            }
+            using (FatxDevice device = Open(path))
+            {
+                Assert.Equal(65, device.GetItemsFromLocation(@"Data Partition:\Full").Count);
+                Assert.Equal(4096, device.GetItemsFromLocation(@"Data Partition:\Smart").Count);
+            }
+        }
+    }
+
+    [Fact]
+    public void WritesGrowAndShrinkFilesThroughTheDeviceAndStreams()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.MemoryUnit(folder, image => image.AddFile(image.Root, "old.bin", Pattern(100, 1)));
+            byte[] expected = Pattern(40000, 5);
+            uint free;
+            using (FatxDevice device = Open(path))
+            {
+                FatxPartition partition = device.Partitions[0];
+                free = partition.FreeClusterCount;
+                FatxItem file = device.CreateFile(Root + @"\data.bin");
+                device.WriteFileBytes(file, 0, expected, 0, 30000);
+                device.WriteFileBytes(Root + @"\data.bin", 30000, expected, 30000, 10000);
+                Assert.Equal(40000u, file.Size);
+                Assert.Equal(free - 3, partition.FreeClusterCount);
+                device.WriteFileBytes(file, 16380, Pattern(8, 9), 0, 8);
+                Array.Copy(Pattern(8, 9), 0, expected, 16380, 8);
+                device.SetFileSize(file, 16384);
+                Assert.Equal(free - 1, partition.FreeClusterCount);
+                device.SetFileSize(Root + @"\data.bin", 40000);
+                device.WriteFileBytes(file, 16384, expected, 16384, 40000 - 16384);
+                Assert.Equal(free - 3, partition.FreeClusterCount);
+            }
+            using (FatxDevice device = Open(path))
+            {
+                byte[] read = new byte[40000];
+                device.ReadFileBytes(Root + @"\data.bin", 0, ref read, 0, read.Length);
+                Assert.Equal(expected, read);
+                Assert.Equal(free - 3, device.Partitions[0].FreeClusterCount);
+            }
+        }
+    }
+
+    [Fact]
+    public void StreamsOpenInEachModeAndStampTheirWrites()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.MemoryUnit(folder, image => image.AddFile(image.Root, "old.bin", Pattern(100, 1)));
+            using (FatxDevice device = Open(path))
+            {
+                DateTime before = device.GetFileFromLocation(Root + @"\old.bin").LastWriteTime;
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\old.bin", FileMode.Append))
+                {
+                    Assert.Equal(100L, stream.Position);
+                    stream.WriteByte(0xAA);
+                }
+                FatxItem old = device.GetFileFromLocation(Root + @"\old.bin");
+                Assert.Equal(101u, old.Size);
+                Assert.True(old.LastWriteTime > before);
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\old.bin", FileMode.Truncate))
+                {
+                    Assert.Equal(0L, stream.Length);
+                    stream.Write(Pattern(20000, 3), 0, 20000);
+                    stream.SetLength(17000);
+                    Assert.Equal(17000L, stream.Length);
+                }
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\new.bin", FileMode.CreateNew))
+                {
+                    stream.Write(Pattern(10, 4), 0, 10);
+                }
+                Assert.Contains("new.bin already exists", Assert.Throws<Exception>(() => new FatxFileStream(device, Root + @"\new.bin", FileMode.CreateNew)).Message);
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\new.bin", FileMode.Create))
+                {
+                    Assert.Equal(0L, stream.Length);
+                    stream.Write(Pattern(5, 6), 0, 5);
+                }
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\other.bin", FileMode.OpenOrCreate))
+                {
+                    stream.Write(Pattern(3, 7), 0, 3);
+                }
+                using (FatxFileStream stream = new FatxFileStream(device, Root + @"\other.bin", FileMode.OpenOrCreate))
+                {
+                    Assert.Equal(3L, stream.Length);
+                    stream.Seek(1, SeekOrigin.End);
+                    Assert.Equal(2L, stream.Position);
+                }
+                Assert.Contains("not supported in this constructor", Assert.Throws<Exception>(() => new FatxFileStream(device, old, FileMode.Create)).Message);
+            }
+            using (FatxDevice device = Open(path))
+            {
+                Func<string, byte[]> read = name =>
+                {
+                    using (FatxFileStream stream = new FatxFileStream(device, Root + @"\" + name, FileMode.Open, FileAccess.Read))
+                    {
+                        MemoryStream copy = new MemoryStream();
+                        stream.CopyTo(copy);
+                        return copy.ToArray();
+                    }
+                };
+                Assert.Equal(Pattern(17000, 3), read("old.bin"));
+                Assert.Equal(Pattern(5, 6), read("new.bin"));
+                Assert.Equal(Pattern(3, 7), read("other.bin"));
+            }
+        }
+    }
+}
