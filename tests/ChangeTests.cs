@@ -188,4 +188,87 @@ public class ChangeTests
             }
         }
     }
+
+    [Fact]
+    public void RenamesMovesAndUpdatesItems()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.MemoryUnit(folder, image =>
+            {
+                FatxImage.Dir a = image.AddDirectory(image.Root, "A");
+                image.AddDirectory(image.Root, "B");
+                image.AddFile(a, "one.txt", Pattern(50, 1));
+                image.AddFile(image.Root, "two.txt", Pattern(60, 2));
+            });
+            using (FatxDevice device = Open(path))
+            {
+                device.RenameItem(Root + @"\A\one.txt", "first.txt");
+                Assert.Equal(@"Content Partition:\A\first.txt", device.GetFileFromLocation(Root + @"\A\first.txt").FullPath);
+                Assert.Contains("is not a valid FATX name", Assert.Throws<Exception>(() => device.RenameItem(Root + @"\A\first.txt", "a|b")).Message);
+                device.MoveItem(Root + @"\A\first.txt", Root + @"\B\first.txt");
+                device.MoveItem(device.GetItemFromLocation(Root + @"\two.txt"), device.GetDirectoryFromLocation(Root + @"\A"));
+                device.MoveItem(Root + @"\B", Root + @"\A\B");
+                FatxItem moved = device.GetFileFromLocation(Root + @"\A\B\first.txt");
+                Assert.Equal(@"Content Partition:\A\B\first.txt", moved.FullPath);
+                device.MoveItem(moved, null);
+                Assert.Null(device.GetItemFromLocation(Root + @"\A\B\first.txt"));
+                FatxItem two = device.GetFileFromLocation(Root + @"\A\two.txt");
+                two.LastWriteTime = new DateTime(2020, 2, 3, 4, 5, 6);
+                device.UpdateItem(two);
+                Assert.Contains("cannot be moved", Assert.Throws<Exception>(() => device.MoveItem((FatxItem)null, null)).Message);
+            }
+            using (FatxDevice device = Open(path))
+            {
+                FatxItem root = device.Partitions[0].RootDirectory;
+                Assert.Equal(new[] { "A", "first.txt" }, device.GetItemsFromParent(root).Select(i => i.Name));
+                Assert.Equal(new[] { "two.txt", "B" }, device.GetItemsFromLocation(Root + @"\A").Select(i => i.Name).OrderByDescending(n => n));
+                Assert.Empty(device.GetItemsFromLocation(Root + @"\A\B"));
+                byte[] data = new byte[50];
+                device.ReadFileBytes(Root + @"\first.txt", 0, ref data, 0, 50);
+                Assert.Equal(Pattern(50, 1), data);
+                Assert.Equal(new DateTime(2020, 2, 3, 4, 5, 6), device.GetFileFromLocation(Root + @"\A\two.txt").LastWriteTime);
+            }
+        }
+    }
+
+    [Fact]
+    public void DeletesGiveTheirClustersBackAndLeaveDeletedEntries()
+    {
+        using (TempFolder folder = new TempFolder())
+        {
+            string path = Devices.MemoryUnit(folder, image =>
+            {
+                FatxImage.Dir a = image.AddDirectory(image.Root, "A");
+                FatxImage.Dir b = image.AddDirectory(a, "B");
+                image.AddFile(b, "deep.bin", Pattern(40000, 1));
+                image.AddFile(a, "flat.bin", Pattern(20000, 2));
+                image.AddFile(image.Root, "lone.bin", Pattern(100, 3));
+            });
+            using (FatxDevice device = Open(path))
+            {
+                FatxPartition partition = device.Partitions[0];
+                uint free = partition.FreeClusterCount;
+                long count = 0;
+                Assert.Equal(60000L, device.CalculateFolderSize(device.GetDirectoryFromLocation(Root + @"\A"), ref count));
+                Assert.Equal(3L, count);
+                device.DeleteItem(Root + @"\lone.bin");
+                Assert.Equal(free + 1, partition.FreeClusterCount);
+                Assert.Contains("still has children", Assert.Throws<Exception>(() => device.DeleteItem(Root + @"\A")).Message);
+                device.DeleteFolderRecursive(Root + @"\A");
+                Assert.Equal(free + 8, partition.FreeClusterCount);
+                Assert.Empty(device.GetItemsFromParent(partition.RootDirectory));
+                Assert.Equal(new[] { "A", "lone.bin" }, device.GetItemsFromParent(partition.RootDirectory, true).Select(i => i.Name));
+            }
+            using (FatxDevice device = Open(path))
+            {
+                FatxPartition partition = device.Partitions[0];
+                Assert.Equal(partition.ClusterCount - 1, partition.FreeClusterCount);
+                Assert.Empty(device.GetItemsFromParent(partition.RootDirectory));
+                Assert.True(device.GetItemsFromParent(partition.RootDirectory, true).All(i => i.IsDeleted));
+                FatxItem a = device.GetItemsFromParent(partition.RootDirectory, true)[0];
+                Assert.Equal(new[] { "B", "flat.bin" }, device.GetItemsFromParent(a, true).Select(i => i.Name));
+            }
+        }
+    }
 }

@@ -85,19 +85,19 @@ namespace Fatx
         public DateTime CreationTime
         {
             get { return creationTime; }
-            internal set { creationTime = value; }
+            set { creationTime = value; }
         }
 
         public DateTime LastWriteTime
         {
             get { return lastWriteTime; }
-            internal set { lastWriteTime = value; }
+            set { lastWriteTime = value; }
         }
 
         public DateTime LastAccessTime
         {
             get { return lastAccessTime; }
-            internal set { lastAccessTime = value; }
+            set { lastAccessTime = value; }
         }
 
         public bool IsDeleted

@@ -691,7 +691,11 @@ namespace Fatx
 				cache.CachedItems.Insert(file.Index, file);
 			}
 			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(destination, out wasInstantiated)];
-			deviceDirectoryCache.CachedItems.Insert(file.Index, file);
+			// As in CreateItem, a list created just now already holds the moved item.
+			if (!wasInstantiated)
+			{
+				deviceDirectoryCache.CachedItems.Insert(file.Index, file);
+			}
 			int previousParentIndex = Cache.FindDirectoryCache(previousParent, out wasInstantiated);
 			CacheTypes.DirectoryCache previousParentCache = Cache.Directories[previousParentIndex];
 			foreach (CacheTypes.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
