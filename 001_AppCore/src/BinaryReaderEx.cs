@@ -61,6 +61,15 @@ namespace App.Core
             return BitConverter.ToUInt32(ReadBytesEndian(4, endianType), 0);
         }
 
+        /// <summary>
+        /// A 3-byte unsigned value, as content packages store block numbers.
+        /// </summary>
+        public uint ReadUInt24(EndianTypes endianType)
+        {
+            byte[] data = ReadBytesEndian(3, endianType);
+            return (uint)(data[0] | (data[1] << 8) | (data[2] << 16));
+        }
+
         public new long ReadInt64()
         {
             return BitConverter.ToInt64(ReadBytesEndian(8, EndianType), 0);

@@ -57,6 +57,11 @@ namespace App.Core
             WriteEndian(BitConverter.GetBytes(value), EndianType);
         }
 
+        public void WriteUInt24(uint value, EndianTypes endianType)
+        {
+            WriteEndian(new[] { (byte)value, (byte)(value >> 8), (byte)(value >> 16) }, endianType);
+        }
+
         public new void Write(long value)
         {
             WriteEndian(BitConverter.GetBytes(value), EndianType);

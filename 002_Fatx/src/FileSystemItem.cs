@@ -186,11 +186,11 @@ namespace Fatx
             Attribute = ((b >> 7) & 1) == 1 ? ItemKind.Folder : ItemKind.File;
             IsContiguous = ((b >> 6) & 1) == 1;
 
-            ValidDataBlocks = reader.ReadUInt32(EndianTypes.BigEndian);
-            AllocationBlocks = reader.ReadUInt32(EndianTypes.BigEndian);
-            FirstBlockNumber = reader.ReadUInt32(EndianTypes.BigEndian);
-            // The fields before this are read big-endian explicitly; this and the following reads
-            // use the reader's default order.
+            ValidDataBlocks = reader.ReadUInt24(EndianTypes.LittleEndian);
+            AllocationBlocks = reader.ReadUInt24(EndianTypes.LittleEndian);
+            FirstBlockNumber = reader.ReadUInt24(EndianTypes.LittleEndian);
+            // The three block numbers are 3-byte little-endian values; this and the following
+            // reads use the reader's default order.
             DirectoryIndex = reader.ReadInt16();
 
             // Next four bytes are either the start and end bound of a directory
