@@ -4,21 +4,10 @@ using System.IO;
 using System.Linq;
 using Fatx;
 using Xunit;
+using static Devices;
 
 public class BackupAndDiagnosticsTests
 {
-    private static byte[] Pattern(int length, int seed)
-    {
-        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
-    }
-
-    private static FatxDevice Open(string path)
-    {
-        FatxDevice device = new FatxDevice(FatxUtilities.GetDeviceInfoFromFile(path));
-        device.ReadDevice();
-        return device;
-    }
-
     [Fact]
     public void EachBackupCopiesItsRegionAndEachRestoreWritesItBack()
     {

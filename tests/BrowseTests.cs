@@ -5,15 +5,12 @@ using System.Linq;
 using System.Text;
 using Fatx;
 using Xunit;
+using static Devices;
 
 public class BrowseTests
 {
     private const string Root = @"Content Partition:";
 
-    private static byte[] Pattern(int length, int seed)
-    {
-        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
-    }
 
     /// <summary>
     /// A memory unit whose Content Partition holds Content\0000\save.dat (3 clusters), a folder

@@ -5,22 +5,13 @@ using System.Linq;
 using System.Text;
 using Fatx;
 using Xunit;
+using static Devices;
 
 public class ChangeTests
 {
     private const string Root = @"Content Partition:";
 
-    private static byte[] Pattern(int length, int seed)
-    {
-        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
-    }
 
-    private static FatxDevice Open(string path)
-    {
-        FatxDevice device = new FatxDevice(FatxUtilities.GetDeviceInfoFromFile(path));
-        device.ReadDevice();
-        return device;
-    }
 
     [Fact]
     public void CreatesFilesAndFoldersThatANewDeviceReadsBack()

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Fatx;
 using Xunit;
+using static Devices;
 
 public class DeviceReadTests
 {
@@ -12,12 +13,6 @@ public class DeviceReadTests
     {
     }
 
-    private static FatxDevice Open(string path)
-    {
-        FatxDevice device = new FatxDevice(FatxUtilities.GetDeviceInfoFromFile(path));
-        device.ReadDevice();
-        return device;
-    }
 
     [Fact]
     public void GetDeviceInfoFromFileIdentifiesEachLayout()

@@ -13,6 +13,18 @@ public static class Devices
     public const long HddContentOffset = 0x130EB0000;
     public const long MemoryUnitContentOffset = 0x7FF000;
 
+    public static byte[] Pattern(int length, int seed)
+    {
+        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
+    }
+
+    public static Fatx.FatxDevice Open(string path)
+    {
+        Fatx.FatxDevice device = new Fatx.FatxDevice(Fatx.FatxUtilities.GetDeviceInfoFromFile(path));
+        device.ReadDevice();
+        return device;
+    }
+
     public static void Image(string path, long length, Action<FileStream> layout)
     {
         using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))

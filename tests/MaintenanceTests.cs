@@ -4,16 +4,10 @@ using System.Linq;
 using System.Text;
 using Fatx;
 using Xunit;
+using static Devices;
 
 public class MaintenanceTests
 {
-    private static FatxDevice Open(string path)
-    {
-        FatxDevice device = new FatxDevice(FatxUtilities.GetDeviceInfoFromFile(path));
-        device.ReadDevice();
-        return device;
-    }
-
     private static byte[] ReadRaw(string path, long position, int count)
     {
         using (FileStream file = File.OpenRead(path))

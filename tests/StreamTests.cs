@@ -5,14 +5,10 @@ using System.Linq;
 using App.Core;
 using ns1;
 using Xunit;
+using static Devices;
 
 public class StreamTests
 {
-    private static byte[] Pattern(int length, int seed)
-    {
-        return Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
-    }
-
     [Fact]
     public void MultiFileStreamReadsAndWritesAcrossFileBoundaries()
     {
