@@ -68,14 +68,6 @@ public sealed class FatxImage
         Write(TableOffset + cluster * (Fat32 ? 4L : 2L), Fat32 ? entry : entry.Skip(2).ToArray());
     }
 
-    public uint GetEntry(uint cluster)
-    {
-        byte[] entry = new byte[4];
-        Stream.Position = TableOffset + cluster * (Fat32 ? 4L : 2L);
-        Stream.Read(entry, Fat32 ? 0 : 2, Fat32 ? 4 : 2);
-        return BitConverter.ToUInt32(entry.Reverse().ToArray(), 0);
-    }
-
     /// <summary>
     /// The next count clusters after those already taken; skip leaves clusters free before them.
     /// </summary>
@@ -93,14 +85,6 @@ public sealed class FatxImage
         {
             SetEntry(clusters[i], i + 1 < clusters.Length ? clusters[i + 1] : End);
         }
-    }
-
-    public byte[] ReadCluster(uint cluster)
-    {
-        byte[] data = new byte[ClusterSize];
-        Stream.Position = FileArea + (cluster - 1L) * ClusterSize;
-        Stream.Read(data, 0, data.Length);
-        return data;
     }
 
     private Dir NewDirectory(uint[] clusters)
