@@ -30,6 +30,13 @@ public class CipherTests
             Assert.Equal(data, reader.Decrypt(cipherText));
             Assert.Null(reader.EncryptFrom(data, data.Length));
         }
+        using (AesCipher changed = new AesCipher(new byte[16], iv))
+        {
+            changed.Key = key;
+            Assert.Equal(cipherText, changed.Encrypt(data));
+            changed.InitializationVector = new byte[16];
+            Assert.Equal(new AesCipher(key, new byte[16]).Encrypt(data), changed.Encrypt(data));
+        }
     }
 }
 

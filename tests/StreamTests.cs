@@ -38,6 +38,9 @@ public class StreamTests
                 Assert.Equal(0x01020304u, stream.Reader.ReadUInt32());
                 Assert.Equal((ushort)0xA0B0, stream.Reader.ReadUInt16());
                 new byte[] { 1, 2, 3, 4, 0xA0, 0xB0 }.CopyTo(whole, 0);
+                stream.Seek(0);
+                Assert.Equal(whole.Take(3072).ToArray(), stream.Reader.ReadBytes(3072));
+                Assert.Equal(whole[3072], stream.Reader.ReadByte());
 
                 Assert.Contains("sector aligned", Assert.Throws<Exception>(() => stream.Seek(100)).Message);
                 Assert.Contains("greater than or equal to 0", Assert.Throws<Exception>(() => stream.Seek(-512)).Message);

@@ -6,8 +6,8 @@ namespace App.Core
     public sealed class AesCipher : IDisposable
     {
         private readonly AesManaged aes;
-        private readonly ICryptoTransform encryptor;
-        private readonly ICryptoTransform decryptor;
+        private ICryptoTransform encryptor;
+        private ICryptoTransform decryptor;
         private bool disposed;
 
         public AesCipher(CipherMode mode = CipherMode.CBC)
@@ -79,6 +79,8 @@ namespace App.Core
             set
             {
                 this.aes.Key = value;
+                this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
+                this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
             }
         }
 
@@ -91,6 +93,8 @@ namespace App.Core
             set
             {
                 this.aes.IV = value;
+                this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
+                this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
             }
         }
 

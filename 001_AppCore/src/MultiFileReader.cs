@@ -24,6 +24,11 @@ namespace App.Core
             return _MultiFileIO.ReadInternal(Data, Offset, Count);
         }
 
+        public override byte ReadByte()
+        {
+            return ReadBytes(1)[0];
+        }
+
         public override byte[] ReadBytes(int Count)
         {
             var data = new byte[Count];
