@@ -72,9 +72,12 @@ public class ChangeTests
                 Assert.Equal(Enumerable.Range((int)smart.FirstDataCluster, 64).Select(c => (uint)c), smart.ClusterChain);
                 for (int i = 0; i < 4096; i++) device.CreateFile(smart, "s" + i);
                 Assert.Contains("maximum amount of allowed items (4096)", Assert.Throws<Exception>(() => device.CreateFile(smart, "one more")).Message);
+                for (int i = 0; i < 63; i++) device.CreateFile(partition.RootDirectory, "r" + i);
+                Assert.Equal(2, partition.RootDirectory.ClusterChain.Count);
             }
             using (FatxDevice device = Open(path))
             {
+                Assert.Equal(65, device.GetItemsFromParent(device.Partitions[0].RootDirectory).Count);
                 Assert.Equal(65, device.GetItemsFromLocation(@"Data Partition:\Full").Count);
                 Assert.Equal(4096, device.GetItemsFromLocation(@"Data Partition:\Smart").Count);
             }
@@ -220,6 +223,9 @@ public class ChangeTests
                 Assert.Equal(Pattern(50, 1), data);
                 Assert.Equal(new DateTime(2020, 2, 3, 4, 5, 6), device.GetFileFromLocation(Root + @"\A\two.txt").LastWriteTime);
             }
+            byte[] bytes = File.ReadAllBytes(path);
+            using (FatxDevice device = Open(path)) device.UpdateItem(device.Partitions[0].RootDirectory);
+            Assert.Equal(bytes, File.ReadAllBytes(path));
         }
     }
 

@@ -36,6 +36,7 @@ public class MaintenanceTests
             string path = Devices.MemoryUnit(folder, image => { });
             using (FatxDevice device = Open(path))
             {
+                device.SetName("Memory Unit 0123456789ABC");
                 device.SetName("Travel Unit");
                 Assert.Equal("Travel Unit", device.Information.Name);
                 Assert.Contains("less than or equal to 26", Assert.Throws<Exception>(() => device.SetName(new string('n', 27))).Message);

@@ -496,7 +496,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.SetName: Invalid name specified. It must be less than or equal to 26 characters in length.");
             }
-            using (FatxFileStream nameStream = new FatxFileStream(this, "Content Partition:\\name.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+            using (FatxFileStream nameStream = new FatxFileStream(this, "Content Partition:\\name.txt", FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
             {
                 using (DiskStreamBase nameWriter = new DiskStreamBase(nameStream, EndianTypes.BigEndian))
                 {

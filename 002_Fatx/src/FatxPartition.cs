@@ -752,6 +752,11 @@ namespace Fatx
 
 		internal void WriteItemEntry(FatxItem file)
 		{
+			// A partition's root has no entry on disk, so nothing is written for it.
+			if (file.IsSameItem(RootDirectory))
+			{
+				return;
+			}
 			byte[] data = new byte[512];
 			// Entries are 64 bytes each, and clusters are numbered from 1, so cluster N starts at
 			// FileAreaOffset + (N - 1) * ClusterSize. The 512-byte buffer is read around that
