@@ -100,21 +100,24 @@ public class BackupAndDiagnosticsTests
     {
         using (TempFolder folder = new TempFolder())
         {
-            string path = Devices.MemoryUnit(folder, image => image.AddFile(image.Root, "lost.bin", Pattern(40000, 3), image.Take(3), true));
+            string path = Devices.MemoryUnit(folder, image =>
+            {
+                uint[] clusters = image.AddFile(image.Root, "lost.bin", Pattern(40000, 3), image.Take(3), true);
+                image.AddFile(image.Root, "last.bin", Pattern(100, 4), new[] { clusters[2] });
+            });
             using (FatxDevice device = Open(path))
             {
-                FatxItem lost = device.GetItemsFromParent(device.Partitions[0].RootDirectory, true).Single();
-                Assert.True(lost.IsDeleted);
+                FatxItem lost = device.GetItemsFromParent(device.Partitions[0].RootDirectory, true).Single(i => i.IsDeleted);
                 Assert.Contains("is deleted", Assert.Throws<Exception>(() => FragmentationDiagnostics.CalculateFragmentation(lost)).Message);
-                FragmentationDiagnostics.RecoveryEstimate untouched = FragmentationDiagnostics.EstimateItemRecovery(lost);
-                Assert.Equal(new uint[] { 2, 0, 0 }, untouched.ActualAllocation);
-                Assert.Empty(untouched.TakenClusterIndexes);
+                FragmentationDiagnostics.RecoveryEstimate lastReused = FragmentationDiagnostics.EstimateItemRecovery(lost);
+                Assert.Equal(new uint[] { 2, 0, 0, 0xFFFF }, lastReused.ActualAllocation);
+                Assert.Equal(new[] { 2 }, lastReused.TakenClusterIndexes);
 
                 device.WriteFileBytes(device.CreateFile(@"Content Partition:\new.bin"), 0, new byte[100], 0, 100);
                 Assert.Equal(2u, device.GetFileFromLocation(@"Content Partition:\new.bin").FirstDataCluster);
                 FragmentationDiagnostics.RecoveryEstimate reused = FragmentationDiagnostics.EstimateItemRecovery(lost);
-                Assert.Equal(new[] { 1 }, reused.TakenClusterIndexes);
-                Assert.Equal(@"(1/3) - Content Partition:\lost.bin", reused.ToString());
+                Assert.Equal(new[] { 0, 2 }, reused.TakenClusterIndexes);
+                Assert.Equal(@"(2/3) - Content Partition:\lost.bin", reused.ToString());
             }
         }
     }

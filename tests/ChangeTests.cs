@@ -116,6 +116,23 @@ public class ChangeTests
                 Assert.Equal(expected, read);
                 Assert.Equal(free - 3, device.Partitions[0].FreeClusterCount);
             }
+            string big = Devices.PartitionFile(folder, image =>
+            {
+                uint[] clusters = image.Take(40960);
+                image.Chain(clusters);
+                image.Root.AddEntry("big.bin", 0, clusters[0], 0xA0000000);
+            }, 0xC0000000, 128);
+            using (FatxDevice device = Open(big))
+            {
+                FatxItem file = device.GetFileFromLocation(@"Data Partition:\big.bin");
+                foreach (long at in new[] { 0L, 0x50000000L, 0xA0000000L - 512 })
+                {
+                    byte[] read = new byte[512];
+                    device.WriteFileBytes(file, at, Pattern(512, 7), 0, 512);
+                    device.ReadFileBytes(file, at, ref read, 0, 512);
+                    Assert.Equal(Pattern(512, 7), read);
+                }
+            }
         }
     }
 

@@ -711,7 +711,7 @@ namespace Fatx
             }
             if (useExpectedLength)
             {
-                int remaining = item.ExpectedClusterCount - 1;
+                int remaining = item.ExpectedClusterCount;
                 if (item.IsContiguous)
                 {
                     while (remaining > 0)

@@ -771,7 +771,7 @@ namespace Fatx
                 if (range.RangeEnd >= clusterIndex)
                 {
                     rangeClusters = (int)(range.RangeEnd - clusterIndex + 1L);
-                    rangeBytes = rangeClusters * file.ParentPartition.ClusterSize;
+                    rangeBytes = (long)rangeClusters * file.ParentPartition.ClusterSize;
                     chunkSize = (int)Math.Min(remaining, rangeBytes - clusterOffset - sectorOffset);
                     alignedSize = (chunkSize + sectorOffset + 512 - 1) / 512 * 512;
 
@@ -880,7 +880,7 @@ namespace Fatx
                 if (range.RangeEnd >= clusterIndex)
                 {
                     rangeClusters = (int)(range.RangeEnd - clusterIndex + 1L);
-                    rangeBytes = rangeClusters * file.ParentPartition.ClusterSize;
+                    rangeBytes = (long)rangeClusters * file.ParentPartition.ClusterSize;
                     chunkSize = (int)Math.Min(remaining, rangeBytes - clusterOffset - sectorOffset);
                     alignedSize = (chunkSize + sectorOffset + 512 - 1) / 512 * 512;
 

@@ -206,13 +206,13 @@ namespace Fatx
                 ActualAllocation = item.ParentPartition.AllocationTable.GetItemAllocation(item, out allocationStatus, true),
                 TakenClusterIndexes = new System.Collections.Generic.List<int>()
             };
-            // Starts at index 1, so the first cluster is never counted as taken; any nonzero entry
-            // after it counts as reused.
+            // The first cluster is followed by the table entry of each cluster in the item's range,
+            // so entry i + 1 belongs to cluster index i; any nonzero entry counts as reused.
             for (int i = 1; i < result.ActualAllocation.Count; i++)
             {
                 if (result.ActualAllocation[i] != 0u)
                 {
-                    result.TakenClusterIndexes.Add(i);
+                    result.TakenClusterIndexes.Add(i - 1);
                 }
             }
             return result;
