@@ -15,8 +15,7 @@ namespace App.Core
             this.aes = new AesManaged { Mode = mode };
             this.aes.GenerateKey();
             this.aes.GenerateIV();
-            this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
-            this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
+            this.CreateTransforms();
         }
 
         public AesCipher(byte[] key, CipherMode mode = CipherMode.CBC)
@@ -31,8 +30,7 @@ namespace App.Core
                 this.aes.GenerateKey();
             }
             this.aes.GenerateIV();
-            this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
-            this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
+            this.CreateTransforms();
         }
 
         public AesCipher(byte[] key, byte[] iv, CipherMode mode = CipherMode.CBC)
@@ -54,8 +52,7 @@ namespace App.Core
             {
                 this.aes.GenerateIV();
             }
-            this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
-            this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
+            this.CreateTransforms();
         }
 
         public bool IsDisposed
@@ -79,8 +76,7 @@ namespace App.Core
             set
             {
                 this.aes.Key = value;
-                this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
-                this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
+                this.CreateTransforms();
             }
         }
 
@@ -93,9 +89,14 @@ namespace App.Core
             set
             {
                 this.aes.IV = value;
-                this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
-                this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
+                this.CreateTransforms();
             }
+        }
+
+        private void CreateTransforms()
+        {
+            this.encryptor = this.aes.CreateEncryptor(this.aes.Key, this.aes.IV);
+            this.decryptor = this.aes.CreateDecryptor(this.aes.Key, this.aes.IV);
         }
 
         public byte[] Encrypt(byte[] data)
