@@ -44,15 +44,15 @@ public class EnvironmentTests
     }
 
     [Fact]
-    public void BitMathAlignsToPagesAndCountsZerosAboveTheHighestSetBit()
+    public void BitMathAlignsToPagesAndCountsTrailingZeros()
     {
         Assert.Equal(0x1000u, BitMath.AlignToPage(0x200));
         Assert.Equal(0x2000u, BitMath.AlignToPage(0x1001));
         Assert.Equal(0x1000u, BitMath.AlignToPage(0x1000));
         Assert.Equal(0u, BitMath.AlignToPage(0xFFFFF001));
-        Assert.Equal(27u, BitMath.CountTrailingZeros32(0x10));
-        Assert.Equal(17u, BitMath.CountTrailingZeros32(16384));
+        Assert.Equal(4u, BitMath.CountTrailingZeros32(0x10));
+        Assert.Equal(14u, BitMath.CountTrailingZeros32(16384));
         Assert.Equal(32u, BitMath.CountTrailingZeros32(0));
-        Assert.Equal(63UL, BitMath.CountTrailingZeros64(1));
+        Assert.Equal(9UL, BitMath.CountTrailingZeros64(0x8000000200));
     }
 }

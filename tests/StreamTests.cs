@@ -41,6 +41,13 @@ public class StreamTests
                 stream.Seek(0);
                 Assert.Equal(whole.Take(3072).ToArray(), stream.Reader.ReadBytes(3072));
                 Assert.Equal(whole[3072], stream.Reader.ReadByte());
+                stream.Seek(1024);
+                stream.Seek(512, SeekOrigin.Current);
+                Assert.Equal(1536L, stream.Position);
+                Assert.Equal(whole.Skip(1536).Take(4).ToArray(), stream.Reader.ReadBytes(4));
+                stream.Seek(-1024, SeekOrigin.End);
+                Assert.Equal(2560L, stream.Position);
+                Assert.Equal(whole.Skip(2560).Take(4).ToArray(), stream.Reader.ReadBytes(4));
 
                 Assert.Contains("sector aligned", Assert.Throws<Exception>(() => stream.Seek(100)).Message);
                 Assert.Contains("greater than or equal to 0", Assert.Throws<Exception>(() => stream.Seek(-512)).Message);

@@ -153,7 +153,7 @@ namespace App.Core
         /// </summary>
         public static string BuildDateText
         {
-            get { return BuildDate.ToString("MMMM dd, yyyy - HH tt"); }
+            get { return BuildDate.ToString("MMMM dd, yyyy - hh tt"); }
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace App.Core
         }
 
         /// <summary>
-        /// Each set bit resets the count, so the result counts zeros above the highest set bit:
-        /// 0x10 in 32 bits gives 27, and zero gives bitCount.
+        /// Counts zeros from bit 0 up to the lowest set bit: 0x10 gives 4, and zero gives bitCount.
         /// </summary>
         private static ulong CountZeroBits(ulong value, int bitCount)
         {
@@ -35,7 +34,7 @@ namespace App.Core
                 }
                 else
                 {
-                    num = 0L;
+                    break;
                 }
             }
             return num;

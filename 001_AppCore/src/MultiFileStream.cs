@@ -29,10 +29,19 @@ namespace App.Core
 
             // Get file IO instances of all the locations specified
             _FileIos = new List<DiskStreamBase>(multi_list_of_file_locations.Count);
-            foreach (var f in multi_list_of_file_locations.Select(
-                fi => new DiskStreamBase(new FileStream(DeviceInterop.CreateFile(fi, DeviceInterop.FileAccessMode.GenericReadWrite, DeviceInterop.FileShareMode.Read, IntPtr.Zero, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.RandomAccess | DeviceInterop.FileFlags.WriteThrough, IntPtr.Zero), FileAccess.ReadWrite), multi_endian_type)))
+            try
             {
-                _FileIos.Add(f);
+                foreach (var f in multi_list_of_file_locations.Select(
+                    fi => new DiskStreamBase(new FileStream(DeviceInterop.CreateFile(fi, DeviceInterop.FileAccessMode.GenericReadWrite, DeviceInterop.FileShareMode.Read, IntPtr.Zero, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.RandomAccess | DeviceInterop.FileFlags.WriteThrough, IntPtr.Zero), FileAccess.ReadWrite), multi_endian_type)))
+                {
+                    _FileIos.Add(f);
+                }
+            }
+            catch
+            {
+                // A file that cannot be opened closes the ones opened before it.
+                _FileIos.ForEach(f => f.Close());
+                throw;
             }
 
             // Set up the FileIO instances with the overridden reader/writer
@@ -179,6 +188,9 @@ namespace App.Core
 
         public override void Seek(long long_0, SeekOrigin seekOrigin)
         {
+            // A current- or end-relative offset is turned into the overall position first.
+            if (seekOrigin == SeekOrigin.Current) long_0 += Position;
+            else if (seekOrigin == SeekOrigin.End) long_0 += Length;
             // Positions must be multiples of 0x200 (512 bytes). The alignment check runs first, so
             // a negative unaligned value gets the alignment message.
             if (long_0 % 0x200 != 0) throw new Exception("MultiFileIO.SetPosition: Invalid position specified. It must be sector aligned and greater than or equal to 0.");
@@ -197,7 +209,7 @@ namespace App.Core
 
             // Set the new FileIO node and its new local position
             _FileIosIndex = index;
-            _FileIos[index].Seek(tempPosition, seekOrigin);
+            _FileIos[index].Seek(tempPosition, SeekOrigin.Begin);
             _FileIosOffset = long_0 - tempPosition;
         }
 

@@ -26,6 +26,7 @@ namespace App.Core
                 this.Geometry = DeviceInterop.smethod_3(this.Handle);
                 if (this.Geometry.BytesPerSector != 0x200)
                 {
+                    fileHandle.Close();
                     throw new Exception("DeviceIO: Unsupported sector size: " + this.Geometry.BytesPerSector);
                 }
                 this.length = DeviceInterop.GetDiskSize(this.Handle);

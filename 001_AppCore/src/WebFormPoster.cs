@@ -22,9 +22,7 @@ namespace App.Core
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.Append(parameters[0]);
-                // The caller's list loses its first entry on each call.
-                parameters.RemoveAt(0);
-                parameters.ForEach(parameter => stringBuilder.Append("&" + parameter));
+                parameters.GetRange(1, parameters.Count - 1).ForEach(parameter => stringBuilder.Append("&" + parameter));
                 // Entries are joined exactly as given, so each must already be URL-encoded; ASCII
                 // turns any other character into '?'.
                 byte[] bytes = Encoding.ASCII.GetBytes(stringBuilder.ToString());

@@ -109,7 +109,7 @@ namespace Fatx
             uint clusterSize = sectorsPerCluster << 9;
             // clusterShift is log2 of the cluster size, so shifting by it divides by the cluster
             // size. For example, 32 sectors gives 16384 bytes and a shift of 14.
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - BitMath.CountTrailingZeros32(clusterSize)));
+            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : BitMath.CountTrailingZeros32(clusterSize));
             // A cluster smaller than one page cannot be used.
             if (clusterSize < alignment)
             {
@@ -159,7 +159,7 @@ namespace Fatx
                 reservedBytes = alignment;
             }
             uint clusterSize = sectorsPerCluster << 9;
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : (0x1f - BitMath.CountTrailingZeros32(clusterSize)));
+            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : BitMath.CountTrailingZeros32(clusterSize));
             if (clusterSize < alignment)
             {
                 throw new Exception("FATXUtilities.CalculatePartitionAllocationTableSize: Cluster size is too small.");

@@ -154,9 +154,9 @@ namespace Fatx
             // Sectors are 512 bytes, so the shift by 9 multiplies by 512; for example 32 sectors
             // give 16384 bytes.
             Partition.ClusterSize = (int)(SectorsPerCluster << 9);
-            // ClusterShift is log2 of the cluster size, taken from the leading-zero count: 16384
-            // gives 31 - 17 = 14.
-            this.ClusterShift = (byte)((Partition.ClusterSize == 0) ? 0u : (31u - BitMath.CountTrailingZeros32((uint)Partition.ClusterSize)));
+            // ClusterShift is log2 of the cluster size, taken from the trailing-zero count: 16384
+            // gives 14.
+            this.ClusterShift = (byte)((Partition.ClusterSize == 0) ? 0u : BitMath.CountTrailingZeros32((uint)Partition.ClusterSize));
             if (Partition.ClusterSize < (int)((ulong)alignment))
             {
                 isValid = false;
