@@ -57,12 +57,17 @@ public class ChangeTests
     {
         using (TempFolder folder = new TempFolder())
         {
-            string path = Devices.PartitionFile(folder, image => { }, 0x200000, 8);
+            string path = Devices.PartitionFile(folder, image => image.AddFile(image.Root, "gone.txt", Pattern(10, 1)), 0x200000, 8);
             using (FatxDevice device = Open(path))
             {
                 FatxPartition partition = device.Partitions[0];
                 FatxItem full = device.CreateFolder(@"Data Partition:\Full");
+                device.DeleteItem(@"Data Partition:\gone.txt");
                 for (int i = 0; i < 64; i++) device.CreateFile(full, "f" + i);
+                device.MoveItem(device.GetItemFromParent(full, "f63"), null);
+                device.DeleteItem(device.GetItemFromParent(full, "f62"));
+                device.CreateFile(full, "g0");
+                device.CreateFile(full, "g1");
                 Assert.Single(full.ClusterChain);
                 device.CreateFile(full, "f64");
                 Assert.Equal(2, full.ClusterChain.Count);
@@ -77,7 +82,7 @@ public class ChangeTests
             }
             using (FatxDevice device = Open(path))
             {
-                Assert.Equal(65, device.GetItemsFromParent(device.Partitions[0].RootDirectory).Count);
+                Assert.Equal(66, device.GetItemsFromParent(device.Partitions[0].RootDirectory).Count);
                 Assert.Equal(65, device.GetItemsFromLocation(@"Data Partition:\Full").Count);
                 Assert.Equal(4096, device.GetItemsFromLocation(@"Data Partition:\Smart").Count);
             }
@@ -160,6 +165,15 @@ public class ChangeTests
                     stream.SetLength(17000);
                     Assert.Equal(17000L, stream.Length);
                 }
+                using (FatxFileStream holder = new FatxFileStream(device, old, FileMode.Append, FileAccess.Read, FileShare.None))
+                {
+                    Assert.Equal(17000L, holder.Position);
+                    Assert.False(holder.CanWrite);
+                    Assert.Contains("Writing is not supported", Assert.Throws<Exception>(() => holder.WriteByte(1)).Message);
+                    Assert.Contains("being used by another process", Assert.Throws<Exception>(() => new FatxFileStream(device, Root + @"\old.bin", FileMode.Create)).Message);
+                    Assert.Contains("being used by another process", Assert.Throws<Exception>(() => new FatxFileStream(device, old, FileMode.Truncate)).Message);
+                    Assert.Equal(17000L, holder.Length);
+                }
                 using (FatxFileStream stream = new FatxFileStream(device, Root + @"\new.bin", FileMode.CreateNew))
                 {
                     stream.Write(Pattern(10, 4), 0, 10);
@@ -177,8 +191,9 @@ public class ChangeTests
                 using (FatxFileStream stream = new FatxFileStream(device, Root + @"\other.bin", FileMode.OpenOrCreate))
                 {
                     Assert.Equal(3L, stream.Length);
-                    stream.Seek(1, SeekOrigin.End);
+                    Assert.Equal(2L, stream.Seek(-1, SeekOrigin.End));
                     Assert.Equal(2L, stream.Position);
+                    Assert.Equal(1L, stream.Seek(-1, SeekOrigin.Current));
                 }
                 Assert.Contains("not supported in this constructor", Assert.Throws<Exception>(() => new FatxFileStream(device, old, FileMode.Create)).Message);
             }

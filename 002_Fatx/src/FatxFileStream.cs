@@ -83,7 +83,28 @@ namespace Fatx
 			// create, truncate or open a directory item.
 			if (File != null && File.Attribute == FatxItem.ItemAttribute.Directory)
 				throw new Exception("FATXStream: Invalid file specified. It is a directory.");
-			// Truncate and Append go through SetLength and Length, which need an open stream.
+			// The item's ShareMode holds the share level left by the previous opener, and None
+			// means that opener allows no other stream. It has to be checked before this stream
+			// stores its own share level on the item, because after that the check would only see
+			// this stream's setting, and before any mode empties the file.
+			if (File != null && File.ShareMode == FileShare.None)
+				throw new Exception(
+					string.Format("FATXStream: {0} is currently being used by another process.",
+								  Path.GetFileName(path)));
+			// The previous opener's share level is turned into these flags, which CanRead and
+			// CanWrite require together with the requested access. A file that does not exist yet
+			// is created below as a new item, which any opener may share.
+			if (File != null && File.ShareMode == FileShare.Read)
+				sharedForRead = true;
+			if (File != null && File.ShareMode == FileShare.Write)
+				sharedForWrite = true;
+			if (File == null || File.ShareMode == FileShare.ReadWrite)
+			{
+				sharedForRead = true;
+				sharedForWrite = true;
+			}
+			// Create, Truncate and Append go through SetLength and Length, which need an open
+			// stream.
 			IsOpen = true;
 			switch (mode)
 			{
@@ -95,7 +116,7 @@ namespace Fatx
 					break;
 				case FileMode.Create:
 					if (File != null)
-						device.SetFileSize(File, 0);
+						SetLength(0);
 					else
 						File = device.CreateFile(path);
 					break;
@@ -115,25 +136,6 @@ namespace Fatx
 						throw new Exception(string.Format("FATXStream: {0} not found.", Path.GetFileName(path)));
 					Position = Length;
 					break;
-			}
-			// The item's ShareMode holds the share level left by the previous opener, and None
-			// means that opener allows no other stream. It has to be checked before this stream
-			// stores its own share level on the item, because after that the check would only see
-			// this stream's setting.
-			if (File.ShareMode == FileShare.None)
-				throw new Exception(
-					string.Format("FATXStream: {0} is currently being used by another process.",
-								  Path.GetFileName(path)));
-			// The previous opener's share level is turned into these flags, which CanRead and
-			// CanWrite accept alongside the requested access.
-			if (File.ShareMode == FileShare.Read)
-				sharedForRead = true;
-			if (File.ShareMode == FileShare.Write)
-				sharedForWrite = true;
-			if (File.ShareMode == FileShare.ReadWrite)
-			{
-				sharedForRead = true;
-				sharedForWrite = true;
 			}
 			File.Open();
 			// From here on, other streams opened on this item are limited by this stream's share
@@ -161,6 +163,21 @@ namespace Fatx
 			fileShare = share;
 			device = parentDevice;
 			File = item;
+			// As in the path constructor, the share level from the previous opener is checked
+			// before this stream's own level replaces it, and before Truncate empties the file.
+			if (item.ShareMode == FileShare.None)
+				throw
+					new Exception(
+						string.Format("FATXStream: {0} is currently being used by another process.", item.Name));
+			if (item.ShareMode == FileShare.Read)
+				sharedForRead = true;
+			if (item.ShareMode == FileShare.Write)
+				sharedForWrite = true;
+			if (item.ShareMode == FileShare.ReadWrite)
+			{
+				sharedForRead = true;
+				sharedForWrite = true;
+			}
 			IsOpen = true;
 			switch (mode)
 			{
@@ -178,21 +195,6 @@ namespace Fatx
 				case FileMode.Append:
 					Position = Length;
 					break;
-			}
-			// As in the path constructor, the share level from the previous opener is checked
-			// before this stream's own level replaces it.
-			if (item.ShareMode == FileShare.None)
-				throw
-					new Exception(
-						string.Format("FATXStream: {0} is currently being used by another process.", item.Name));
-			if (item.ShareMode == FileShare.Read)
-				sharedForRead = true;
-			if (item.ShareMode == FileShare.Write)
-				sharedForWrite = true;
-			if (item.ShareMode == FileShare.ReadWrite)
-			{
-				sharedForRead = true;
-				sharedForWrite = true;
 			}
 			item.Open();
 			item.ShareMode = fileShare;
@@ -231,7 +233,6 @@ namespace Fatx
 			}
 			set
 			{
-				value = (uint) value;
 				if (IsOpen && !IsDisposed)
 				{
 					if (!CanSeek)
@@ -270,7 +271,7 @@ namespace Fatx
 		{
 			get
 			{
-				return (sharedForRead || fileAccess == FileAccess.Read || fileAccess == FileAccess.ReadWrite);
+				return (sharedForRead && (fileAccess == FileAccess.Read || fileAccess == FileAccess.ReadWrite));
 			}
 		}
 
@@ -281,7 +282,7 @@ namespace Fatx
 		{
 			get
 			{
-				return (sharedForWrite || fileAccess == FileAccess.Write || fileAccess == FileAccess.ReadWrite);
+				return (sharedForWrite && (fileAccess == FileAccess.Write || fileAccess == FileAccess.ReadWrite));
 			}
 		}
 
@@ -341,7 +342,7 @@ namespace Fatx
 		/// </summary>
 		/// <param name="Position">The new position within the current stream.</param>
 		/// <param name="Origin">A value of type System.IO.SeekOrigin indicating the reference point used to obtain the new position.</param>
-		/// <returns>The offset that was specified.</returns>
+		/// <returns>The new position within the stream.</returns>
 		public override long Seek(long Position, SeekOrigin Origin)
 		{
 			switch (Origin)
@@ -355,10 +356,10 @@ namespace Fatx
 					this.Position += Position;
 					break;
 				case SeekOrigin.End:
-					this.Position = Length - Position;
+					this.Position = Length + Position;
 					break;
 			}
-			return Position;
+			return this.Position;
 		}
 
 		/// <summary>
@@ -479,6 +480,8 @@ namespace Fatx
 		{
 			if (!IsOpen || IsDisposed)
 				throw new Exception("FATXStream.Write: The FATX stream is not open.");
+			if (!CanWrite)
+				throw new Exception("FATXStream.Write: Writing is not supported.");
 			device.WriteFileBytes(File, Position, Bytes, Offset, Count);
 			// Unlike Read, this advances by the requested Count rather than by a count reported by
 			// the device.

@@ -304,9 +304,10 @@ namespace Fatx
 					return list;
 				}
 			}
-			bool flag = false;
-			// The root is stored in the cache under a null key. Its children keep ParentDirectory
-			// null, which is why flag is carried into the loop below.
+			// The root is stored in the cache under a null key, whether it is asked for as null or
+			// as RootDirectory. Its children keep ParentDirectory null, which is why flag is
+			// carried into the loop below.
+			bool flag = (directory == null);
 			if (directory != null && (flag = directory.IsSameItem(RootDirectory)))
 			{
 				directory = null;
@@ -700,12 +701,11 @@ namespace Fatx
 			CacheTypes.DirectoryCache previousParentCache = Cache.Directories[previousParentIndex];
 			foreach (CacheTypes.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
 			{
-				for (int i = 0; i < previousIndexCache.FreeItemIndicies.Count; i++)
+				for (int i = 0; i <= previousIndexCache.FreeItemIndicies.Count; i++)
 				{
-					// The freed slot is put back in ascending order. If every free index is
-					// smaller, nothing is inserted, so a slot above all listed free slots is not
-					// returned to the cache.
-					if (previousIndexCache.FreeItemIndicies[i] > previousIndex)
+					// The freed slot is put back in ascending order, at the end when every free
+					// index is smaller.
+					if (i == previousIndexCache.FreeItemIndicies.Count || previousIndexCache.FreeItemIndicies[i] > previousIndex)
 					{
 						previousIndexCache.FreeItemIndicies.Insert(i, previousIndex);
 						break;
@@ -731,9 +731,9 @@ namespace Fatx
 			CacheTypes.DirectoryCache parentCache = Cache.Directories[parentIndex];
 			foreach (CacheTypes.ItemIndexCache itemIndexCache in parentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == file.EntryCluster))
 			{
-				for (int i = 0; i < itemIndexCache.FreeItemIndicies.Count; i++)
+				for (int i = 0; i <= itemIndexCache.FreeItemIndicies.Count; i++)
 				{
-					if (itemIndexCache.FreeItemIndicies[i] > file.Index)
+					if (i == itemIndexCache.FreeItemIndicies.Count || itemIndexCache.FreeItemIndicies[i] > file.Index)
 					{
 						itemIndexCache.FreeItemIndicies.Insert(i, file.Index);
 						break;
