@@ -24,7 +24,8 @@ public class ContentTests
     {
         using (TempFolder folder = new TempFolder())
         {
-            string path = folder.Write("save", SavedGame().Build());
+            byte[] bytes = SavedGame().Build();
+            string path = folder.Write("save", bytes);
             using (ContentDevice device = new ContentDevice(path))
             {
                 device.Read();
@@ -82,6 +83,17 @@ public class ContentTests
                 Assert.Equal(new byte[] { 9, 8, 7 }, device.Package.Metadata.Thumbnail);
                 Assert.Equal(0x4D5307E6u, device.Package.Metadata.ExecutionID.TitleId);
                 Assert.Equal(4, device.GetRootItems().Count);
+            }
+            // A deleted entry (length 0) whose leftover name ends in dots is listed without them.
+            int third = Encoding.ASCII.GetString(bytes).IndexOf("third.cfg", StringComparison.Ordinal);
+            Encoding.ASCII.GetBytes("third..\0\0").CopyTo(bytes, third);
+            bytes[third + 0x28] = 0x40;
+            using (ContentDevice device = new ContentDevice(new MemoryStream(bytes)))
+            {
+                device.Read();
+                FileSystemItem deleted = device.GetRootItems()[3];
+                Assert.True(deleted.IsDeleted);
+                Assert.Equal("third", deleted.Name);
             }
         }
     }

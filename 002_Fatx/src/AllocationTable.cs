@@ -673,9 +673,9 @@ namespace Fatx
                 };
             }
             List<uint> chain = item.ClusterChain;
-            // With damage 2 or above, GetItemAllocation stopped on an entry that is not a valid
-            // link, and the last cluster in the chain is dropped before freeing.
-            if (item.DamageReport >= 2)
+            // With damage 2, the chain's last cluster links to a free entry, so it is free already
+            // and dropped before freeing.
+            if (item.DamageReport == 2)
             {
                 chain.RemoveAt(chain.Count - 1);
             }
@@ -780,11 +780,13 @@ namespace Fatx
                             remaining--;
                             while ((position != this.Partition.Device.SmallBufferSize) && (remaining > 0))
                             {
-                                io.SetPosition(position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize));
-                                if (position == this.Partition.Device.SmallBufferSize)
+                                position = this.Offset + (long)cluster * (byte)this.Type - (bufferEnd - this.Partition.Device.SmallBufferSize);
+                                // An entry outside this buffer is read by the outer loop.
+                                if ((position < 0L) || (position >= this.Partition.Device.SmallBufferSize))
                                 {
                                     break;
                                 }
+                                io.SetPosition(position);
                                 if (this.Type == AllocationTypes.FATX16)
                                 {
                                     cluster = io.Reader.ReadUInt16();
@@ -1102,8 +1104,6 @@ namespace Fatx
                 try
                 {
                     this.Partition.Device.ReadWrite.ReadSectorsAt(readOffset, ref buffer);
-                    // Skipping the failed chunk keeps later chunks aligned, but that chunk's
-                    // clusters are neither counted nor added to the free list.
                     readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
                     bytesLeft -= (long)length;
                 }
@@ -1114,6 +1114,20 @@ namespace Fatx
                         throw innerException;
                     }
                     badSectors.Add((uint)(readOffset / 512L));
+                    // Skipping the failed chunk keeps later chunks aligned. Its clusters are
+                    // counted but never free: an open free run ends before them.
+                    if (freeStart != 0u)
+                    {
+                        this.FreeRanges.Add(new FatxUtilities.AddressRange
+                        {
+                            RangeBeginning = freeStart,
+                            RangeEnd = (cluster - 1u)
+                        });
+                        freeStart = 0u;
+                    }
+                    uint skipped = (uint)Math.Min((long)clustersLeft, length / (byte)this.Type - ((readOffset == this.Offset) ? 1 : 0));
+                    cluster += skipped;
+                    clustersLeft -= skipped;
                     readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
                     bytesLeft -= (long)length;
                     continue;
@@ -1205,14 +1219,13 @@ namespace Fatx
 
         /// <summary>
         /// Inserts range before the first range that does not start below it, keeping the list
-        /// sorted. A range past all others goes before the last element, which the later
-        /// consolidation call then sorts out by rescanning.
+        /// sorted. A range past all others goes at the end.
         /// </summary>
         private void AppendClusterRange(FatxUtilities.AddressRange range)
         {
             if ((range.RangeBeginning != 0u) && (range.RangeEnd != 0u))
             {
-                int index = (this.FreeRanges.Count == 0) ? 0 : (this.FreeRanges.Count - 1);
+                int index = this.FreeRanges.Count;
                 for (int i = 0; i < this.FreeRanges.Count; i++)
                 {
                     if (this.FreeRanges[i].RangeBeginning >= range.RangeBeginning)

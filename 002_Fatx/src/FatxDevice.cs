@@ -754,7 +754,7 @@ namespace Fatx
             int clusterIndex = (int)Math.Floor((double)position / file.ParentPartition.ClusterSize);
             if (clusterIndex >= file.ClusterChain.Count)
             {
-                buffer = new byte[bytesToRead];
+                Array.Clear(buffer, offset, bytesToRead);
                 return bytesToRead;
             }
             uint cluster = file.ClusterChain[clusterIndex];
@@ -1376,7 +1376,7 @@ namespace Fatx
             {
                 return false;
             }
-            return !checkLength || (location.Substring(location.IndexOf(@"\", StringComparison.Ordinal)).Length <= 240);
+            return !checkLength || !location.Contains(@"\") || (location.Substring(location.IndexOf(@"\", StringComparison.Ordinal)).Length <= 240);
         }
 
         public long CalculateFolderSize(FatxItem directory, ref long itemCount)

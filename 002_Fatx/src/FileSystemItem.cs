@@ -240,12 +240,14 @@ namespace Fatx
 
             // Fixes Name for strange dot issue
             int amount = 0;
-            // Trailing dots are stripped, e.g. "save.." becomes "save"; this goes through the
-            // setter, so the trimmed name must also pass FileNameValidator or an exception is
-            // thrown.
+            // Trailing dots are stripped, e.g. "save.." becomes "save". A live entry goes through
+            // the setter, so the trimmed name must also pass FileNameValidator or an exception is
+            // thrown; the setter refuses deleted entries, so their cached name is trimmed alone.
             for (int NameLength = this.Name.Length - 1; NameLength >= 0; NameLength--)
                 if ((byte)this.Name[NameLength] == 0x2E) amount++; else break;
-            if (amount > 0)
+            if (amount > 0 && this.IsDeleted)
+                name = name.Remove(name.Length - amount, amount);
+            else if (amount > 0)
                 this.Name = this.Name.Remove(this.Name.Length - amount, amount);
         }
 
