@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using App.Core;
 using Fatx;
-using ns1;
 using Xunit;
 
 public class ContentTests

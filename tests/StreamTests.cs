@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using App.Core;
-using ns1;
 using Xunit;
 using static Devices;
 

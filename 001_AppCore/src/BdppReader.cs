@@ -17,7 +17,7 @@ namespace App.Core
                     buffer = cipher.ApplyBytes(data);
                 }
             }
-            using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(buffer), ns1.EndianTypes.LittleEndian))
+            using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(buffer), EndianTypes.LittleEndian))
             {
                 BdppDocument structure = new BdppDocument();
                 if (reader.ReadInt32() != 0x42445050)

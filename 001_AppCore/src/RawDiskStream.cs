@@ -12,12 +12,12 @@ namespace App.Core
         private SafeFileHandle handle;
         private DeviceInterop.DiskGeometry geometry;
 
-        public RawDiskStream(string path, ns1.EndianTypes endianType, DeviceInterop.FileAccessMode access = DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode share = DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode creation = DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags flags = (DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering) | DeviceInterop.FileFlags.Normal) : this(DeviceInterop.CreateFile(path, access, share, IntPtr.Zero, creation, flags, IntPtr.Zero), endianType)
+        public RawDiskStream(string path, EndianTypes endianType, DeviceInterop.FileAccessMode access = DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode share = DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode creation = DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags flags = (DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering) | DeviceInterop.FileFlags.Normal) : this(DeviceInterop.CreateFile(path, access, share, IntPtr.Zero, creation, flags, IntPtr.Zero), endianType)
         {
             this.FileLocation = path;
         }
 
-        public RawDiskStream(SafeFileHandle fileHandle, ns1.EndianTypes endianType)
+        public RawDiskStream(SafeFileHandle fileHandle, EndianTypes endianType)
         {
             if (!fileHandle.IsInvalid && !fileHandle.IsClosed)
             {

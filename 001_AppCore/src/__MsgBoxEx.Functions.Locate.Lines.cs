@@ -1,5 +1,4 @@
 using System;
-using ns1;
 
 namespace App.Core
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using App.Core;
-using ns1;
 
 namespace Fatx
 {

@@ -55,7 +55,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid STFS device specified. It doesn't support reading/writing.");
             }
-            device = new DiskStreamBase(stream, ns1.EndianTypes.BigEndian);
+            device = new DiskStreamBase(stream, EndianTypes.BigEndian);
             if (PeekFileSystem(device.Stream) != XContentMetadata.XContentFileSystems.STFS)
             {
                 throw new Exception("ContentDevice: Specified STFS device does not utilize the required file system. Make sure you are using the proper constructor.");
@@ -69,7 +69,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid SVOD data folder specified. It doesn't exist.");
             }
-            device = new DiskStreamBase(path, ns1.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            device = new DiskStreamBase(path, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
             if (!device.Stream.CanRead || !device.Stream.CanWrite)
             {
                 throw new Exception("ContentDevice: Failed to create a usable IO.");
@@ -85,7 +85,7 @@ namespace Fatx
             ExternalDataFiles = new System.Collections.Generic.List<DiskStreamBase>();
             foreach (FileInfo current in enumerable)
             {
-                ExternalDataFiles.Add(new DiskStreamBase(current.FullName, ns1.EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
+                ExternalDataFiles.Add(new DiskStreamBase(current.FullName, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
             }
             IsOpen = true;
         }
@@ -100,7 +100,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice: Invalid SVOD data file IO list specified. There are no IOs in the list.");
             }
-            device = new DiskStreamBase(stream, ns1.EndianTypes.BigEndian);
+            device = new DiskStreamBase(stream, EndianTypes.BigEndian);
             if (PeekFileSystem(device.Stream) != XContentMetadata.XContentFileSystems.SVOD)
             {
                 throw new Exception("ContentDevice: Specified SVOD device does not utilize the required file system. Make sure you are using the proper constructor.");
@@ -334,7 +334,7 @@ namespace Fatx
             }
             rootItems = new System.Collections.Generic.List<FileSystemItem>();
             device.Seek((long)((ulong)GetBlockOffset(Package.Metadata.STFSVolumeDescriptor.DirectoryFirstBlockNumber)));
-            using (DiskStreamBase streamIO = new DiskStreamBase(device.Reader.ReadBytes(4096), ns1.EndianTypes.BigEndian))
+            using (DiskStreamBase streamIO = new DiskStreamBase(device.Reader.ReadBytes(4096), EndianTypes.BigEndian))
             {
                 for (int i = 0; i < 64; i++)
                 {

@@ -1,6 +1,5 @@
 using System;
 using App.Core;
-using ns1;
 
 namespace Fatx
 {

@@ -1,5 +1,4 @@
 using App.Core;
-using ns1;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
 using App.Core;
-using ns1;
 
 namespace Fatx
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using App.Core;
-using ns1;
 
 namespace Fatx
 {

@@ -1,4 +1,4 @@
-namespace ns1
+namespace App.Core
 {
     public enum EndianTypes : byte
     {
