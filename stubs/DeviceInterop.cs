@@ -80,7 +80,7 @@ namespace App.Core
             return handle;
         }
 
-        public static DiskGeometry smethod_3(SafeFileHandle handle)
+        public static DiskGeometry GetDiskGeometry(SafeFileHandle handle)
         {
             return new DiskGeometry { BytesPerSector = 0x200 };
         }

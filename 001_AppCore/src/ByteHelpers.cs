@@ -77,7 +77,7 @@ namespace App.Core
         /// <summary>
         /// Fills the whole array with value and returns it.
         /// </summary>
-        public static byte[] smethod_2(this byte[] array, byte value)
+        public static byte[] Fill(this byte[] array, byte value)
         {
             for (int i = 0; i < array.Length; i++)
             {
@@ -90,7 +90,7 @@ namespace App.Core
         /// Total size of the files in a folder and its subfolders; each file adds one to
         /// itemCount.
         /// </summary>
-        public static long smethod_22(DirectoryInfo directory, ref long itemCount)
+        public static long GetFolderSize(DirectoryInfo directory, ref long itemCount)
         {
             long size = 0L;
             foreach (FileInfo file in directory.GetFiles("*", SearchOption.AllDirectories))

@@ -180,23 +180,23 @@ namespace App.Core
             }
         }
 
-        public override void Rewind(long long_0)
+        public override void Rewind(long position)
         {
-            Seek(long_0, SeekOrigin.Begin);
+            Seek(position, SeekOrigin.Begin);
         }
 
-        public override void Seek(long long_0, SeekOrigin seekOrigin)
+        public override void Seek(long offset, SeekOrigin origin)
         {
             // A current- or end-relative offset is turned into the overall position first.
-            if (seekOrigin == SeekOrigin.Current) long_0 += Position;
-            else if (seekOrigin == SeekOrigin.End) long_0 += Length;
+            if (origin == SeekOrigin.Current) offset += Position;
+            else if (origin == SeekOrigin.End) offset += Length;
             // Positions must be multiples of 0x200 (512 bytes). The alignment check runs first, so
             // a negative unaligned value gets the alignment message.
-            if (long_0 % 0x200 != 0) throw new Exception("MultiFileIO.SetPosition: Invalid position specified. It must be sector aligned and greater than or equal to 0.");
-            if (long_0 < 0) throw new Exception("MultiFileIO.SetPosition: Invalid position specified. It must be greater than or equal to 0.");
+            if (offset % 0x200 != 0) throw new Exception("MultiFileIO.SetPosition: Invalid position specified. It must be sector aligned and greater than or equal to 0.");
+            if (offset < 0) throw new Exception("MultiFileIO.SetPosition: Invalid position specified. It must be greater than or equal to 0.");
 
             // Calculate node index and local node offset
-            long tempPosition = long_0;
+            long tempPosition = offset;
             int index = 0;
             // Whole file lengths are subtracted until the remainder falls inside one file. With
             // lengths 1024 and 2048, position 1536 gives index 1, local 512 and offset 1024. A
@@ -209,7 +209,7 @@ namespace App.Core
             // Set the new FileIO node and its new local position
             _FileIosIndex = index;
             _FileIos[index].Seek(tempPosition, SeekOrigin.Begin);
-            _FileIosOffset = long_0 - tempPosition;
+            _FileIosOffset = offset - tempPosition;
         }
 
         public override string ToString()

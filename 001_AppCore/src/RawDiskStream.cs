@@ -23,7 +23,7 @@ namespace App.Core
             {
                 this.Handle = fileHandle;
                 this.EndianType = endianType;
-                this.Geometry = DeviceInterop.smethod_3(this.Handle);
+                this.Geometry = DeviceInterop.GetDiskGeometry(this.Handle);
                 if (this.Geometry.BytesPerSector != 0x200)
                 {
                     fileHandle.Close();

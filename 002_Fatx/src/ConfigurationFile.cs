@@ -17,7 +17,7 @@ namespace Fatx
             ContentPartitionFileAreaSize = reader.ReadInt64();
         }
 
-        internal void method_1(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(ContentPartitionFileAreaSize);
         }

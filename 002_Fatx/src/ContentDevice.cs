@@ -243,7 +243,7 @@ namespace Fatx
             device.Seek(0L);
             // Writes the header data back at offset 0 and flushes; it needs a prior Read so that
             // Package exists.
-            Package.Write3(device.Writer);
+            Package.Write(device.Writer);
             device.Stream.Flush();
         }
 

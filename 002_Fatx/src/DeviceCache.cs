@@ -11,7 +11,7 @@ namespace Fatx
     {
         private readonly List<DeviceDirectoryCache> directories = new List<DeviceDirectoryCache>();
 
-        internal List<DeviceDirectoryCache> list_0
+        internal List<DeviceDirectoryCache> Directories
         {
             get { return directories; }
         }
@@ -20,7 +20,7 @@ namespace Fatx
         /// Finds the directory's entry, or adds one filled with the directory's live items and
         /// sets instantiated.
         /// </summary>
-        internal int method_0(FatxItem directory, out bool instantiated)
+        internal int FindDirectoryCache(FatxItem directory, out bool instantiated)
         {
             instantiated = false;
             for (int i = 0; i < directories.Count; i++)

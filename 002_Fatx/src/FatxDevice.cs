@@ -522,7 +522,7 @@ namespace Fatx
             if (this.Information.Type == FatxUtilities.StorageMedium.UsbDevice)
             {
                 long itemCount = 0L;
-                return ByteHelpers.smethod_22(new DirectoryInfo(this.Information.Location), ref itemCount);
+                return ByteHelpers.GetFolderSize(new DirectoryInfo(this.Information.Location), ref itemCount);
             }
             return new FileInfo(this.Information.Location).Length;
         }
@@ -580,7 +580,7 @@ namespace Fatx
             byte[] sectorData = new byte[3584];
             using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(sectorData), EndianTypes.BigEndian))
             {
-                securitySector.method_1(writer);
+                securitySector.Write(writer);
                 writer.Flush();
             }
             this.ReadWrite.WriteSectors(16u, sectorData);
@@ -635,7 +635,7 @@ namespace Fatx
             byte[] configData = new byte[1024];
             using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(configData), EndianTypes.BigEndian))
             {
-                configuration.method_1(writer);
+                configuration.Write(writer);
                 writer.Flush();
             }
             this.ReadWrite.WriteSectors(0u, configData);
@@ -693,7 +693,7 @@ namespace Fatx
             {
                 file.ParentPartition.AllocationTable.TruncateFileAllocation(file, size);
             }
-            file.method_2();
+            file.ReloadClusterChain();
         }
 
         public int ReadFileBytes(string location, long position, ref byte[] buffer, int offset, int count)
@@ -743,9 +743,9 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.ReadFileBytes: Invalid offset/count specified. They must fit within the size of the data.");
             }
-            if (file.list_1.Count == 0)
+            if (file.ClusterRuns.Count == 0)
             {
-                file.method_2();
+                file.ReloadClusterChain();
             }
 
             int bytesToRead = (position + count > file.Size) ? ((int)(file.Size - position)) : count;
@@ -760,7 +760,7 @@ namespace Fatx
             int sectorOffset = (int)(position % 512L);
             int clusterOffset = (int)(position % file.ParentPartition.ClusterSize) - sectorOffset;
             int rangeIndex = -1;
-            foreach (FatxUtilities.AddressRange range in file.list_1)
+            foreach (FatxUtilities.AddressRange range in file.ClusterRuns)
             {
                 rangeIndex++;
                 int rangeClusters;
@@ -787,14 +787,14 @@ namespace Fatx
                     }
                     clusterOffset = 0;
                     sectorOffset = 0;
-                    if (rangeIndex == file.list_1.Count - 1)
+                    if (rangeIndex == file.ClusterRuns.Count - 1)
                     {
                         break;
                     }
 
                     List<uint> clusters = file.ClusterChain;
                     uint nextIndex;
-                    nextIndex = file.list_1[rangeIndex + 1].RangeBeginning;
+                    nextIndex = file.ClusterRuns[rangeIndex + 1].RangeBeginning;
                     clusterIndex = (int)nextIndex;
                     cluster = clusters[(int)nextIndex];
                 }
@@ -849,9 +849,9 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.WriteFileBytes: Invalid offset/count specified. They must fit within the size of the data.");
             }
-            if (file.list_1.Count == 0)
+            if (file.ClusterRuns.Count == 0)
             {
-                file.method_2();
+                file.ReloadClusterChain();
             }
             if (position + count > file.Size)
             {
@@ -869,7 +869,7 @@ namespace Fatx
             int sectorOffset = (int)(position % 512L);
             int clusterOffset = (int)(position % file.ParentPartition.ClusterSize) - sectorOffset;
             int rangeIndex = -1;
-            foreach (FatxUtilities.AddressRange range in file.list_1)
+            foreach (FatxUtilities.AddressRange range in file.ClusterRuns)
             {
                 rangeIndex++;
                 int rangeClusters;
@@ -903,14 +903,14 @@ namespace Fatx
                     }
                     clusterOffset = 0;
                     sectorOffset = 0;
-                    if (rangeIndex == file.list_1.Count - 1)
+                    if (rangeIndex == file.ClusterRuns.Count - 1)
                     {
                         break;
                     }
 
                     List<uint> clusters = file.ClusterChain;
                     uint nextIndex;
-                    nextIndex = file.list_1[rangeIndex + 1].RangeBeginning;
+                    nextIndex = file.ClusterRuns[rangeIndex + 1].RangeBeginning;
                     clusterIndex = (int)nextIndex;
                     cluster = clusters[(int)nextIndex];
                 }
@@ -937,7 +937,7 @@ namespace Fatx
                 return null;
             }
             bool found;
-            DeviceCache.DeviceDirectoryCache rootCache = this.Cache.list_0[this.Cache.method_0(partition.RootDirectory, out found)];
+            DeviceCache.DeviceDirectoryCache rootCache = this.Cache.Directories[this.Cache.FindDirectoryCache(partition.RootDirectory, out found)];
             FatxItem item = null;
             foreach (FatxItem current in from cachedItem in rootCache.CachedItems
                                          where string.Compare(cachedItem.Name, names[1], StringComparison.OrdinalIgnoreCase) == 0 && !cachedItem.IsDeleted
@@ -1090,7 +1090,7 @@ namespace Fatx
             if (!parent.IsDeleted && !includeDeleted)
             {
                 bool found;
-                return new List<FatxItem>(this.Cache.list_0[this.Cache.method_0(parent, out found)].CachedItems);
+                return new List<FatxItem>(this.Cache.Directories[this.Cache.FindDirectoryCache(parent, out found)].CachedItems);
             }
             List<FatxItem> collected = new List<FatxItem>();
             parent.ParentPartition.ListItems(parent).ForEach(delegate(FatxItem item)

@@ -162,7 +162,7 @@ namespace Fatx
         /// <summary>
         /// ClusterChain as runs of consecutive clusters; each run holds list indexes.
         /// </summary>
-        internal List<FatxUtilities.AddressRange> list_1
+        internal List<FatxUtilities.AddressRange> ClusterRuns
         {
             get { return runs; }
         }
@@ -212,7 +212,7 @@ namespace Fatx
         /// <summary>
         /// Marks the entry deleted; the name stays readable.
         /// </summary>
-        internal void method_1()
+        internal void MarkDeleted()
         {
             isDeleted = true;
         }
@@ -220,7 +220,7 @@ namespace Fatx
         /// <summary>
         /// Reloads ClusterChain, DamageReport and the runs of the chain from the allocation table.
         /// </summary>
-        internal void method_2()
+        internal void ReloadClusterChain()
         {
             clusterChain = null;
             List<uint> chain = ClusterChain;
@@ -233,10 +233,10 @@ namespace Fatx
 
         internal void Open()
         {
-            method_2();
+            ReloadClusterChain();
         }
 
-        internal void method_6(BinaryReaderEx reader)
+        internal void Read(BinaryReaderEx reader)
         {
             byte nameLength = reader.ReadByte();
             attribute = (ItemAttribute)reader.ReadByte();
@@ -275,11 +275,11 @@ namespace Fatx
             validityState = FatxUtilities.IsXboxLegalName(name) ? FileValidityState.Valid : (isDeleted ? FileValidityState.Unused : FileValidityState.Invalid);
         }
 
-        internal void method_7(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(isDeleted ? DeletedMarker : (byte)name.Length);
             writer.Write((byte)attribute);
-            byte[] nameBytes = new byte[42].smethod_2(0xFF);
+            byte[] nameBytes = new byte[42].Fill(0xFF);
             for (int i = 0; i < name.Length; i++)
             {
                 nameBytes[i] = (byte)name[i];

@@ -261,7 +261,7 @@ namespace Fatx
 				blankCluster = new byte[ClusterSize];
 				// Blank clusters are filled with 0xFF, not zero. ListItems treats a slot in this
 				// state as the end of the directory.
-				blankCluster = blankCluster.smethod_2(byte.MaxValue);
+				blankCluster = blankCluster.Fill(byte.MaxValue);
 			}
 		}
 
@@ -287,7 +287,7 @@ namespace Fatx
 							ParentPartition = this,
 							Index = slot
 						};
-						item.method_6(block.Reader);
+						item.Read(block.Reader);
 						switch (item.ValidityState)
 						{
 							case FileValidityState.Valid:
@@ -350,7 +350,7 @@ namespace Fatx
 							ParentPartition = this,
 							Index = slot
 						};
-						item.method_6(reader);
+						item.Read(reader);
 						switch (item.ValidityState)
 						{
 							case FileValidityState.Valid:
@@ -569,7 +569,7 @@ namespace Fatx
 			{
 				directoryCache.CachedItems.Insert(file.Index, file);
 			}
-			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(directory, out wasInstantiated)];
+			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.Directories[Device.Cache.FindDirectoryCache(directory, out wasInstantiated)];
 			// The device-level list is updated only when it already existed. A list created just
 			// now will be filled when it is first read.
 			if (!wasInstantiated)
@@ -690,7 +690,7 @@ namespace Fatx
 			{
 				cache.CachedItems.Insert(file.Index, file);
 			}
-			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.list_0[Device.Cache.method_0(destination, out wasInstantiated)];
+			DeviceCache.DeviceDirectoryCache deviceDirectoryCache = Device.Cache.Directories[Device.Cache.FindDirectoryCache(destination, out wasInstantiated)];
 			// As in CreateItem, a list created just now already holds the moved item.
 			if (!wasInstantiated)
 			{
@@ -712,8 +712,8 @@ namespace Fatx
 				}
 			}
 			previousParentCache.CachedItems.Remove(file);
-			Device.Cache.list_0[Device.Cache.method_0(previousParent ?? RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
-			previousEntry.method_1();
+			Device.Cache.Directories[Device.Cache.FindDirectoryCache(previousParent ?? RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
+			previousEntry.MarkDeleted();
 			WriteItemEntry(previousEntry);
 		}
 
@@ -723,7 +723,7 @@ namespace Fatx
 			// The clusters are released before the entry is rewritten. ClusterChain is cleared so the
 			// item no longer refers to the chain it used to own.
 			file.ParentPartition.AllocationTable.ClearItemAllocation(file);
-			file.method_1();
+			file.MarkDeleted();
 			file.ClusterChain = null;
 			WriteItemEntry(file);
 			int parentIndex = Cache.FindDirectoryCache(file.ParentDirectory, out wasInstantiated);
@@ -744,9 +744,9 @@ namespace Fatx
 				// A deleted directory's cache entries are dropped at both the partition level and
 				// the device level, so that a later lookup does not return stale children.
 				Cache.Directories.RemoveAt(Cache.FindDirectoryCache(file, out wasInstantiated));
-				Device.Cache.list_0.RemoveAt(Device.Cache.method_0(file, out wasInstantiated));
+				Device.Cache.Directories.RemoveAt(Device.Cache.FindDirectoryCache(file, out wasInstantiated));
 			}
-			Device.Cache.list_0[Device.Cache.method_0(file.ParentDirectory ?? file.ParentPartition.RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
+			Device.Cache.Directories[Device.Cache.FindDirectoryCache(file.ParentDirectory ?? file.ParentPartition.RootDirectory, out wasInstantiated)].CachedItems.Remove(file);
 		}
 
 		internal void WriteItemEntry(FatxItem file)
@@ -765,7 +765,7 @@ namespace Fatx
 			using (BinaryWriterEx writer = new BinaryWriterEx(new MemoryStream(data), EndianTypes.BigEndian))
 			{
 				writer.BaseStream.Position = offset;
-				file.method_7(writer);
+				file.Write(writer);
 				Device.ReadWrite.WriteSectorsAt(FileAreaOffset + (file.EntryCluster - 1L) * ClusterSize + 64 * file.Index, ((MemoryStream)writer.BaseStream).ToArray());
 			}
 		}

@@ -52,7 +52,7 @@ namespace Fatx
             }
         }
 
-        internal void method_1(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(identity);
             writer.Write(logoHash);

@@ -7,7 +7,7 @@ namespace Fatx
     using System.Text;
 
     /// <summary>
-    /// Holds the metadata header of a content package. Read and Write7 walk the same fields in the
+    /// Holds the metadata header of a content package. Read and Write walk the same fields in the
     /// same order, so a field added to one must be added to the other at the same position or the
     /// written header will not read back.
     /// </summary>
@@ -215,7 +215,7 @@ namespace Fatx
         /// descriptor and the avatar or media data must already be set, as Read sets them. A file
         /// system value other than STFS or SVOD writes no descriptor.
         /// </summary>
-        internal void Write7(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(this.contentType);
             writer.Write(this.MetadataVersion);
@@ -226,11 +226,11 @@ namespace Fatx
             switch (this.FileSystem)
             {
                 case XContentFileSystems.STFS:
-                    this.STFSVolumeDescriptor.Write4(writer);
+                    this.STFSVolumeDescriptor.Write(writer);
                     break;
 
                 case XContentFileSystems.SVOD:
-                    this.SVODVolumeDescriptor.Write5(writer);
+                    this.SVODVolumeDescriptor.Write(writer);
                     break;
             }
             // The file system selector is written after the data file fields. This only matches
@@ -248,7 +248,7 @@ namespace Fatx
             }
             else
             {
-                this.MediaData.Write6(writer);
+                this.MediaData.Write(writer);
             }
             writer.Write(this.deviceId);
             for (int i = 0; i < 9; i++)

@@ -358,7 +358,7 @@ namespace Fatx
 		}
 		
 		/// <summary>
-		/// Fields are read in the same order that Write6 writes them; changing one order without
+		/// Fields are read in the same order that Write writes them; changing one order without
 		/// the other corrupts the round trip.
 		/// </summary>
 		internal void Read(App.Core.BinaryReaderEx reader)
@@ -369,7 +369,7 @@ namespace Fatx
 			episode = ((System.IO.BinaryReader)reader).ReadUInt16();
 		}
 		
-		internal void Write6(App.Core.BinaryWriterEx writer)
+		internal void Write(App.Core.BinaryWriterEx writer)
 		{
 			writer.Write(seriesId);
 			writer.Write(seasonId);

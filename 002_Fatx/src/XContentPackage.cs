@@ -67,14 +67,14 @@ namespace Fatx
             }
         }
 
-        internal void Write3(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write((uint)SignatureType);
             writer.Write(signatureArea);
             writer.Write(licenses);
             writer.Write(headerHash);
             writer.Write(SizeOfHeaders);
-            Metadata.Write7(writer);
+            Metadata.Write(writer);
         }
     }
 }

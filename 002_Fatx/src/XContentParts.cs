@@ -110,7 +110,7 @@ namespace Fatx
             UnallocatedBlockCount = reader.ReadUInt32();
         }
 
-        internal void Write4(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(size);
             writer.Write(reserved);
@@ -160,7 +160,7 @@ namespace Fatx
             reserved = reader.ReadBytes(5);
         }
 
-        internal void Write5(BinaryWriterEx writer)
+        internal void Write(BinaryWriterEx writer)
         {
             writer.Write(size);
             writer.Write(blockCacheElementCount);
