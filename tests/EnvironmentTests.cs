@@ -21,16 +21,16 @@ public class EnvironmentTests
         Assert.True(WindowsVersionChecks.IsWindows7OrLater());
         IntPtr window = new IntPtr(0x1234);
         NativeWindowBridge.SetWindowHandle(window);
-        NativeWindowBridge.ApplyFlags(NativeWindowBridge.BridgeFlags.Bit1 | NativeWindowBridge.BridgeFlags.Bit3);
-        Assert.Equal(NativeWindowBridge.BridgeFlags.Bit1 | NativeWindowBridge.BridgeFlags.Bit3, NativeBridge.States[window]);
+        NativeWindowBridge.ApplyFlags(NativeWindowBridge.BridgeFlags.Normal | NativeWindowBridge.BridgeFlags.Paused);
+        Assert.Equal(NativeWindowBridge.BridgeFlags.Normal | NativeWindowBridge.BridgeFlags.Paused, TaskbarList.States[window]);
         NativeWindowBridge.ApplyRange(40, 200);
-        Assert.Equal(40UL, NativeBridge.Ranges[window].Key);
-        Assert.Equal(200UL, NativeBridge.Ranges[window].Value);
+        Assert.Equal(40UL, TaskbarList.Ranges[window].Key);
+        Assert.Equal(200UL, TaskbarList.Ranges[window].Value);
         NativeWindowBridge.ApplyRange(-1, 5);
-        Assert.Equal(ulong.MaxValue, NativeBridge.Ranges[window].Key);
+        Assert.Equal(ulong.MaxValue, TaskbarList.Ranges[window].Key);
         NativeWindowBridge.ApplyRangeUnsigned(ulong.MaxValue - 1, ulong.MaxValue);
-        Assert.Equal(ulong.MaxValue - 1, NativeBridge.Ranges[window].Key);
-        Assert.Equal(ulong.MaxValue, NativeBridge.Ranges[window].Value);
+        Assert.Equal(ulong.MaxValue - 1, TaskbarList.Ranges[window].Key);
+        Assert.Equal(ulong.MaxValue, TaskbarList.Ranges[window].Value);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ namespace App.Core
 {
     public static class NativeWindowBridge
     {
-        private static readonly INativeDiskControl InterfaceTaskbarProgress;
+        private static readonly ITaskbarList3 InterfaceTaskbarProgress;
         private static IntPtr _windowHandle;
 
         /// <summary>
@@ -14,8 +14,8 @@ namespace App.Core
         static NativeWindowBridge()
         {
             if (!WindowsVersionChecks.IsWindows7OrLater()) return;
-            InterfaceTaskbarProgress = (INativeDiskControl)new NativeBridge();
-            InterfaceTaskbarProgress.Initialize();
+            InterfaceTaskbarProgress = (ITaskbarList3)new TaskbarList();
+            InterfaceTaskbarProgress.HrInit();
         }
 
         public static void SetWindowHandle(IntPtr windowHandle)
@@ -25,23 +25,23 @@ namespace App.Core
             _windowHandle = windowHandle;
         }
 
-        public static void ApplyFlags(BridgeFlags colorFlag)
+        public static void ApplyFlags(BridgeFlags state)
         {
             if (!WindowsVersionChecks.IsWindows7OrLater()) return;
-            InterfaceTaskbarProgress.SetKind(_windowHandle, colorFlag);
+            InterfaceTaskbarProgress.SetProgressState(_windowHandle, state);
         }
 
-        public static void ApplyRange(long long1, long long2)
+        public static void ApplyRange(long completed, long total)
         {
             if (!WindowsVersionChecks.IsWindows7OrLater()) return;
             // Negative values wrap when cast, so -1 becomes ulong.MaxValue.
-            InterfaceTaskbarProgress.SetRange(_windowHandle, (ulong)long1, (ulong)long2);
+            InterfaceTaskbarProgress.SetProgressValue(_windowHandle, (ulong)completed, (ulong)total);
         }
 
-        public static void ApplyRangeUnsigned(ulong ulong1, ulong ulong2)
+        public static void ApplyRangeUnsigned(ulong completed, ulong total)
         {
             if (!WindowsVersionChecks.IsWindows7OrLater()) return;
-            InterfaceTaskbarProgress.SetRange(_windowHandle, ulong1, ulong2);
+            InterfaceTaskbarProgress.SetProgressValue(_windowHandle, completed, total);
         }
 
         /// <summary>
@@ -50,10 +50,10 @@ namespace App.Core
         public enum BridgeFlags : byte
         {
             None = 0x0,
-            Bit0 = 0x1,
-            Bit1 = 0x2,
-            Bit2 = 0x4,
-            Bit3 = 0x8
+            Indeterminate = 0x1,
+            Normal = 0x2,
+            Error = 0x4,
+            Paused = 0x8
         }
     }
 }

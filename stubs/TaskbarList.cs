@@ -1,11 +1,11 @@
-// Stand-in for the Windows taskbar progress object, the COM class behind INativeDiskControl. It
+// Stand-in for the Windows taskbar progress object, the COM class behind ITaskbarList3. It
 // keeps the last progress state and range set for each window handle.
 namespace App.Core
 {
     using System;
     using System.Collections.Generic;
 
-    public sealed class NativeBridge : INativeDiskControl
+    public sealed class TaskbarList : ITaskbarList3
     {
         private static readonly Dictionary<IntPtr, NativeWindowBridge.BridgeFlags> states = new Dictionary<IntPtr, NativeWindowBridge.BridgeFlags>();
         private static readonly Dictionary<IntPtr, KeyValuePair<ulong, ulong>> ranges = new Dictionary<IntPtr, KeyValuePair<ulong, ulong>>();
@@ -23,38 +23,38 @@ namespace App.Core
             get { return ranges; }
         }
 
-        public void Initialize()
+        public void HrInit()
         {
         }
 
-        public void SetDevice(IntPtr device)
+        public void AddTab(IntPtr hwnd)
         {
         }
 
-        public void SetVolume(IntPtr volume)
+        public void DeleteTab(IntPtr hwnd)
         {
         }
 
-        public void SetTarget(IntPtr target)
+        public void ActivateTab(IntPtr hwnd)
         {
         }
 
-        public void SetSource(IntPtr source)
+        public void SetActiveAlt(IntPtr hwnd)
         {
         }
 
-        public void SetFlag(IntPtr item, bool value)
+        public void MarkFullscreenWindow(IntPtr hwnd, bool fullscreen)
         {
         }
 
-        public void SetRange(IntPtr item, ulong start, ulong length)
+        public void SetProgressValue(IntPtr hwnd, ulong completed, ulong total)
         {
-            ranges[item] = new KeyValuePair<ulong, ulong>(start, length);
+            ranges[hwnd] = new KeyValuePair<ulong, ulong>(completed, total);
         }
 
-        public void SetKind(IntPtr item, NativeWindowBridge.BridgeFlags kind)
+        public void SetProgressState(IntPtr hwnd, NativeWindowBridge.BridgeFlags state)
         {
-            states[item] = kind;
+            states[hwnd] = state;
         }
     }
 }

@@ -5,21 +5,21 @@ namespace App.Core
     using System.Runtime.InteropServices;
 
     [ComImport, Guid("ea1afb91-9e28-4b86-90e9-9e9f8a5eefaf"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface INativeDiskControl
+    internal interface ITaskbarList3
     {
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void Initialize();
+        void HrInit();
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetDevice(IntPtr device);
+        void AddTab(IntPtr hwnd);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetVolume(IntPtr volume);
+        void DeleteTab(IntPtr hwnd);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetTarget(IntPtr target);
+        void ActivateTab(IntPtr hwnd);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetSource(IntPtr source);
+        void SetActiveAlt(IntPtr hwnd);
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetFlag(IntPtr item, [MarshalAs(UnmanagedType.Bool)] bool value);
-        void SetRange(IntPtr item, ulong start, ulong length);
-        void SetKind(IntPtr item, NativeWindowBridge.BridgeFlags kind);
+        void MarkFullscreenWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool fullscreen);
+        void SetProgressValue(IntPtr hwnd, ulong completed, ulong total);
+        void SetProgressState(IntPtr hwnd, NativeWindowBridge.BridgeFlags state);
     }
 }
