@@ -454,11 +454,11 @@ namespace Fatx
             }
             bool created;
             int index = this.Partition.Cache.FindDirectoryCache(item, out created);
-            CacheTypes.DirectoryCache current = this.Partition.Cache.Directories[index];
-            builder.Cache = new CacheTypes.DirectoryCache
+            PartitionCache.DirectoryCache current = this.Partition.Cache.Directories[index];
+            builder.Cache = new PartitionCache.DirectoryCache
             {
                 Item = current.Item,
-                ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(),
+                ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(),
                 CachedItems = new List<FatxItem>()
             };
             allocation.ForEach(new Action<uint>(builder.RegisterCluster));
@@ -560,8 +560,8 @@ namespace Fatx
             }
             bool created;
             int index = this.Partition.Cache.FindDirectoryCache(item, out created);
-            CacheTypes.DirectoryCache current = this.Partition.Cache.Directories[index];
-            builder.Cache = new CacheTypes.DirectoryCache
+            PartitionCache.DirectoryCache current = this.Partition.Cache.Directories[index];
+            builder.Cache = new PartitionCache.DirectoryCache
             {
                 Item = current.Item,
                 ItemIndexCaches = current.ItemIndexCaches,
@@ -641,11 +641,11 @@ namespace Fatx
             }
             bool created;
             int index = this.Partition.Cache.FindDirectoryCache(item, out created);
-            CacheTypes.DirectoryCache current = this.Partition.Cache.Directories[index];
+            PartitionCache.DirectoryCache current = this.Partition.Cache.Directories[index];
             // Cache entries correspond one to one with clusters in order, so the same number is
             // dropped from the end.
             current.ItemIndexCaches.RemoveRange(current.ItemIndexCaches.Count - clusterCount, clusterCount);
-            this.Partition.Cache.ReplaceDirectoryCache(index, new CacheTypes.DirectoryCache
+            this.Partition.Cache.ReplaceDirectoryCache(index, new PartitionCache.DirectoryCache
             {
                 Item = current.Item,
                 ItemIndexCaches = current.ItemIndexCaches,
@@ -1319,7 +1319,7 @@ namespace Fatx
 
         private sealed class SmartItemCacheBuilder
         {
-            public CacheTypes.DirectoryCache Cache;
+            public PartitionCache.DirectoryCache Cache;
 
             public AllocationTable Table;
 
@@ -1333,7 +1333,7 @@ namespace Fatx
             /// </summary>
             public void RegisterCluster(uint cluster)
             {
-                CacheTypes.ItemIndexCache item = new CacheTypes.ItemIndexCache
+                PartitionCache.ItemIndexCache item = new PartitionCache.ItemIndexCache
                 {
                     Cluster = cluster,
                     FreeItemIndicies = new List<short>()
@@ -1349,7 +1349,7 @@ namespace Fatx
 
         private sealed class SmartExtendClosure
         {
-            public CacheTypes.DirectoryCache Cache;
+            public PartitionCache.DirectoryCache Cache;
 
             public AllocationTable Table;
 
@@ -1359,7 +1359,7 @@ namespace Fatx
 
             public void RegisterCluster(uint cluster)
             {
-                CacheTypes.ItemIndexCache item = new CacheTypes.ItemIndexCache
+                PartitionCache.ItemIndexCache item = new PartitionCache.ItemIndexCache
                 {
                     Cluster = cluster,
                     FreeItemIndicies = new List<short>()

@@ -1159,7 +1159,7 @@ namespace Fatx
             return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.File, false);
         }
 
-        public FatxItem CreateFolder(string location, bool flag = false)
+        public FatxItem CreateFolder(string location, bool sbzStorage = false)
         {
             if (!this.IsOpen || this.IsDisposed)
             {
@@ -1175,12 +1175,12 @@ namespace Fatx
             FatxPartition partition = this.GetPartitionByLocation(location);
             if (!directoryName.Contains(@"\"))
             {
-                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.Directory, flag);
+                return partition.CreateItem(null, fileName, FatxItem.ItemAttribute.Directory, sbzStorage);
             }
-            return this.CreateFolder(this.GetItemFromLocation(directoryName), fileName, flag);
+            return this.CreateFolder(this.GetItemFromLocation(directoryName), fileName, sbzStorage);
         }
 
-        public FatxItem CreateFolder(FatxItem parent, string name, bool flag = false)
+        public FatxItem CreateFolder(FatxItem parent, string name, bool sbzStorage = false)
         {
             if (!this.IsOpen || this.IsDisposed)
             {
@@ -1206,7 +1206,7 @@ namespace Fatx
                     throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid location specified:{0}{1}", Environment.NewLine, text));
                 }
             }
-            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.Directory, flag);
+            return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.Directory, sbzStorage);
         }
 
         public void DeleteItem(string location)

@@ -12,7 +12,7 @@ namespace Fatx
 
 		private FatxItem rootDirectory;
 
-		private CacheTypes cache;
+		private PartitionCache cache;
 
 		private VolumeHeader bootSector;
 
@@ -52,7 +52,7 @@ namespace Fatx
 			}
 		}
 
-		internal CacheTypes Cache
+		internal PartitionCache Cache
 		{
 			get
 			{
@@ -251,13 +251,13 @@ namespace Fatx
 		internal void Mount(BinaryReaderEx reader, out bool valid)
 		{
 			BootSector = new VolumeHeader(this);
-			long attributeSize;
+			long tableOffset;
 			AllocationTable.AllocationTypes allocationType;
-			BootSector.ReadHeader(reader, out attributeSize, out allocationType, out valid);
+			BootSector.ReadHeader(reader, out tableOffset, out allocationType, out valid);
 			if (valid)
 			{
-				AllocationTable = new AllocationTable(this, attributeSize, allocationType);
-				Cache = new CacheTypes();
+				AllocationTable = new AllocationTable(this, tableOffset, allocationType);
+				Cache = new PartitionCache();
 				blankCluster = new byte[ClusterSize];
 				// Blank clusters are filled with 0xFF, not zero. ListItems treats a slot in this
 				// state as the end of the directory.
@@ -278,7 +278,7 @@ namespace Fatx
 				}
 				using (DiskStreamBase block = new DiskStreamBase(ReadCluster(directory.FirstDataCluster), EndianTypes.BigEndian))
 				{
-					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+					for (short slot = 0; slot < ItemsPerCluster; slot++)
 					{
 						FatxItem item = new FatxItem
 						{
@@ -304,29 +304,28 @@ namespace Fatx
 				}
 			}
 			// The root is stored in the cache under a null key, whether it is asked for as null or
-			// as RootDirectory. Its children keep ParentDirectory null, which is why flag is
+			// as RootDirectory. Its children keep ParentDirectory null, which is why isRoot is
 			// carried into the loop below.
-			bool flag = (directory == null);
-			if (directory != null && (flag = directory.IsSameItem(RootDirectory)))
+			bool isRoot = (directory == null);
+			if (directory != null && (isRoot = directory.IsSameItem(RootDirectory)))
 			{
 				directory = null;
 			}
 			bool instantiated;
 			int index = Cache.FindDirectoryCache(directory, out instantiated);
-			CacheTypes.DirectoryCache cache = Cache.Directories[index];
-			CacheTypes.DirectoryCache directoryCache = cache;
+			PartitionCache.DirectoryCache cache = Cache.Directories[index];
 			if (directory == null)
 			{
 				directory = RootDirectory;
 			}
 			// A cached list is returned as-is and not copied. Callers and the create, move and
 			// delete paths all change this same list in place.
-			if (directoryCache.CachedItems != null)
+			if (cache.CachedItems != null)
 			{
-				return directoryCache.CachedItems;
+				return cache.CachedItems;
 			}
-			List<uint> list2 = new List<uint>(directory.ClusterChain);
-			foreach (uint cluster in new List<uint>(list2))
+			List<uint> remainingClusters = new List<uint>(directory.ClusterChain);
+			foreach (uint cluster in new List<uint>(remainingClusters))
 			{
 				// The first cluster number that is out of range ends the walk. The items gathered
 				// so far are cached as if they were the whole directory.
@@ -334,19 +333,19 @@ namespace Fatx
 				{
 					break;
 				}
-				CacheTypes.ItemIndexCache itemIndexCache = new CacheTypes.ItemIndexCache
+				PartitionCache.ItemIndexCache itemIndexCache = new PartitionCache.ItemIndexCache
 				{
 					Cluster = cluster,
 					FreeItemIndicies = new List<short>(ItemsPerCluster)
 				};
 				using (BinaryReaderEx reader = new BinaryReaderEx(new MemoryStream(ReadCluster(cluster)), EndianTypes.BigEndian))
 				{
-					for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+					for (short slot = 0; slot < ItemsPerCluster; slot++)
 					{
 						FatxItem item = new FatxItem
 						{
 							EntryCluster = cluster,
-							ParentDirectory = (flag ? null : directory),
+							ParentDirectory = (isRoot ? null : directory),
 							ParentPartition = this,
 							Index = slot
 						};
@@ -371,31 +370,31 @@ namespace Fatx
 									// The first slot that reads FirstSlotInvalid ends the scan.
 									// Every slot from this one to the end of the cluster counts as
 									// free, and the rest of the cluster is not read.
-									for (short remaining = slot; remaining < ItemsPerCluster; remaining = (short)(remaining + 1))
+									for (short remaining = slot; remaining < ItemsPerCluster; remaining++)
 									{
 										itemIndexCache.FreeItemIndicies.Add(remaining);
 									}
 									if (cache.ItemIndexCaches == null)
 									{
-										cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster);
+										cache.ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(ItemsPerCluster);
 									}
 									cache.ItemIndexCaches.Add(itemIndexCache);
-									// The cluster is removed from list2, the copy, and not from
-									// the list being looped over, so the loop can keep going.
-									// After this, list2 holds only the clusters that have not been
-									// scanned yet.
-									list2.Remove(cluster);
+									// The cluster is removed from remainingClusters, the copy, and
+									// not from the list being looped over, so the loop can keep
+									// going. After this, remainingClusters holds only the clusters
+									// that have not been scanned yet.
+									remainingClusters.Remove(cluster);
 									// Clusters after the terminating one are still part of the
 									// directory chain, so all of their slots are recorded as free
 									// without being read.
-									list2.ForEach(delegate(uint remainingCluster)
+									remainingClusters.ForEach(delegate(uint remainingCluster)
 									{
-										itemIndexCache = new CacheTypes.ItemIndexCache
+										itemIndexCache = new PartitionCache.ItemIndexCache
 										{
 											Cluster = remainingCluster,
 											FreeItemIndicies = new List<short>(ItemsPerCluster)
 										};
-										for (short freeSlot = 0; freeSlot < ItemsPerCluster; freeSlot = (short)(freeSlot + 1))
+										for (short freeSlot = 0; freeSlot < ItemsPerCluster; freeSlot++)
 										{
 											itemIndexCache.FreeItemIndicies.Add(freeSlot);
 										}
@@ -411,7 +410,7 @@ namespace Fatx
 					}
 					if (cache.ItemIndexCaches == null)
 					{
-						cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+						cache.ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(ItemsPerCluster)
 						{
 							itemIndexCache
 						};
@@ -420,7 +419,7 @@ namespace Fatx
 					{
 						cache.ItemIndexCaches.Add(itemIndexCache);
 					}
-					list2.Remove(cluster);
+					remainingClusters.Remove(cluster);
 					continue;
 				}
 			}
@@ -447,7 +446,7 @@ namespace Fatx
 			}
 			bool wasInstantiated;
 			int cacheIndex = Cache.FindDirectoryCache(directory, out wasInstantiated);
-			CacheTypes.DirectoryCache directoryCache = Cache.Directories[cacheIndex];
+			PartitionCache.DirectoryCache directoryCache = Cache.Directories[cacheIndex];
 			if (directoryCache.ItemIndexCaches == null)
 			{
 				ListItems(directory);
@@ -468,15 +467,15 @@ namespace Fatx
 					throw new Exception($"FATXPartition.CreateFileSystemItem: Cannot create {name} in {directory.Name} because {directory.Name} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
 				}
 				directory.FirstDataCluster = AllocationTable.GetNextFreeCluster();
-				directoryCache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+				directoryCache.ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(ItemsPerCluster)
 				{
-					new CacheTypes.ItemIndexCache
+					new PartitionCache.ItemIndexCache
 					{
 						Cluster = directory.FirstDataCluster,
 						FreeItemIndicies = new List<short>()
 					}
 				};
-				for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+				for (short slot = 0; slot < ItemsPerCluster; slot++)
 				{
 					directoryCache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
 				}
@@ -495,10 +494,10 @@ namespace Fatx
 			}
 			uint itemCluster = 0u;
 			short itemIndex = -1;
-			CacheTypes.ItemIndexCache freeIndexCache = default(CacheTypes.ItemIndexCache);
+			PartitionCache.ItemIndexCache freeIndexCache = default(PartitionCache.ItemIndexCache);
 			while (true)
 			{
-				foreach (CacheTypes.ItemIndexCache candidate in directoryCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
+				foreach (PartitionCache.ItemIndexCache candidate in directoryCache.ItemIndexCaches.Where((PartitionCache.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
 				{
 					itemCluster = candidate.Cluster;
 					itemIndex = candidate.FreeItemIndicies[0];
@@ -608,7 +607,7 @@ namespace Fatx
 			}
 			bool wasInstantiated;
 			int index = Cache.FindDirectoryCache(destination, out wasInstantiated);
-			CacheTypes.DirectoryCache cache = Cache.Directories[index];
+			PartitionCache.DirectoryCache cache = Cache.Directories[index];
 			if (cache.ItemIndexCaches == null)
 			{
 				ListItems(destination);
@@ -626,15 +625,15 @@ namespace Fatx
 					throw new Exception($"FATXPartition.MoveFileSystemItem: Cannot move {file.Name} to {destination.Name} because {destination.Name} is corrupt and the repair operation failed due to the lack of free space on this device. Free up at least one cluster of space and try again.");
 				}
 				destination.FirstDataCluster = AllocationTable.GetNextFreeCluster();
-				cache.ItemIndexCaches = new List<CacheTypes.ItemIndexCache>(ItemsPerCluster)
+				cache.ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(ItemsPerCluster)
 				{
-					new CacheTypes.ItemIndexCache
+					new PartitionCache.ItemIndexCache
 					{
 						Cluster = destination.FirstDataCluster,
 						FreeItemIndicies = new List<short>()
 					}
 				};
-				for (short slot = 0; slot < ItemsPerCluster; slot = (short)(slot + 1))
+				for (short slot = 0; slot < ItemsPerCluster; slot++)
 				{
 					cache.ItemIndexCaches[0].FreeItemIndicies.Add(slot);
 				}
@@ -651,10 +650,10 @@ namespace Fatx
 			}
 			uint itemCluster = 0u;
 			short itemIndex = -1;
-			CacheTypes.ItemIndexCache freeIndexCache = default(CacheTypes.ItemIndexCache);
+			PartitionCache.ItemIndexCache freeIndexCache = default(PartitionCache.ItemIndexCache);
 			while (true)
 			{
-				foreach (CacheTypes.ItemIndexCache candidate in cache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
+				foreach (PartitionCache.ItemIndexCache candidate in cache.ItemIndexCaches.Where((PartitionCache.ItemIndexCache indexCache) => indexCache.FreeItemIndicies.Count != 0))
 				{
 					itemCluster = candidate.Cluster;
 					itemIndex = candidate.FreeItemIndicies[0];
@@ -697,8 +696,8 @@ namespace Fatx
 				deviceDirectoryCache.CachedItems.Insert(file.Index, file);
 			}
 			int previousParentIndex = Cache.FindDirectoryCache(previousParent, out wasInstantiated);
-			CacheTypes.DirectoryCache previousParentCache = Cache.Directories[previousParentIndex];
-			foreach (CacheTypes.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
+			PartitionCache.DirectoryCache previousParentCache = Cache.Directories[previousParentIndex];
+			foreach (PartitionCache.ItemIndexCache previousIndexCache in previousParentCache.ItemIndexCaches.Where((PartitionCache.ItemIndexCache indexCache) => indexCache.Cluster == previousEntryCluster))
 			{
 				for (int i = 0; i <= previousIndexCache.FreeItemIndicies.Count; i++)
 				{
@@ -727,8 +726,8 @@ namespace Fatx
 			file.ClusterChain = null;
 			WriteItemEntry(file);
 			int parentIndex = Cache.FindDirectoryCache(file.ParentDirectory, out wasInstantiated);
-			CacheTypes.DirectoryCache parentCache = Cache.Directories[parentIndex];
-			foreach (CacheTypes.ItemIndexCache itemIndexCache in parentCache.ItemIndexCaches.Where((CacheTypes.ItemIndexCache indexCache) => indexCache.Cluster == file.EntryCluster))
+			PartitionCache.DirectoryCache parentCache = Cache.Directories[parentIndex];
+			foreach (PartitionCache.ItemIndexCache itemIndexCache in parentCache.ItemIndexCaches.Where((PartitionCache.ItemIndexCache indexCache) => indexCache.Cluster == file.EntryCluster))
 			{
 				for (int i = 0; i <= itemIndexCache.FreeItemIndicies.Count; i++)
 				{

@@ -6,7 +6,7 @@ namespace Fatx
     /// A partition's cache of its directories: each directory's items, including deleted ones,
     /// and the free slots of each of its clusters. The root directory is stored under null.
     /// </summary>
-    internal sealed class CacheTypes
+    internal sealed class PartitionCache
     {
         private readonly List<DirectoryCache> directories = new List<DirectoryCache>();
 
