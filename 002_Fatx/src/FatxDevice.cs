@@ -719,7 +719,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.ReadFileBytes: Invalid file specified. It is a directory.");
             }
-            if (position < 0L || position > 4294967295L)
+            if (position < 0L || position > uint.MaxValue)
             {
                 throw new Exception("FATXDevice.ReadFileBytes: Invalid position specified. It must be greater than or equal to 0 and less than uint.MaxValue.");
             }
@@ -792,11 +792,8 @@ namespace Fatx
                         break;
                     }
 
-                    List<uint> clusters = file.ClusterChain;
-                    uint nextIndex;
-                    nextIndex = file.ClusterRuns[rangeIndex + 1].RangeBeginning;
-                    clusterIndex = (int)nextIndex;
-                    cluster = clusters[(int)nextIndex];
+                    clusterIndex = (int)file.ClusterRuns[rangeIndex + 1].RangeBeginning;
+                    cluster = file.ClusterChain[clusterIndex];
                 }
             }
             return bytesToRead;
@@ -825,7 +822,7 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.WriteFileBytes: Invalid file specified. It is a directory.");
             }
-            if (position < 0L || position > 4294967295L)
+            if (position < 0L || position > uint.MaxValue)
             {
                 throw new Exception("FATXDevice.WriteFileBytes: Invalid position specified. It must be greater than or equal to 0 and less than uint.MaxValue.");
             }
@@ -888,8 +885,7 @@ namespace Fatx
                     Buffer.BlockCopy(buffer, offset, sectorData, sectorOffset, chunkSize);
                     if (chunkSize != alignedSize)
                     {
-                        DiskStreamBase device = DeviceStream;
-                        device.SetPosition(device.GetPosition() - alignedSize);
+                        DeviceStream.SetPosition(DeviceStream.GetPosition() - alignedSize);
                     }
                     DeviceStream.Writer.Write(sectorData);
                     DeviceStream.Stream.Flush();
@@ -908,11 +904,8 @@ namespace Fatx
                         break;
                     }
 
-                    List<uint> clusters = file.ClusterChain;
-                    uint nextIndex;
-                    nextIndex = file.ClusterRuns[rangeIndex + 1].RangeBeginning;
-                    clusterIndex = (int)nextIndex;
-                    cluster = clusters[(int)nextIndex];
+                    clusterIndex = (int)file.ClusterRuns[rangeIndex + 1].RangeBeginning;
+                    cluster = file.ClusterChain[clusterIndex];
                 }
             }
         }
@@ -1027,17 +1020,17 @@ namespace Fatx
 
         public bool FileExists(string location)
         {
-            return !(this.GetFileFromLocation(location) == null);
+            return this.GetFileFromLocation(location) != null;
         }
 
         public bool DirectoryExists(string location)
         {
-            return !(this.GetDirectoryFromLocation(location) == null);
+            return this.GetDirectoryFromLocation(location) != null;
         }
 
         public bool ItemExists(string location)
         {
-            return !(this.GetItemFromLocation(location) == null);
+            return this.GetItemFromLocation(location) != null;
         }
 
         public List<FatxItem> GetFiles(string location, bool includeDeleted = false)

@@ -47,7 +47,7 @@ namespace Fatx
                         }
                         // A set bit at position (ch mod 32) in the entry marks the character as
                         // illegal.
-                        if (((BitConverter.ToUInt32(XboxNameRules.XboxIllegalNameTable, tableOffset) & (((int)1) << (ch & '\x001f'))) != 0L))
+                        if (((BitConverter.ToUInt32(XboxNameRules.XboxIllegalNameTable, tableOffset) & (1 << (ch & 0x1f))) != 0L))
                         {
                             return false;
                         }
@@ -108,7 +108,7 @@ namespace Fatx
             uint clusterSize = sectorsPerCluster << 9;
             // clusterShift is log2 of the cluster size, so shifting by it divides by the cluster
             // size. For example, 32 sectors gives 16384 bytes and a shift of 14.
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : BitMath.CountTrailingZeros32(clusterSize));
+            byte clusterShift = (byte)((clusterSize == 0) ? 0u : BitMath.CountTrailingZeros32(clusterSize));
             // A cluster smaller than one page cannot be used.
             if (clusterSize < alignment)
             {
@@ -158,7 +158,7 @@ namespace Fatx
                 reservedBytes = alignment;
             }
             uint clusterSize = sectorsPerCluster << 9;
-            byte clusterShift = (byte)((clusterSize == 0) ? ((int)0) : BitMath.CountTrailingZeros32(clusterSize));
+            byte clusterShift = (byte)((clusterSize == 0) ? 0u : BitMath.CountTrailingZeros32(clusterSize));
             if (clusterSize < alignment)
             {
                 throw new Exception("FATXUtilities.CalculatePartitionAllocationTableSize: Cluster size is too small.");
@@ -174,7 +174,7 @@ namespace Fatx
             }
             long dataClusters = (availableBytes - tableSize) >> clusterShift;
             // Cluster numbers must fit in 32 bits.
-            if (dataClusters > 0xffffffffL)
+            if (dataClusters > uint.MaxValue)
             {
                 throw new Exception("FATXUtilities.CalculatePartitionAllocationTableSize: Too many clusters.");
             }
@@ -331,7 +331,7 @@ namespace Fatx
             // Only the standard 18-byte USB device descriptor is accepted.
             if (device.DeviceDescriptor.Length != 0x12)
             {
-                throw new Exception(string.Format("FATXUtilities.ConstructMassDeviceSerial: Unsupported device descriptor: {0}.", ByteHelpers.ToHexString((long) device.DeviceDescriptor.Length)));
+                throw new Exception(string.Format("FATXUtilities.ConstructMassDeviceSerial: Unsupported device descriptor: {0}.", ByteHelpers.ToHexString(device.DeviceDescriptor.Length)));
             }
             using (SHA1Managed sha = new SHA1Managed())
             {
@@ -733,20 +733,20 @@ namespace Fatx
                             {
                                 if ((drive["Partitions"] != null) && (Convert.ToUInt32(drive["Partitions"]) > 0))
                                 {
-                                    ManagementObjectSearcher pdds = new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition", drive["DeviceID"]));
+                                    ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition", drive["DeviceID"]));
                                     try
                                     {
-                                        foreach (ManagementBaseObject partition in pdds.Get())
+                                        foreach (ManagementBaseObject partition in partitionSearcher.Get())
                                         {
                                             if (logging && !partitioned)
                                             {
                                                 partitioned = true;
                                                 writer.WriteLine("Device is partitioned");
                                             }
-                                            ManagementObjectSearcher ldds = new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE AssocClass = Win32_LogicalDiskToPartition", partition["DeviceID"]));
+                                            ManagementObjectSearcher logicalDiskSearcher = new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE AssocClass = Win32_LogicalDiskToPartition", partition["DeviceID"]));
                                             try
                                             {
-                                                foreach (ManagementBaseObject logicalDisk in ldds.Get())
+                                                foreach (ManagementBaseObject logicalDisk in logicalDiskSearcher.Get())
                                                 {
                                                     DriveInfo driveInfo = new DriveInfo(logicalDisk["Name"].ToString());
                                                     if (logging)
@@ -792,18 +792,18 @@ namespace Fatx
                                             }
                                             finally
                                             {
-                                                if (ldds != null)
+                                                if (logicalDiskSearcher != null)
                                                 {
-                                                    ldds.Dispose();
+                                                    logicalDiskSearcher.Dispose();
                                                 }
                                             }
                                         }
                                     }
                                     finally
                                     {
-                                        if (pdds != null)
+                                        if (partitionSearcher != null)
                                         {
-                                            pdds.Dispose();
+                                            partitionSearcher.Dispose();
                                         }
                                     }
                                 }
@@ -812,12 +812,12 @@ namespace Fatx
                                     writer.WriteLine("Not partitioned");
                                 }
                             }
-                            catch (Exception exception2)
+                            catch (Exception usbException)
                             {
-                                ByteHelpers.LogException(exception2);
+                                ByteHelpers.LogException(usbException);
                                 if (logging)
                                 {
-                                    writer.WriteLine("Error while checking device for USB content storage: " + exception2.Message);
+                                    writer.WriteLine("Error while checking device for USB content storage: " + usbException.Message);
                                 }
                             }
                             if (logging)

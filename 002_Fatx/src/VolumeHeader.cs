@@ -20,7 +20,6 @@ namespace Fatx
 
         internal VolumeHeader(FatxPartition parentPartition)
         {
-
             Partition = parentPartition;
         }
 
@@ -109,9 +108,9 @@ namespace Fatx
             uint alignment = BitMath.AlignToPage(512u);
             // reservedSize becomes the lesser of 4096 and the alignment, so the size check below
             // uses the capped value.
-            if (reservedSize > (long)((ulong)alignment))
+            if (reservedSize > alignment)
             {
-                reservedSize = (long)((ulong)alignment);
+                reservedSize = alignment;
             }
             // The first four bytes must equal the magic value, or no other field is read.
             isValid = (reader.ReadInt32() == 1481916742);
@@ -123,16 +122,14 @@ namespace Fatx
             }
             SerialNumber = reader.ReadUInt32();
             SectorsPerCluster = reader.ReadUInt32();
-            bool flag;
             if (!isContentPartition)
             {
-                flag = FatxUtilities.IsValidClusterSize(SectorsPerCluster);
+                isValid = FatxUtilities.IsValidClusterSize(SectorsPerCluster);
             }
             else
             {
-                flag = (SectorsPerCluster == 32u);
+                isValid = (SectorsPerCluster == 32u);
             }
-            isValid = flag;
             if (!isValid)
             {
                 allocationType = AllocationTable.AllocationTypes.NotAllocated;
@@ -157,7 +154,7 @@ namespace Fatx
             // ClusterShift is log2 of the cluster size, taken from the trailing-zero count: 16384
             // gives 14.
             this.ClusterShift = (byte)((Partition.ClusterSize == 0) ? 0u : BitMath.CountTrailingZeros32((uint)Partition.ClusterSize));
-            if (Partition.ClusterSize < (int)((ulong)alignment))
+            if (Partition.ClusterSize < (int)alignment)
             {
                 isValid = false;
                 allocationType = AllocationTable.AllocationTypes.NotAllocated;
@@ -166,7 +163,7 @@ namespace Fatx
             }
             // One table entry per cluster, plus one: a 1 GiB partition with 16 KiB clusters needs
             // 65537 entries.
-            long entryCount = (Partition.Size >> (int)this.ClusterShift) + 1L;
+            long entryCount = (Partition.Size >> this.ClusterShift) + 1L;
             long tableSize;
             // Under 65520 entries, 2-byte FATX16 entries are used; otherwise 4-byte FATX32.
             if (entryCount < 65520L && !isContentPartition)
@@ -183,7 +180,7 @@ namespace Fatx
             }
             // Rounds the table size up to a multiple of the alignment and keeps only the low 32
             // bits; for example 131074 rounds up to 131584.
-            tableSize = (tableSize + (long)((ulong)alignment - 1UL) & ~((long)((ulong)alignment - 1UL))) & 4294967295L;
+            tableSize = (tableSize + (alignment - 1) & ~(long)(alignment - 1)) & 4294967295L;
             long available = Partition.Size - reservedSize;
             // The table must leave room for data after the reserved area, or the header is
             // rejected.
@@ -195,8 +192,8 @@ namespace Fatx
             }
             long dataSize = available - tableSize;
             // Only whole clusters count; any remainder after the table is not used.
-            long clusterCount = dataSize >> (int)this.ClusterShift;
-            if (clusterCount > 4294967295L)
+            long clusterCount = dataSize >> this.ClusterShift;
+            if (clusterCount > uint.MaxValue)
             {
                 isValid = false;
                 tableOffset = 0L;

@@ -55,7 +55,7 @@ namespace Fatx
                 {
                     throw new Exception("XContentMetadata.Read: Unsupported content size: " + ByteHelpers.ToHexString(this.ContentSize));
                 }
-                if (this.ContentSize > 0xffffffffL)
+                if (this.ContentSize > uint.MaxValue)
                 {
                     throw new Exception("XContentMetadata.Read: Unsupported content size: " + ByteHelpers.ToHexString(this.ContentSize));
                 }
@@ -393,7 +393,7 @@ namespace Fatx
                     {
                         throw new Exception("XContentMetadata.ContentSize: Invalid content size specified. It must be 0 bytes or greater than 256 bytes, but no greater than uint.MaxValue bytes.");
                     }
-                    if (value > 0xffffffffL)
+                    if (value > uint.MaxValue)
                     {
                         throw new Exception("XContentMetadata.ContentSize: Invalid content size specified. It must be 0 bytes or greater than 256 bytes, but no greater than uint.MaxValue bytes.");
                     }
