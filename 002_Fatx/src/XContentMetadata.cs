@@ -90,7 +90,7 @@ namespace Fatx
                     break;
 
                 default:
-                    throw new Exception("XContentMetadata.Read: Unrecognized embedded file system: " + ByteHelpers.ToHexString((long) ((uint) this.FileSystem)));
+                    throw new Exception("XContentMetadata.Read: Unrecognized embedded file system: " + ByteHelpers.ToHexString((uint) this.FileSystem));
             }
             // These two fields follow the volume descriptor, so the descriptor's Read must consume
             // exactly the bytes before them.
@@ -159,21 +159,17 @@ namespace Fatx
             // 0x300, which is 3 times 0x100 bytes of UTF-16.
             if (this.MetadataVersion >= 2)
             {
-                int num2 = 9;
-                for (int k = 0; k < 3; k++)
+                for (int k = 9; k < 12; k++)
                 {
-                    this.DisplayNames[num2] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
-                    num2++;
+                    this.DisplayNames[k] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
                 }
             }
             this.titleThumbnail = reader.ReadBytes(this.MaxThumbnailSize);
             if (this.MetadataVersion >= 2)
             {
-                int num4 = 9;
-                for (int m = 0; m < 3; m++)
+                for (int m = 9; m < 12; m++)
                 {
-                    this.Descriptions[num4] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
-                    num4++;
+                    this.Descriptions[m] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
                 }
             }
             // Installer data is read only when at least 0x15F4 bytes of header room remain, that
@@ -186,7 +182,7 @@ namespace Fatx
                 // for None, which keeps its raw 0x15F0 bytes.
                 if (!Enum.IsDefined(typeof(XContentInstallerTypes), this.InstallerType))
                 {
-                    throw new Exception("XContentMetadata.Read: Unrecognized installer type: " + ByteHelpers.ToHexString((long) ((uint) this.InstallerType)));
+                    throw new Exception("XContentMetadata.Read: Unrecognized installer type: " + ByteHelpers.ToHexString((uint) this.InstallerType));
                 }
                 switch (this.InstallerType)
                 {
@@ -256,16 +252,16 @@ namespace Fatx
                 // The pad count is the field size minus the character count. With a 0x80 field, a
                 // 10-character name gets 118 of padding. Names longer than the field would give a
                 // negative count.
-                writer.WritePaddedString(this.DisplayNames[i], Encoding.BigEndianUnicode, (int) (0x80 - this.DisplayNames[i].Length));
+                writer.WritePaddedString(this.DisplayNames[i], Encoding.BigEndianUnicode, 0x80 - this.DisplayNames[i].Length);
             }
             for (int j = 0; j < 9; j++)
             {
-                writer.WritePaddedString(this.Descriptions[j], Encoding.BigEndianUnicode, (int) (0x80 - this.Descriptions[j].Length));
+                writer.WritePaddedString(this.Descriptions[j], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[j].Length);
             }
             // Publisher and TitleName are capped at 0x40 characters by their setters, so the pad
             // count here is never negative for values that were set through them.
-            writer.WritePaddedString(this.Publisher, Encoding.BigEndianUnicode, (int) (0x40 - this.Publisher.Length));
-            writer.WritePaddedString(this.TitleName, Encoding.BigEndianUnicode, (int) (0x40 - this.TitleName.Length));
+            writer.WritePaddedString(this.Publisher, Encoding.BigEndianUnicode, 0x40 - this.Publisher.Length);
+            writer.WritePaddedString(this.TitleName, Encoding.BigEndianUnicode, 0x40 - this.TitleName.Length);
             writer.Write(this.flags);
             writer.Write(this.thumbnailSize);
             writer.Write(this.titleThumbnailSize);
@@ -274,21 +270,17 @@ namespace Fatx
             // extra description slots after the title thumbnail.
             if (this.MetadataVersion >= 2)
             {
-                int num2 = 9;
-                for (int k = 0; k < 3; k++)
+                for (int k = 9; k < 12; k++)
                 {
-                    writer.WritePaddedString(this.DisplayNames[num2], Encoding.BigEndianUnicode, (int) (0x80 - this.DisplayNames[num2].Length));
-                    num2++;
+                    writer.WritePaddedString(this.DisplayNames[k], Encoding.BigEndianUnicode, 0x80 - this.DisplayNames[k].Length);
                 }
             }
             writer.Write(this.titleThumbnail);
             if (this.MetadataVersion >= 2)
             {
-                int num4 = 9;
-                for (int m = 0; m < 3; m++)
+                for (int m = 9; m < 12; m++)
                 {
-                    writer.WritePaddedString(this.Descriptions[num4], Encoding.BigEndianUnicode, (int) (0x80 - this.Descriptions[num4].Length));
-                    num4++;
+                    writer.WritePaddedString(this.Descriptions[m], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[m].Length);
                 }
             }
             // The installer block is written only if Read found one, or if an installer type was
@@ -560,50 +552,50 @@ namespace Fatx
                 {
                     return "(No Flags)";
                 }
-                string str = string.Empty;
-                byte num = this.flags;
-                if ((num & 1) == 1)
+                string names = string.Empty;
+                byte bits = this.flags;
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Reserved1, ";
+                    names = names + "Reserved1, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Reserved2, ";
+                    names = names + "Reserved2, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Deep Link Supported, ";
+                    names = names + "Deep Link Supported, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Disable Network Storage, ";
+                    names = names + "Disable Network Storage, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Kinect Enabled, ";
+                    names = names + "Kinect Enabled, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Move-Only Transfer, ";
+                    names = names + "Move-Only Transfer, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Device Transfer, ";
+                    names = names + "Device Transfer, ";
                 }
-                num = (byte) (num >> 1);
-                if ((num & 1) == 1)
+                bits = (byte) (bits >> 1);
+                if ((bits & 1) == 1)
                 {
-                    str = str + "Profile Transfer, ";
+                    names = names + "Profile Transfer, ";
                 }
-                if (!string.IsNullOrEmpty(str))
+                if (!string.IsNullOrEmpty(names))
                 {
-                    return str.Substring(0, str.Length - 2);
+                    return names.Substring(0, names.Length - 2);
                 }
                 return "(No Flags)";
             }
