@@ -95,7 +95,7 @@ namespace Fatx
             {
                 // Runs from the table start to the file area, so it may include padding beyond the
                 // last real entry.
-                return (long)this.Partition.FileAreaOffset - this.Offset;
+                return this.Partition.FileAreaOffset - this.Offset;
             }
         }
 
@@ -186,7 +186,7 @@ namespace Fatx
                 long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
                 using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
-                    long position = (long)bufferPosition;
+                    long position = bufferPosition;
                     io.SetPosition(bufferPosition);
                     if (this.Type == AllocationTypes.FATX16)
                     {
@@ -261,7 +261,7 @@ namespace Fatx
                 long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
                 using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
-                    long position = (long)bufferPosition;
+                    long position = bufferPosition;
                     io.SetPosition(bufferPosition);
                     if (this.Type == AllocationTypes.FATX16)
                     {
@@ -323,7 +323,7 @@ namespace Fatx
                 io.SetPosition(bufferPosition);
                 if (this.Type == AllocationTypes.FATX16)
                 {
-                    io.Writer.Write((ushort)65535);
+                    io.Writer.Write(ushort.MaxValue);
                 }
                 else
                 {
@@ -360,7 +360,7 @@ namespace Fatx
                 long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
                 using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
-                    long position = (long)bufferPosition;
+                    long position = bufferPosition;
                     io.SetPosition(bufferPosition);
                     if (this.Type == AllocationTypes.FATX16)
                     {
@@ -461,7 +461,7 @@ namespace Fatx
                 ItemIndexCaches = new List<PartitionCache.ItemIndexCache>(),
                 CachedItems = new List<FatxItem>()
             };
-            allocation.ForEach(new Action<uint>(builder.RegisterCluster));
+            allocation.ForEach(builder.RegisterCluster);
             this.Partition.Cache.ReplaceDirectoryCache(index, builder.Cache);
             return allocation;
         }
@@ -567,7 +567,7 @@ namespace Fatx
                 ItemIndexCaches = current.ItemIndexCaches,
                 CachedItems = current.CachedItems
             };
-            allocated.ForEach(new Action<uint>(builder.RegisterCluster));
+            allocated.ForEach(builder.RegisterCluster);
             this.Partition.Cache.ReplaceDirectoryCache(index, builder.Cache);
             return allocated;
         }
@@ -722,7 +722,7 @@ namespace Fatx
                         int bufferPosition = this.Partition.Device.ReadWrite.ReadSectorsAt((cluster == item.FirstDataCluster) ? (this.Offset + (long)cluster * (byte)this.Type) : this.Partition.Device.DeviceStream.GetPosition(), ref buffer);
                         using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                         {
-                            long position = (long)bufferPosition;
+                            long position = bufferPosition;
                             io.SetPosition(bufferPosition);
                             if (this.Type == AllocationTypes.FATX16)
                             {
@@ -763,7 +763,7 @@ namespace Fatx
                         long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
                         using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                         {
-                            long position = (long)bufferPosition;
+                            long position = bufferPosition;
                             io.SetPosition(bufferPosition);
                             if (this.Type == AllocationTypes.FATX16)
                             {
@@ -836,7 +836,7 @@ namespace Fatx
                 long bufferEnd = this.Partition.Device.DeviceStream.GetPosition();
                 using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
                 {
-                    long position = (long)bufferPosition;
+                    long position = bufferPosition;
                     io.SetPosition(bufferPosition);
                     if (this.Type == AllocationTypes.FATX16)
                     {
@@ -997,7 +997,7 @@ namespace Fatx
             {
                 throw new Exception("FATXAllocationTable.GetSmartFreeClusterRange: No free clusters available.");
             }
-            using (IEnumerator<FatxUtilities.AddressRange> enumerator = Enumerable.Where<FatxUtilities.AddressRange>(this.FreeRanges, new Func<FatxUtilities.AddressRange, bool>(filter.FitsRequestedSize)).GetEnumerator())
+            using (IEnumerator<FatxUtilities.AddressRange> enumerator = this.FreeRanges.Where(filter.FitsRequestedSize).GetEnumerator())
             {
                 if (!enumerator.MoveNext())
                 {
@@ -1085,8 +1085,8 @@ namespace Fatx
         internal void ScanAllocationTable()
         {
             this.FreeRanges = new List<FatxUtilities.AddressRange>();
-            bool diagnostics;
-            List<uint> badSectors = ((diagnostics = File.Exists("AllocationDiagnostics")) ? new List<uint>() : null);
+            bool diagnostics = File.Exists("AllocationDiagnostics");
+            List<uint> badSectors = diagnostics ? new List<uint>() : null;
             // Entry 0 is reserved, so numbering starts at cluster 1 and the first entry is skipped
             // below.
             uint cluster = 1u;
@@ -1104,7 +1104,7 @@ namespace Fatx
                 {
                     this.Partition.Device.ReadWrite.ReadSectorsAt(readOffset, ref buffer);
                     readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
-                    bytesLeft -= (long)length;
+                    bytesLeft -= length;
                 }
                 catch (Exception innerException)
                 {
@@ -1128,7 +1128,7 @@ namespace Fatx
                     cluster += skipped;
                     clustersLeft -= skipped;
                     readOffset += Math.Min(bytesLeft, (long)this.Partition.Device.LargeBufferSize);
-                    bytesLeft -= (long)length;
+                    bytesLeft -= length;
                     continue;
                 }
                 using (DiskStreamBase io = new DiskStreamBase(buffer, EndianTypes.BigEndian))
@@ -1137,12 +1137,12 @@ namespace Fatx
                     // True only for the first chunk, which begins with the reserved entry 0.
                     if (readOffset == (this.Offset + (long)buffer.Length))
                     {
-                        io.Reader.ReadBytes((int)((byte)this.Type));
-                        position += (int)((byte)this.Type);
+                        io.Reader.ReadBytes((byte)this.Type);
+                        position += (byte)this.Type;
                     }
                     bool tableEnd = false;
                     long consumed = 0L;
-                    while (consumed != (long)length)
+                    while (consumed != length)
                     {
                         if (clustersLeft == 0u)
                         {
@@ -1183,7 +1183,7 @@ namespace Fatx
                         }
                         cluster += 1u;
                         clustersLeft -= 1u;
-                        consumed = (long)position;
+                        consumed = position;
                     }
                     if (!tableEnd)
                     {
@@ -1207,7 +1207,7 @@ namespace Fatx
                 {
                     using (StreamWriter streamWriter = new StreamWriter(this.Partition.FriendlyName + "AllocationDiagnostics.txt"))
                     {
-                        badSectors.ForEach(new Action<uint>(streamWriter.WriteLine));
+                        badSectors.ForEach(streamWriter.WriteLine);
                     }
                     MessageBox.Show(string.Format("{0} bad sectors were found in {1}'s allocation table. They have been saved to {1}AllocationDiagnostics.txt", badSectors.Count, this.Partition.FriendlyName), "Diagnostics", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
@@ -1249,17 +1249,16 @@ namespace Fatx
             {
                 throw new Exception("FATXAllocationTable.ConsolidateClusterRanges: Invalid cluster range list specified.");
             }
-            List<FatxUtilities.AddressRange> list = ranges;
             List<FatxUtilities.AddressRange> consolidated = new List<FatxUtilities.AddressRange>();
-            FatxUtilities.AddressRange current = list[0];
-            for (int i = 0; i < list.Count; i++)
+            FatxUtilities.AddressRange current = ranges[0];
+            for (int i = 0; i < ranges.Count; i++)
             {
-                if (i == (list.Count - 1))
+                if (i == (ranges.Count - 1))
                 {
                     consolidated.Add(current);
                     break;
                 }
-                FatxUtilities.AddressRange next = list[i + 1];
+                FatxUtilities.AddressRange next = ranges[i + 1];
                 if ((current.RangeBeginning == next.RangeBeginning) || (current.RangeBeginning == next.RangeEnd) || (current.RangeEnd == next.RangeBeginning) || (current.RangeEnd == next.RangeEnd))
                 {
                     this.ScanAllocationTable();
@@ -1323,10 +1322,6 @@ namespace Fatx
 
             public AllocationTable Table;
 
-            public SmartItemCacheBuilder()
-            {
-            }
-
             /// <summary>
             /// Adds a cache entry listing every item slot of cluster as free, then writes the
             /// cluster blank on disk so it matches.
@@ -1353,10 +1348,6 @@ namespace Fatx
 
             public AllocationTable Table;
 
-            public SmartExtendClosure()
-            {
-            }
-
             public void RegisterCluster(uint cluster)
             {
                 PartitionCache.ItemIndexCache item = new PartitionCache.ItemIndexCache
@@ -1377,15 +1368,11 @@ namespace Fatx
         {
             public int RequiredCount;
 
-            public RangeSizeFilter()
-            {
-            }
-
             public bool FitsRequestedSize(FatxUtilities.AddressRange range)
             {
                 // Range ends are inclusive, hence the plus one; for example, 10-12 holds 3
                 // clusters.
-                return (long)(range.RangeEnd - range.RangeBeginning + 1u) >= (long)this.RequiredCount;
+                return range.RangeEnd - range.RangeBeginning + 1u >= this.RequiredCount;
             }
         }
     }
