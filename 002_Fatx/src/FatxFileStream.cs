@@ -141,7 +141,6 @@ namespace Fatx
 			// From here on, other streams opened on this item are limited by this stream's share
 			// level. Close puts ReadWrite back so that later opens are allowed again.
 			File.ShareMode = fileShare;
-			return;
 		}
 
 		/// <summary>
@@ -198,7 +197,6 @@ namespace Fatx
 			}
 			item.Open();
 			item.ShareMode = fileShare;
-			return;
 		}
 
 		#region Status Bools
@@ -340,23 +338,23 @@ namespace Fatx
 		/// <summary>
 		/// When overridden in a derived class, sets the position in the current stream to the specified value.
 		/// </summary>
-		/// <param name="Position">The new position within the current stream.</param>
-		/// <param name="Origin">A value of type System.IO.SeekOrigin indicating the reference point used to obtain the new position.</param>
+		/// <param name="offset">The byte offset relative to origin.</param>
+		/// <param name="origin">A value of type System.IO.SeekOrigin indicating the reference point used to obtain the new position.</param>
 		/// <returns>The new position within the stream.</returns>
-		public override long Seek(long Position, SeekOrigin Origin)
+		public override long Seek(long offset, SeekOrigin origin)
 		{
-			switch (Origin)
+			switch (origin)
 			{
 				case SeekOrigin.Begin:
-					this.Position = Position;
+					this.Position = offset;
 					break;
 				case SeekOrigin.Current:
 					// This goes through the Position property, so the same open and seek checks
 					// apply as for SeekOrigin.Begin.
-					this.Position += Position;
+					this.Position += offset;
 					break;
 				case SeekOrigin.End:
-					this.Position = Length + Position;
+					this.Position = Length + offset;
 					break;
 			}
 			return this.Position;
