@@ -97,7 +97,7 @@ namespace Fatx
 		}
 		
 		/// <summary>
-		/// The image holds AllocationTable.Size bytes read from AllocationTable.Offset;
+		/// The image holds AllocationTable.TableLength bytes read from AllocationTable.Offset;
 		/// RestoreAllocationTable rejects files of any other length.
 		/// </summary>
 		public static void BackupAllocationTable(FatxPartition partition, string filePath)
@@ -117,7 +117,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						byte[] buffer = new byte[chunkSize];
 						
 						partition.Device.ReadWrite.ReadSectorsAt(position, ref buffer);
@@ -160,7 +160,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						byte[] buffer = new byte[chunkSize];
 						
 						partition.Device.ReadWrite.ReadSectorsAt(position, ref buffer);
@@ -203,7 +203,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						byte[] buffer = new byte[chunkSize];
 						
 						partition.Device.ReadWrite.ReadSectorsAt(position, ref buffer);
@@ -298,7 +298,7 @@ namespace Fatx
 		}
 		
 		/// <summary>
-		/// The file length is validated against AllocationTable.Size before the device is written,
+		/// The file length is validated against AllocationTable.TableLength before the device is written,
 		/// so an image from a partition with a different table size is refused.
 		/// </summary>
 		public static void RestoreAllocationTable(FatxPartition partition, string filePath)
@@ -324,7 +324,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						partition.Device.ReadWrite.WriteSectorsAt(position, file.Reader.ReadBytes((int)chunkSize));
 
 						if (Progress != null)
@@ -369,7 +369,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						partition.Device.ReadWrite.WriteSectorsAt(position, file.Reader.ReadBytes((int)chunkSize));
 
 						if (Progress != null)
@@ -415,7 +415,7 @@ namespace Fatx
 					
 					while (remaining > 0L)
 					{
-						long chunkSize = Math.Min(remaining, (long)partition.Device.LargeBufferSize);
+						long chunkSize = Math.Min(remaining, partition.Device.LargeBufferSize);
 						partition.Device.ReadWrite.WriteSectorsAt(position, file.Reader.ReadBytes((int)chunkSize));
 
 						if (Progress != null)

@@ -33,7 +33,7 @@ namespace Fatx
 						{
 							// Each 32-bit table word covers 32 character codes. The byte offset is
 							// (code / 32) * 4; for example, code 65 gives offset 8 and bit 1.
-							int tableOffset = ((int)character >> 3) & ~(4 - 1);
+							int tableOffset = (character >> 3) & ~(4 - 1);
 							
 							// Characters beyond the table's range are treated as illegal.
 							if (tableOffset + 4 > XboxNameRules.XboxIllegalNameTable.Length)
@@ -41,7 +41,7 @@ namespace Fatx
 								return false;
 							}
 							
-							if (((ulong)BitConverter.ToUInt32(XboxNameRules.XboxIllegalNameTable, tableOffset) & (ulong)((long)(1 << ((int)character & 31)))) != 0UL)
+							if ((BitConverter.ToUInt32(XboxNameRules.XboxIllegalNameTable, tableOffset) & (1 << (character & 31))) != 0)
 							{
 								return false;
 							}

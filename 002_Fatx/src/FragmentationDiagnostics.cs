@@ -1,7 +1,8 @@
 using App.Core;
-
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Fatx
 {
@@ -17,7 +18,7 @@ namespace Fatx
 
             private double fragmentationPercentage;
 
-            private System.Collections.Generic.List<int> fragmentedClusterIndexes;
+            private List<int> fragmentedClusterIndexes;
 
             public FatxItem Item
             {
@@ -43,7 +44,7 @@ namespace Fatx
                 }
             }
 
-            public System.Collections.Generic.List<int> FragmentedClusterIndexes
+            public List<int> FragmentedClusterIndexes
             {
                 get
                 {
@@ -57,13 +58,7 @@ namespace Fatx
 
             public override string ToString()
             {
-                return string.Format("({1}%, {2}/{3}) - {0}", new object[]
-				{
-					this.Item.FullPath,
-					this.FragmentationPercentage,
-					this.FragmentedClusterIndexes.Count,
-					this.Item.ClusterChain.Count
-				});
+                return string.Format("({1}%, {2}/{3}) - {0}", this.Item.FullPath, this.FragmentationPercentage, this.FragmentedClusterIndexes.Count, this.Item.ClusterChain.Count);
             }
         }
 
@@ -71,9 +66,9 @@ namespace Fatx
         {
             private FatxItem item;
 
-            private System.Collections.Generic.List<uint> actualAllocation;
+            private List<uint> actualAllocation;
 
-            private System.Collections.Generic.List<int> takenClusterIndexes;
+            private List<int> takenClusterIndexes;
 
             public FatxItem Item
             {
@@ -87,7 +82,7 @@ namespace Fatx
                 }
             }
 
-            public System.Collections.Generic.List<uint> ActualAllocation
+            public List<uint> ActualAllocation
             {
                 get
                 {
@@ -99,7 +94,7 @@ namespace Fatx
                 }
             }
 
-            public System.Collections.Generic.List<int> TakenClusterIndexes
+            public List<int> TakenClusterIndexes
             {
                 get
                 {
@@ -119,7 +114,6 @@ namespace Fatx
 
         public static FragmentationReport CalculateFragmentation(FatxItem item)
         {
-            FragmentationReport result;
             if (item == null)
             {
                 throw new Exception("FATXDiagnostics.CalculateFragmentation: No item specified.");
@@ -131,7 +125,7 @@ namespace Fatx
             FragmentationReport report = new FragmentationReport
             {
                 Item = item,
-                FragmentedClusterIndexes = new System.Collections.Generic.List<int>()
+                FragmentedClusterIndexes = new List<int>()
             };
             // Compares each cluster with the next one, so the last index is never counted. A chain
             // of 0 or 1 clusters gives no breaks.
@@ -148,16 +142,15 @@ namespace Fatx
                     report.FragmentedClusterIndexes.Add(i);
                 }
             }
-            report.FragmentationPercentage = ByteHelpers.CalculatePercentage((long)report.FragmentedClusterIndexes.Count, (long)item.ClusterChain.Count);
-            result = report;
-            return result;
+            report.FragmentationPercentage = ByteHelpers.CalculatePercentage(report.FragmentedClusterIndexes.Count, item.ClusterChain.Count);
+            return report;
         }
 
         /// <summary>
         /// Recurses through subfolders depth-first, skipping deleted entries, and includes the
         /// folder itself first.
         /// </summary>
-        public static System.Collections.Generic.List<FragmentationReport> CalculateFolderFragmentation(FatxItem directory)
+        public static List<FragmentationReport> CalculateFolderFragmentation(FatxItem directory)
         {
             if (directory == null)
             {
@@ -171,11 +164,11 @@ namespace Fatx
             {
                 throw new Exception(string.Format("FATXDevice.CalculateFolderFragmentation: Invalid directory specified. {0} is not a directory.", directory.FullPath));
             }
-            System.Collections.Generic.List<FragmentationReport> list = new System.Collections.Generic.List<FragmentationReport>
+            List<FragmentationReport> list = new List<FragmentationReport>
             {
                 CalculateFragmentation(directory)
             };
-            foreach (FatxItem current in System.Linq.Enumerable.Where<FatxItem>(directory.ParentPartition.ListItems(directory), new Func<FatxItem,bool>(FragmentationDiagnostics.IsNotDeleted)))
+            foreach (FatxItem current in directory.ParentPartition.ListItems(directory).Where(IsNotDeleted))
             {
                 if (current.Attribute == FatxItem.ItemAttribute.Directory)
                 {
@@ -204,7 +197,7 @@ namespace Fatx
             {
                 Item = item,
                 ActualAllocation = item.ParentPartition.AllocationTable.GetItemAllocation(item, out allocationStatus, true),
-                TakenClusterIndexes = new System.Collections.Generic.List<int>()
+                TakenClusterIndexes = new List<int>()
             };
             // The first cluster is followed by the table entry of each cluster in the item's range,
             // so entry i + 1 belongs to cluster index i; any nonzero entry counts as reused.
