@@ -1,7 +1,8 @@
 using App.Core;
-
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Fatx
 {
@@ -13,7 +14,7 @@ namespace Fatx
     {
         private DiskStreamBase device;
 
-        private System.Collections.Generic.List<FileSystemItem> rootItems;
+        private List<FileSystemItem> rootItems;
 
         private bool isOpen;
 
@@ -23,18 +24,13 @@ namespace Fatx
 
         private XContentPackage package;
 
-        private System.Collections.Generic.List<DiskStreamBase> externalDataFiles;
+        private List<DiskStreamBase> externalDataFiles;
 
         /// <summary>
         /// Data blocks covered per hash level: 170, then 170 squared (28900), then 170 cubed
         /// (4913000).
         /// </summary>
-        private readonly uint[] hashBlockCounts = new uint[]
-	{
-		170u,
-		28900u,
-		4913000u
-	};
+        private readonly uint[] hashBlockCounts = { 170u, 28900u, 4913000u };
 
         /// <summary>
         /// Remains -1 until Read runs, and is set back to -1 on dispose. It is 0 or 1 for STFS,
@@ -80,17 +76,15 @@ namespace Fatx
             }
             // Data files are sorted by name, so their order sets their index; this matters because
             // size is checked by position.
-            FileInfo[] array = dataFolder.GetFiles();
-            System.Linq.IOrderedEnumerable<FileInfo> enumerable = System.Linq.Enumerable.OrderBy<FileInfo, string>(array, new Func<FileInfo,string>(GetFileName));
-            ExternalDataFiles = new System.Collections.Generic.List<DiskStreamBase>();
-            foreach (FileInfo current in enumerable)
+            ExternalDataFiles = new List<DiskStreamBase>();
+            foreach (FileInfo current in dataFolder.GetFiles().OrderBy(GetFileName))
             {
                 ExternalDataFiles.Add(new DiskStreamBase(current.FullName, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
             }
             IsOpen = true;
         }
 
-        public ContentDevice(Stream stream, System.Collections.Generic.List<DiskStreamBase> dataFiles)
+        public ContentDevice(Stream stream, List<DiskStreamBase> dataFiles)
         {
             if (!stream.CanRead || !stream.CanWrite)
             {
@@ -157,7 +151,7 @@ namespace Fatx
             }
         }
 
-        internal System.Collections.Generic.List<DiskStreamBase> ExternalDataFiles
+        internal List<DiskStreamBase> ExternalDataFiles
         {
             get
             {
@@ -184,8 +178,8 @@ namespace Fatx
             stream.Position = 937L;
             byte[] array = new byte[4];
             stream.Read(array, 0, array.Length);
-            System.Array.Reverse(array);
-            return (XContentMetadata.XContentFileSystems)((ulong)BitConverter.ToUInt32(array, 0));
+            Array.Reverse(array);
+            return (XContentMetadata.XContentFileSystems)BitConverter.ToUInt32(array, 0);
         }
 
         public static XContentPackage.XContentSignatureTypes PeekMagic(Stream stream)
@@ -197,10 +191,10 @@ namespace Fatx
             stream.Position = 0L;
             byte[] array = new byte[4];
             stream.Read(array, 0, array.Length);
-            System.Array.Reverse(array);
+            Array.Reverse(array);
             // The four bytes are reversed before conversion because the field is big-endian and
             // BitConverter here reads little-endian.
-            return (XContentPackage.XContentSignatureTypes)((ulong)BitConverter.ToUInt32(array, 0));
+            return (XContentPackage.XContentSignatureTypes)BitConverter.ToUInt32(array, 0);
         }
 
         /// <summary>
@@ -223,7 +217,7 @@ namespace Fatx
                 }
                 // The shift is 1 when the volume is not read-only and 0 when it is, so each hash
                 // step takes up one or two backing blocks.
-                this.blockShift = ((Package.Metadata.FileSystem != XContentMetadata.XContentFileSystems.SVOD) ? (Convert.ToBoolean(Package.Metadata.STFSVolumeDescriptor.Features.IsReadOnly) ? 0 : 1) : -1);
+                this.blockShift = ((Package.Metadata.FileSystem != XContentMetadata.XContentFileSystems.SVOD) ? (Package.Metadata.STFSVolumeDescriptor.Features.IsReadOnly ? 0 : 1) : -1);
                 HasBeenRead = true;
                 return;
             }
@@ -267,7 +261,7 @@ namespace Fatx
             }
             if (ExternalDataFiles != null)
             {
-                ExternalDataFiles.ForEach(new Action<DiskStreamBase>(CloseDataFile));
+                ExternalDataFiles.ForEach(CloseDataFile);
             }
             IsOpen = false;
         }
@@ -295,7 +289,7 @@ namespace Fatx
             device = null;
             if (ExternalDataFiles != null)
             {
-                ExternalDataFiles.ForEach(new Action<DiskStreamBase>(DisposeDataFile));
+                ExternalDataFiles.ForEach(DisposeDataFile);
             }
             ExternalDataFiles = null;
             rootItems = null;
@@ -314,7 +308,7 @@ namespace Fatx
         /// Lists root entries only from a single 4096-byte block of up to 64 entries, and caches
         /// the list after the first call.
         /// </summary>
-        public System.Collections.Generic.List<FileSystemItem> GetRootItems()
+        public List<FileSystemItem> GetRootItems()
         {
             if (!IsOpen || IsDisposed)
             {
@@ -332,8 +326,8 @@ namespace Fatx
             {
                 return rootItems;
             }
-            rootItems = new System.Collections.Generic.List<FileSystemItem>();
-            device.Seek((long)((ulong)GetBlockOffset(Package.Metadata.STFSVolumeDescriptor.DirectoryFirstBlockNumber)));
+            rootItems = new List<FileSystemItem>();
+            device.Seek(GetBlockOffset(Package.Metadata.STFSVolumeDescriptor.DirectoryFirstBlockNumber));
             using (DiskStreamBase streamIO = new DiskStreamBase(device.Reader.ReadBytes(4096), EndianTypes.BigEndian))
             {
                 for (int i = 0; i < 64; i++)
@@ -370,7 +364,7 @@ namespace Fatx
                 return result;
             }
             // Blocks past the second level also skip the one top-level hash block.
-            return (uint)((ulong)result + unchecked((ulong)(1 << blockShift)));
+            return result + (uint)(1 << blockShift);
         }
 
         private uint GetBlockOffset(uint blockNumber)
@@ -396,13 +390,9 @@ namespace Fatx
             }
             FileSystemItem foundItem = null;
             // When several names match, the last one wins; matching ignores case.
-            using (System.Collections.Generic.IEnumerator<FileSystemItem> enumerator = System.Linq.Enumerable.Where<FileSystemItem>(GetRootItems(), new Func<FileSystemItem, bool>(new FileNameMatcher() { fileName = fileName }.MatchesName)).GetEnumerator())
+            foreach (FileSystemItem current in GetRootItems().Where(new FileNameMatcher { fileName = fileName }.MatchesName))
             {
-                while (enumerator.MoveNext())
-                {
-                    FileSystemItem current = enumerator.Current;
-                    foundItem = current;
-                }
+                foundItem = current;
             }
             if (foundItem == null)
             {
@@ -417,7 +407,7 @@ namespace Fatx
             {
                 throw new Exception("ContentDevice.ReadFileBytes: Invalid operation for files over 4 KB in size.");
             }
-            device.Seek((long)((ulong)GetBlockOffset(foundItem.FirstBlockNumber)));
+            device.Seek(GetBlockOffset(foundItem.FirstBlockNumber));
             return device.Reader.ReadBytes((int)foundItem.Bounds.Size);
         }
 
