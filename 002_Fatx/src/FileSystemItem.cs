@@ -139,8 +139,7 @@ namespace Fatx
         {
             get
             {
-                var time = (Int32)creationTime;
-                var d = ByteHelpers.ToDateTime(time);
+                var d = ByteHelpers.ToDateTime(creationTime);
                 // A zero or undecodable timestamp becomes the current time and is written back, so
                 // the stored value changes on first read.
                 if (d == DateTime.MinValue)
@@ -157,8 +156,7 @@ namespace Fatx
         {
             get
             {
-                var time = (Int32)lastWriteTime;
-                var d = ByteHelpers.ToDateTime(time);
+                var d = ByteHelpers.ToDateTime(lastWriteTime);
                 if (d == DateTime.MinValue)
                 {
                     d = DateTime.Now;
@@ -242,8 +240,8 @@ namespace Fatx
             // Trailing dots are stripped, e.g. "save.." becomes "save". A live entry goes through
             // the setter, so the trimmed name must also pass FileNameValidator or an exception is
             // thrown; the setter refuses deleted entries, so their cached name is trimmed alone.
-            for (int NameLength = this.Name.Length - 1; NameLength >= 0; NameLength--)
-                if ((byte)this.Name[NameLength] == 0x2E) amount++; else break;
+            for (int i = this.Name.Length - 1; i >= 0; i--)
+                if ((byte)this.Name[i] == 0x2E) amount++; else break;
             if (amount > 0 && this.IsDeleted)
                 name = name.Remove(name.Length - amount, amount);
             else if (amount > 0)
