@@ -13,7 +13,6 @@ namespace App.Core
     /// </summary>
     public static class AppEnvironment
     {
-        // A list of valid DevExpress skins
         private static readonly DefaultLookAndFeel DefaultLookAndFeel = new DefaultLookAndFeel();
         /// <summary>
         /// Entries must match DevExpress skin names exactly, because the SkinName setter rejects

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 namespace App.Core
 {
     public static class BitMath
@@ -25,19 +24,19 @@ namespace App.Core
         /// </summary>
         private static ulong CountZeroBits(ulong value, int bitCount)
         {
-            ulong num = 0L;
+            ulong count = 0L;
             for (int i = 0; i < bitCount; i++)
             {
                 if ((((long)value) & (1L << i)) == 0L)
                 {
-                    num += 1L;
+                    count += 1L;
                 }
                 else
                 {
                     break;
                 }
             }
-            return num;
+            return count;
         }
     }
 }

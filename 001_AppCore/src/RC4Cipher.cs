@@ -65,44 +65,44 @@ namespace App.Core
             if (length <= 0) return null;
 
             // Copy the range of the incoming array to process
-            var xi = new byte[length];
-            Buffer.BlockCopy(array, offset, xi, 0, length);
+            var result = new byte[length];
+            Buffer.BlockCopy(array, offset, result, 0, length);
 
             byte tempSwapByte;
             int j, x;
-            var salt = new byte[256];
-            var key = new byte[256];
+            var state = new byte[256];
+            var expandedKey = new byte[256];
             x = 0;
-            // Key schedule: salt starts as the identity permutation and the key repeats cyclically
-            // over 256 bytes. An empty Key makes x % 0 throw DivideByZeroException.
+            // Key schedule: state starts as the identity permutation and the key repeats
+            // cyclically over 256 bytes. An empty Key makes x % 0 throw DivideByZeroException.
             for (; x < 256; x++)
             {
-                salt[x] = (byte)x;
-                key[x] = Key[x % Key.GetLength(0)];
+                state[x] = (byte)x;
+                expandedKey[x] = Key[x % Key.GetLength(0)];
             }
             j = 0;
             x = 0;
             for (; x < 256; x++)
             {
-                j = (j + salt[x] + key[x]) % 256;
-                tempSwapByte = salt[x];
-                salt[x] = salt[j];
-                salt[j] = tempSwapByte;
+                j = (j + state[x] + expandedKey[x]) % 256;
+                tempSwapByte = state[x];
+                state[x] = state[j];
+                state[j] = tempSwapByte;
             }
             x = j = 0;
             // Each step swaps two permutation entries and XORs one derived byte into the data.
-            for (var ik = 0; ik < xi.GetLength(0); ik++)
+            for (var i = 0; i < result.GetLength(0); i++)
             {
                 x = (x + 1) % 256;
-                j = (j + salt[x]) % 256;
-                tempSwapByte = salt[x];
-                salt[x] = salt[j];
-                salt[j] = tempSwapByte;
-                int intComputedCypherIndex = (salt[x] + salt[j]) % 256;
-                xi[ik] = (byte)(xi[ik] ^ salt[intComputedCypherIndex]);
+                j = (j + state[x]) % 256;
+                tempSwapByte = state[x];
+                state[x] = state[j];
+                state[j] = tempSwapByte;
+                int intComputedCypherIndex = (state[x] + state[j]) % 256;
+                result[i] = (byte)(result[i] ^ state[intComputedCypherIndex]);
             }
 
-            return xi;
+            return result;
         }
 
         public void Dispose()

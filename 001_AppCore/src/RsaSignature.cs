@@ -34,30 +34,30 @@ namespace App.Core
 
         public static bool VerifyWithKey(RSAParameters key, byte[] signature, byte[] data)
         {
-            bool flag;
+            bool valid;
             using (RSACryptoServiceProvider provider = new RSACryptoServiceProvider())
             {
                 provider.PersistKeyInCsp = false;
                 provider.ImportParameters(key);
                 RSAPKCS1SignatureDeformatter deformatter = new RSAPKCS1SignatureDeformatter(provider);
                 deformatter.SetHashAlgorithm("SHA1");
-                flag = deformatter.VerifySignature(SHA1.Create().ComputeHash(data), signature);
+                valid = deformatter.VerifySignature(SHA1.Create().ComputeHash(data), signature);
             }
-            return flag;
+            return valid;
         }
 
         public static bool VerifyWithBlob(byte[] keyBlob, byte[] signature, byte[] data)
         {
-            bool flag;
+            bool valid;
             using (RSACryptoServiceProvider provider = new RSACryptoServiceProvider())
             {
                 provider.PersistKeyInCsp = false;
                 provider.ImportCspBlob(keyBlob);
                 RSAPKCS1SignatureDeformatter deformatter = new RSAPKCS1SignatureDeformatter(provider);
                 deformatter.SetHashAlgorithm("SHA1");
-                flag = deformatter.VerifySignature(SHA1.Create().ComputeHash(data), signature);
+                valid = deformatter.VerifySignature(SHA1.Create().ComputeHash(data), signature);
             }
-            return flag;
+            return valid;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace App.Core
     {
         public static string PostForm(string url, List<string> parameters)
         {
-            string str;
+            string result;
             if (!(string.IsNullOrEmpty(url) || (!url.StartsWith("http://", StringComparison.Ordinal) && !url.StartsWith("https://", StringComparison.Ordinal))))
             {
                 if (parameters.Count <= 0)
@@ -43,7 +43,7 @@ namespace App.Core
                     {
                         // A comment or processing instruction before the root element makes this
                         // cast throw; Value joins all descendant text.
-                        str = ((XElement)XDocument.Load(reader).FirstNode).Value;
+                        result = ((XElement)XDocument.Load(reader).FirstNode).Value;
                     }
                 }
             }
@@ -51,7 +51,7 @@ namespace App.Core
             {
                 throw new Exception("ASMX.Post: Invalid URL specified.");
             }
-            return str;
+            return result;
         }
     }
 }
