@@ -162,16 +162,16 @@ namespace Fatx
             }
         }
 
-        private DiskStreamBase _FileStream;
+        private DiskStreamBase _DeviceStream;
         public DiskStreamBase DeviceStream
         {
             get
             {
-                return this._FileStream;
+                return this._DeviceStream;
             }
             private set
             {
-                this._FileStream = value;
+                this._DeviceStream = value;
             }
         }
 
@@ -197,8 +197,8 @@ namespace Fatx
             //Setup the file stream
             if (this.Information.Type == FatxUtilities.StorageMedium.UsbDevice)
             {
-                _FileStream = new MultiFileStream(((FatxUtilities.ContentVolumeInfo)this.Information.DeviceSpecificInformation).DataFiles, EndianTypes.BigEndian);
-                ReadWrite = new DiskSectorAccess(_FileStream, this.Information.Size);
+                _DeviceStream = new MultiFileStream(((FatxUtilities.ContentVolumeInfo)this.Information.DeviceSpecificInformation).DataFiles, EndianTypes.BigEndian);
+                ReadWrite = new DiskSectorAccess(_DeviceStream, this.Information.Size);
 
                 //Setup the ConfigurationData
                 this.ConfigurationData = ((FatxUtilities.ContentVolumeInfo)this.Information.DeviceSpecificInformation).ConfigurationData;
@@ -206,12 +206,12 @@ namespace Fatx
             }
             else
             {
-                _FileStream = (LocationKind == FatxUtilities.DriveKind.PhysicalDrive) ? //If we open as physical device
+                _DeviceStream = (LocationKind == FatxUtilities.DriveKind.PhysicalDrive) ? //If we open as physical device
                     new RawDiskStream(this.Information.Location, EndianTypes.BigEndian, DeviceInterop.FileAccessMode.GenericAll, DeviceInterop.FileShareMode.Read, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.WriteThrough | DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.Normal) :
                     new DiskStreamBase(this.Information.Location, EndianTypes.BigEndian, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
 
                 //Setup the ReadWrite Controller
-                this.ReadWrite = new DiskSectorAccess(_FileStream, this.Information.Size);
+                this.ReadWrite = new DiskSectorAccess(_DeviceStream, this.Information.Size);
 
                 //Setup the SecuritySector
                 if (this.Information.Type == FatxUtilities.StorageMedium.Hdd || this.Information.Type == FatxUtilities.StorageMedium.XdkHdd)
@@ -246,12 +246,12 @@ namespace Fatx
             }
             if (disposing)
             {
-                if (_FileStream != null)
+                if (_DeviceStream != null)
                 {
-                    _FileStream.Dispose();
+                    _DeviceStream.Dispose();
                 }
 
-                this._FileStream = null;
+                this._DeviceStream = null;
                 this._Cache = null;
                 this._Partitions = null;
                 this._Information = default(FatxUtilities.DeviceInfo);
@@ -477,9 +477,9 @@ namespace Fatx
                 return;
             }
 
-            if (_FileStream != null)
+            if (_DeviceStream != null)
             {
-                _FileStream.Close();
+                _DeviceStream.Close();
             }
 
             this.IsOpen = false;
@@ -1143,10 +1143,10 @@ namespace Fatx
             }
             if (parent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", parent.FullPath, name);
-                if (!this.IsLocationValid(text, true))
+                string newLocation = string.Format(@"{0}\{1}", parent.FullPath, name);
+                if (!this.IsLocationValid(newLocation, true))
                 {
-                    throw new Exception(string.Format("FATXDevice.CreateFile: Invalid location specified:{0}{1}", Environment.NewLine, text));
+                    throw new Exception(string.Format("FATXDevice.CreateFile: Invalid location specified:{0}{1}", Environment.NewLine, newLocation));
                 }
             }
             return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.File, false);
@@ -1193,10 +1193,10 @@ namespace Fatx
             }
             if (parent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", parent.FullPath, name);
-                if (!this.IsLocationValid(text, true))
+                string newLocation = string.Format(@"{0}\{1}", parent.FullPath, name);
+                if (!this.IsLocationValid(newLocation, true))
                 {
-                    throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid location specified:{0}{1}", Environment.NewLine, text));
+                    throw new Exception(string.Format("FATXDevice.CreateFolder: Invalid location specified:{0}{1}", Environment.NewLine, newLocation));
                 }
             }
             return parent.ParentPartition.CreateItem(parent, name, FatxItem.ItemAttribute.Directory, sbzStorage);
@@ -1278,10 +1278,10 @@ namespace Fatx
             {
                 throw new Exception("FATXDevice.RenameItem: No item specified.");
             }
-            string text = string.Format(@"{0}\{1}", item.FullPath.Substring(0, item.FullPath.LastIndexOf('\\')), newName);
-            if (!this.IsLocationValid(text, true))
+            string newLocation = string.Format(@"{0}\{1}", item.FullPath.Substring(0, item.FullPath.LastIndexOf('\\')), newName);
+            if (!this.IsLocationValid(newLocation, true))
             {
-                throw new Exception(string.Format("FATXDevice.RenameItem: Invalid location specified:{0}{1}", Environment.NewLine, text));
+                throw new Exception(string.Format("FATXDevice.RenameItem: Invalid location specified:{0}{1}", Environment.NewLine, newLocation));
             }
             item.Name = newName;
             this.UpdateItem(item);
@@ -1318,10 +1318,10 @@ namespace Fatx
             }
             if (newParent.FullPath.Contains(@"\"))
             {
-                string text = string.Format(@"{0}\{1}", newParent.FullPath, item.Name);
-                if (!this.IsLocationValid(text, true))
+                string newLocation = string.Format(@"{0}\{1}", newParent.FullPath, item.Name);
+                if (!this.IsLocationValid(newLocation, true))
                 {
-                    throw new Exception(string.Format("FATXDevice.MoveItem: Invalid location specified:{0}{1}", Environment.NewLine, text));
+                    throw new Exception(string.Format("FATXDevice.MoveItem: Invalid location specified:{0}{1}", Environment.NewLine, newLocation));
                 }
             }
             newParent.ParentPartition.MoveItem(item, newParent);
