@@ -20,18 +20,18 @@ namespace App.Core
         /// The list must be non-empty. Every file must already exist, and each is opened read-write
         /// with NoBuffering, RandomAccess and WriteThrough.
         /// </summary>
-        public MultiFileStream(List<string> multi_list_of_file_locations, EndianTypes multi_endian_type)
+        public MultiFileStream(List<string> fileLocations, EndianTypes endianType)
         {
-            if (multi_list_of_file_locations.Count <= 0) throw new Exception("MultiFileIO: Invalid file locations list specified. There are no files in the list.");
-            FileLocations = multi_list_of_file_locations;
-            EndianType = multi_endian_type;
+            if (fileLocations.Count <= 0) throw new Exception("MultiFileIO: Invalid file locations list specified. There are no files in the list.");
+            FileLocations = fileLocations;
+            EndianType = endianType;
 
             // Get file IO instances of all the locations specified
-            _FileIos = new List<DiskStreamBase>(multi_list_of_file_locations.Count);
+            _FileIos = new List<DiskStreamBase>(fileLocations.Count);
             try
             {
-                foreach (var f in multi_list_of_file_locations.Select(
-                    fi => new DiskStreamBase(new FileStream(DeviceInterop.CreateFile(fi, DeviceInterop.FileAccessMode.GenericReadWrite, DeviceInterop.FileShareMode.Read, IntPtr.Zero, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.RandomAccess | DeviceInterop.FileFlags.WriteThrough, IntPtr.Zero), FileAccess.ReadWrite), multi_endian_type)))
+                foreach (var f in fileLocations.Select(
+                    fi => new DiskStreamBase(new FileStream(DeviceInterop.CreateFile(fi, DeviceInterop.FileAccessMode.GenericReadWrite, DeviceInterop.FileShareMode.Read, IntPtr.Zero, DeviceInterop.FileCreationMode.OpenExisting, DeviceInterop.FileFlags.NoBuffering | DeviceInterop.FileFlags.RandomAccess | DeviceInterop.FileFlags.WriteThrough, IntPtr.Zero), FileAccess.ReadWrite), endianType)))
                 {
                     _FileIos.Add(f);
                 }
