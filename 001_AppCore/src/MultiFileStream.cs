@@ -44,14 +44,14 @@ namespace App.Core
             }
 
             // Set up the FileIO instances with the overridden reader/writer
-            for (int g = 0; g < _FileIos.Count; g++)
+            for (int i = 0; i < _FileIos.Count; i++)
             {
                 // MultiFileReader hands this.Stream to its base constructor, and Stream follows
-                // _FileIosIndex. The index must therefore point at file g while that file's reader
+                // _FileIosIndex. The index must therefore point at file i while that file's reader
                 // and writer are built.
-                _FileIosIndex = g; // Set the index pointer to the current file IO we're setting up
-                _FileIos[g].Reader = new MultiFileReader(this);
-                _FileIos[g].Writer = new EndianStreamWriter(this);
+                _FileIosIndex = i; // Set the index pointer to the current file IO we're setting up
+                _FileIos[i].Reader = new MultiFileReader(this);
+                _FileIos[i].Writer = new EndianStreamWriter(this);
             }
 
             // Reset the index for initial use

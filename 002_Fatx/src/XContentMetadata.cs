@@ -138,9 +138,9 @@ namespace Fatx
                 this.DisplayNames[i] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
             }
             this.Descriptions = new StringTableList();
-            for (int j = 0; j < 9; j++)
+            for (int i = 0; i < 9; i++)
             {
-                this.Descriptions[j] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
+                this.Descriptions[i] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
             }
             this.publisher = reader.ReadFixedString(0x40, Encoding.BigEndianUnicode, true);
             this.titleName = reader.ReadFixedString(0x40, Encoding.BigEndianUnicode, true);
@@ -159,17 +159,17 @@ namespace Fatx
             // 0x300, which is 3 times 0x100 bytes of UTF-16.
             if (this.MetadataVersion >= 2)
             {
-                for (int k = 9; k < 12; k++)
+                for (int i = 9; i < 12; i++)
                 {
-                    this.DisplayNames[k] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
+                    this.DisplayNames[i] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
                 }
             }
             this.titleThumbnail = reader.ReadBytes(this.MaxThumbnailSize);
             if (this.MetadataVersion >= 2)
             {
-                for (int m = 9; m < 12; m++)
+                for (int i = 9; i < 12; i++)
                 {
-                    this.Descriptions[m] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
+                    this.Descriptions[i] = reader.ReadFixedString(0x80, Encoding.BigEndianUnicode, true);
                 }
             }
             // Installer data is read only when at least 0x15F4 bytes of header room remain, that
@@ -254,9 +254,9 @@ namespace Fatx
                 // negative count.
                 writer.WritePaddedString(this.DisplayNames[i], Encoding.BigEndianUnicode, 0x80 - this.DisplayNames[i].Length);
             }
-            for (int j = 0; j < 9; j++)
+            for (int i = 0; i < 9; i++)
             {
-                writer.WritePaddedString(this.Descriptions[j], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[j].Length);
+                writer.WritePaddedString(this.Descriptions[i], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[i].Length);
             }
             // Publisher and TitleName are capped at 0x40 characters by their setters, so the pad
             // count here is never negative for values that were set through them.
@@ -270,17 +270,17 @@ namespace Fatx
             // extra description slots after the title thumbnail.
             if (this.MetadataVersion >= 2)
             {
-                for (int k = 9; k < 12; k++)
+                for (int i = 9; i < 12; i++)
                 {
-                    writer.WritePaddedString(this.DisplayNames[k], Encoding.BigEndianUnicode, 0x80 - this.DisplayNames[k].Length);
+                    writer.WritePaddedString(this.DisplayNames[i], Encoding.BigEndianUnicode, 0x80 - this.DisplayNames[i].Length);
                 }
             }
             writer.Write(this.titleThumbnail);
             if (this.MetadataVersion >= 2)
             {
-                for (int m = 9; m < 12; m++)
+                for (int i = 9; i < 12; i++)
                 {
-                    writer.WritePaddedString(this.Descriptions[m], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[m].Length);
+                    writer.WritePaddedString(this.Descriptions[i], Encoding.BigEndianUnicode, 0x80 - this.Descriptions[i].Length);
                 }
             }
             // The installer block is written only if Read found one, or if an installer type was
