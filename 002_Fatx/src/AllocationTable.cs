@@ -533,7 +533,7 @@ namespace Fatx
         /// </summary>
         internal List<uint> ExtendDirectoryAllocation(FatxItem item, int clusterCount)
         {
-            SmartExtendClosure builder = new SmartExtendClosure();
+            SmartItemCacheBuilder builder = new SmartItemCacheBuilder();
             builder.Table = this;
             if (this.Partition.FreeClusterCount < clusterCount)
             {
@@ -1326,28 +1326,6 @@ namespace Fatx
             /// Adds a cache entry listing every item slot of cluster as free, then writes the
             /// cluster blank on disk so it matches.
             /// </summary>
-            public void RegisterCluster(uint cluster)
-            {
-                PartitionCache.ItemIndexCache item = new PartitionCache.ItemIndexCache
-                {
-                    Cluster = cluster,
-                    FreeItemIndicies = new List<short>()
-                };
-                for (short index = 0; index < this.Table.Partition.ItemsPerCluster; index++)
-                {
-                    item.FreeItemIndicies.Add(index);
-                }
-                this.Cache.ItemIndexCaches.Add(item);
-                this.Table.Partition.WriteBlankCluster(cluster);
-            }
-        }
-
-        private sealed class SmartExtendClosure
-        {
-            public PartitionCache.DirectoryCache Cache;
-
-            public AllocationTable Table;
-
             public void RegisterCluster(uint cluster)
             {
                 PartitionCache.ItemIndexCache item = new PartitionCache.ItemIndexCache
